@@ -1,0 +1,41 @@
+using TeldaNor.Core.Scripts;
+using ReactiveUI;
+
+namespace TeldaNor.Desktop.ViewModels;
+
+public sealed class ScriptRunItem : ViewModelBase
+{
+    public ScriptRunItem(ScriptRun run)
+    {
+        Run = run;
+    }
+
+    public ScriptRun Run { get; }
+
+    public Guid Id => Run.Id;
+    public string Title => Run.Title;
+    public string WhenDisplay => Run.WhenDisplay;
+    public string VersionDisplay => Run.VersionDisplay;
+    public string SubtitleDisplay => Run.SubtitleDisplay;
+    public string OriginDisplay => Run.OriginDisplay;
+    public bool IsVersionDeleted => Run.IsVersionDeleted;
+    public string StatusDisplay => Run.StatusDisplay;
+    public string OutputDisplay => Run.OutputDisplay;
+    /// <summary>
+    /// Parsed again on every read, so each binding gets a fresh list built from the current output
+    /// text.
+    /// </summary>
+    public IReadOnlyList<RunOutputLine> OutputLines => RunOutputHighlighter.Parse(OutputDisplay);
+    public string ContentDisplay => Run.ContentDisplay;
+    public string ParametersDisplay => Run.ParametersDisplay;
+    public bool HasParameters => Run.HasParametersDisplay;
+
+    /// <summary>
+    /// Falls back to the bare label when the version text is null or empty, so no dangling
+    /// separator is shown.
+    /// </summary>
+    public string ScriptThatRanLabel =>
+        string.IsNullOrEmpty(VersionDisplay)
+            ? "Script that ran"
+            : "Script that ran · " + VersionDisplay;
+}

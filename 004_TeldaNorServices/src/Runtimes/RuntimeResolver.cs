@@ -1,0 +1,50 @@
+using TeldaNor.Core.Enums;
+using TeldaNor.Core.Runtimes;
+
+namespace TeldaNor.Services.Runtimes;
+
+public partial class RuntimeResolver : IRuntimeResolver
+{
+    public Runtime ResolveDefaultRuntime(ScriptType scriptType)
+    {
+        // Unmapped script types get an empty Runtime instead of null.
+        if (!scriptTypeRuntimeMap.TryGetValue(scriptType, out var runtime))
+        {
+            return new Runtime();
+        }
+
+        // This edits the shared map entry, so the located command persists for later calls.
+        if (scriptType == ScriptType.PowerShell)
+        {
+            // Prefers pwsh over powershell. If neither is found, Command becomes empty rather than
+            // null.
+            runtime.Command = CommandLocator.First(["pwsh", "powershell"], null, null) ?? "";
+        }
+
+        return runtime;
+    }
+
+    public Task<Runtime> ResolveDefaultRuntimeAsync(ScriptType scriptType)
+    {
+        return Task.FromResult(ResolveDefaultRuntime(scriptType));
+    }
+
+    public RuntimeResolver()
+    {
+        // A fixed path, so the Bash entry is not looked up on PATH.
+        var shellRuntime = "/bin/bash";
+
+        scriptTypeRuntimeMap = new Dictionary<ScriptType, Runtime>
+        {
+            { ScriptType.Bash, new Runtime { Name = "bash", Command = shellRuntime, Type = RuntimeType.Custom } },
+            { ScriptType.PowerShell, new Runtime { Name = "powershell", Command = "pwsh", Arguments = PowerShellArguments, Type = RuntimeType.Custom } },
+
+            { ScriptType.Python, new Runtime { Name = "python", Command = "python3", Type = RuntimeType.Custom } },
+            { ScriptType.NodeJS, new Runtime { Name = "node", Command = "node", Type = RuntimeType.Custom } },
+            { ScriptType.DotNet, new Runtime { Name = ".net", Command = "dotnet", Type = RuntimeType.Custom } },
+
+            { ScriptType.SQL, new Runtime { Name = "sql", Command = "sqlcmd", Type = RuntimeType.Custom } },
+            { ScriptType.Text, new Runtime { Name = "text", Command = null, Type = RuntimeType.Custom } },
+        };
+    }
+}
