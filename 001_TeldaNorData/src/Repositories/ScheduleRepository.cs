@@ -90,15 +90,31 @@ public sealed class ScheduleRepository(IDbContextFactory<TeldaNorDbContext> cont
             existing.OnceAtUtc = schedule.OnceAtUtc;
             existing.NextRunAtUtc = schedule.NextRunAtUtc;
             existing.UpdatedAt = schedule.UpdatedAt;
-            // Steps are replaced wholesale: the stored rows are removed and the incoming list is
-            // attached with its ScheduleId forced to the existing schedule, so steps dropped by
-            // the caller are deleted.
-            context.ScheduleSteps.RemoveRange(existing.Steps);
-            existing.Steps = schedule.Steps.Select(step =>
+            // Steps are replaced wholesale: the stored rows are deleted and saved in a separate
+            // round trip before the incoming list is added, so a kept step Id or a reused Order
+            // never meets the row it replaces, and steps dropped by the caller are deleted.
+            context.ScheduleSteps.RemoveRange(existing.Steps.ToList());
+            existing.Steps.Clear();
+            await context.SaveChangesAsync();
+            foreach (var step in schedule.Steps)
             {
-                step.ScheduleId = existing.Id;
-                return step;
-            }).ToList();
+                // Fresh entities are added explicitly, because a step with a preset Id reached
+                // only through the navigation would be taken for a stored row; ScheduleId always
+                // points at the existing schedule.
+                context.ScheduleSteps.Add(new ScheduleStep
+                {
+                    Id = step.Id,
+                    ScheduleId = existing.Id,
+                    Order = step.Order,
+                    ScriptId = step.ScriptId,
+                    PinVersionNumber = step.PinVersionNumber,
+                    Label = step.Label,
+                    EnvironmentJson = step.EnvironmentJson,
+                    EntryConditionKind = step.EntryConditionKind,
+                    EntryConditionExitCode = step.EntryConditionExitCode,
+                    EntryConditionText = step.EntryConditionText
+                });
+            }
         }
 
         await context.SaveChangesAsync();
@@ -253,8 +269,8 @@ public sealed class ScheduleRepository(IDbContextFactory<TeldaNorDbContext> cont
     {
         await using var context = await contextFactory.CreateDbContextAsync();
         var runs = await context.ScheduleRuns.AsNoTracking().ToListAsync();
-        // A Running or Waiting run counts as active.
-        return runs.Any(run => run.ScheduleId == scheduleId && (run.Status == ScheduleRunStatus.Running || run.Status == ScheduleRunStatus.Waiting));
+        // A Running or Pending run counts as active.
+        return runs.Any(run => run.ScheduleId == scheduleId && (run.Status == ScheduleRunStatus.Running || run.Status == ScheduleRunStatus.Pending));
     }
 
     public async Task<int> FailOrphanedRunsAsync(IReadOnlyCollection<Guid> activeScheduleIds)
@@ -265,10 +281,10 @@ public sealed class ScheduleRepository(IDbContextFactory<TeldaNorDbContext> cont
         var count = 0;
         foreach (var run in runs)
         {
-            // Only Running or Waiting runs whose schedule is absent from the active set are
+            // Only Running or Pending runs whose schedule is absent from the active set are
             // failed; runs of schedules still executing are left alone, and an empty set fails
             // every unfinished run.
-            if (run.Status is ScheduleRunStatus.Running or ScheduleRunStatus.Waiting && !activeSet.Contains(run.ScheduleId))
+            if (run.Status is ScheduleRunStatus.Running or ScheduleRunStatus.Pending && !activeSet.Contains(run.ScheduleId))
             {
                 run.Status = ScheduleRunStatus.Failed;
                 run.FinishedAt = DateTime.UtcNow;

@@ -29,7 +29,7 @@ public class ScriptExecutionService : IScriptExecutionService
         IProgress<string>? outputProgress = null)
     {
         _logger.LogInformation("Starting script execution with runtime {RuntimeName}", runtime.Name);
-        var tempFilePath = await WriteScriptToTempFile(content, options?.ScriptType ?? Core.Enums.ScriptType.Other, cancellationToken);
+        var tempFilePath = await WriteScriptToTempFile(content, options?.ScriptType ?? Core.Enums.ScriptType.TextSnippet, cancellationToken);
         var tempDirectory = Path.GetDirectoryName(tempFilePath);
         Process? process = null;
 
@@ -73,12 +73,13 @@ public class ScriptExecutionService : IScriptExecutionService
             {
                 TryKill(process);
                 // After a cancel, waits at most 2 seconds for the pumps, since a killed docker
-                // client may leave pipes open; output may be cut short.
+                // client may leave pipes open; output may be cut short. The error is always the
+                // fixed text that ScriptService recognises as a cancelled run.
                 await Task.WhenAny(Task.WhenAll(stdoutTask, stderrTask), Task.Delay(TimeSpan.FromSeconds(2)));
                 return new ScriptRunResult
                 {
                     Output = stdout.ToString(),
-                    Error = string.IsNullOrEmpty(stderr.ToString()) ? "Execution cancelled" : stderr.ToString(),
+                    Error = "Execution cancelled",
                     ExitCode = -1,
                 };
             }

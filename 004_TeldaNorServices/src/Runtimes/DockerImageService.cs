@@ -47,7 +47,7 @@ public sealed class DockerImageService : IDockerImageService
         var availability = Classify(daemon, host);
 
         // Only shell out for the image list once we know the daemon is reachable.
-        var local = availability == DockerAvailability.Available
+        var local = availability == DockerAvailability.Running
             ? await ListLocalImagesAsync(cancellationToken)
             : new Dictionary<string, LocalDockerImage>(StringComparer.OrdinalIgnoreCase);
 
@@ -64,7 +64,7 @@ public sealed class DockerImageService : IDockerImageService
         {
             Availability = availability,
             // Starting only makes sense when Docker is installed but not running.
-            CanStartDocker = availability != DockerAvailability.Available && host.CanStart,
+            CanStartDocker = availability != DockerAvailability.Running && host.CanStart,
             StartButtonLabel = host.StartButtonLabel,
             DockerStatus = StatusFor(availability, daemon),
             HelpMessage = HelpFor(availability, host),
@@ -152,18 +152,18 @@ public sealed class DockerImageService : IDockerImageService
             return Failed(error);
         }
 
-        // The Dockerfile is generated rather than read from the catalog folder, so
-        // the build runs in a scratch context holding only that file.
+        // The Dockerfile is generated from the base image and decorations, so it is written to a
+        // scratch folder and passed with -f; the catalog folder stays the build context.
         var scratch = Path.Combine(Path.GetTempPath(), "teldanor-docker-build", Guid.NewGuid().ToString("N"));
         // Each build gets its own GUID folder, so two concurrent builds of the same or different
-        // images never share or delete each other's scratch context.
+        // images never share or delete each other's scratch Dockerfile.
         Directory.CreateDirectory(scratch);
         try
         {
             await File.WriteAllTextAsync(Path.Combine(scratch, "Dockerfile"), dockerfile, cancellationToken);
 
             var result = await _docker.RunAsync(
-                ["build", "--build-arg", $"BASE_IMAGE={baseImage}", "-t", spec.Image, scratch],
+                ["build", "--build-arg", $"BASE_IMAGE={baseImage}", "-t", spec.Image, "-f", Path.Combine(scratch, "Dockerfile"), context],
                 cancellationToken);
 
             return new DockerImageCommandResult
@@ -384,7 +384,7 @@ public sealed class DockerImageService : IDockerImageService
     {
         if (daemon.Succeeded)
         {
-            return DockerAvailability.Available;
+            return DockerAvailability.Running;
         }
 
         // NotInstalled needs both a missing CLI and no way to start it; if the host can start
@@ -395,13 +395,13 @@ public sealed class DockerImageService : IDockerImageService
             return DockerAvailability.NotInstalled;
         }
 
-        return DockerAvailability.DaemonUnavailable;
+        return DockerAvailability.DaemonStopped;
     }
 
     internal static string StatusFor(DockerAvailability availability, DockerCliResult daemon)
         => availability switch
         {
-            DockerAvailability.Available => string.IsNullOrWhiteSpace(daemon.Output.Trim())
+            DockerAvailability.Running => string.IsNullOrWhiteSpace(daemon.Output.Trim())
                 ? "Docker is running"
                 : $"Docker {daemon.Output.Trim()} is available",
             DockerAvailability.NotInstalled => "Docker is not installed",
@@ -410,7 +410,7 @@ public sealed class DockerImageService : IDockerImageService
 
     internal static string HelpFor(DockerAvailability availability, DockerHostInfo host)
     {
-        if (availability == DockerAvailability.Available)
+        if (availability == DockerAvailability.Running)
         {
             return string.Empty;
         }
@@ -565,5 +565,5 @@ public sealed class DockerImageService : IDockerImageService
         return first.TrimEnd() + "\n" + second;
     }
 
-    private sealed record LocalDockerImage(string Name, string Id, string Size, string Created);
+    private sealed record LocalDockerImage(string Name, string? Id, string? Size, string? Created);
 }

@@ -36,15 +36,15 @@ public partial class RuntimeResolver : IRuntimeResolver
 
         scriptTypeRuntimeMap = new Dictionary<ScriptType, Runtime>
         {
-            { ScriptType.Bash, new Runtime { Name = "bash", Command = shellRuntime, Type = RuntimeType.Custom } },
-            { ScriptType.PowerShell, new Runtime { Name = "powershell", Command = "pwsh", Arguments = PowerShellArguments, Type = RuntimeType.Custom } },
+            { ScriptType.Bash, new Runtime { Name = "bash", Command = shellRuntime, Type = RuntimeType.LocalProcess } },
+            { ScriptType.PowerShell, new Runtime { Name = "powershell", Command = "pwsh", Arguments = PowerShellArguments, Type = RuntimeType.LocalProcess } },
 
-            { ScriptType.Python, new Runtime { Name = "python", Command = "python3", Type = RuntimeType.Custom } },
-            { ScriptType.NodeJS, new Runtime { Name = "node", Command = "node", Type = RuntimeType.Custom } },
-            { ScriptType.DotNet, new Runtime { Name = ".net", Command = "dotnet", Type = RuntimeType.Custom } },
+            { ScriptType.Python, new Runtime { Name = "python", Command = "python3", Type = RuntimeType.LocalProcess } },
+            { ScriptType.JavaScript, new Runtime { Name = "node", Command = "node", Type = RuntimeType.LocalProcess } },
+            { ScriptType.CSharp, new Runtime { Name = ".net", Command = "dotnet", Type = RuntimeType.LocalProcess } },
 
-            { ScriptType.SQL, new Runtime { Name = "sql", Command = "sqlcmd", Type = RuntimeType.Custom } },
-            { ScriptType.Text, new Runtime { Name = "text", Command = null, Type = RuntimeType.Custom } },
+            { ScriptType.Sql, new Runtime { Name = "sql", Command = "sqlcmd", Type = RuntimeType.LocalProcess } },
+            { ScriptType.TextSnippet, new Runtime { Name = "text", Command = null, Type = RuntimeType.LocalProcess } },
         };
     }
 }

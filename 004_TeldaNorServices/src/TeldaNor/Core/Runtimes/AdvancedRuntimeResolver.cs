@@ -28,7 +28,7 @@ public class AdvancedRuntimeResolver : IRuntimeResolver
                     ("python", "--version")
                 ]);
 
-            case ScriptType.NodeJS:
+            case ScriptType.JavaScript:
                 return await ResolveFromCommandsAsync("Node.js", [
                     ("node", "--version")
                 ]);
@@ -76,7 +76,7 @@ public class AdvancedRuntimeResolver : IRuntimeResolver
                     Id = Guid.NewGuid(),
                     Name = runtimeName,
                     Command = candidate.Command,
-                    Type = RuntimeType.Custom
+                    Type = RuntimeType.LocalProcess
                 };
             }
         }
