@@ -8,8 +8,11 @@ namespace TeldaNor.Tests;
 /// <summary>
 /// The Docker page's services and Docker runs against the stand-in stubs/docker/docker, which each
 /// test puts first on PATH (or leaves off it) with a state folder of its own. The tests share one
-/// class so that they never change PATH under each other.
+/// class so that they never change PATH under each other, and run alone so that no other test
+/// sees the changed PATH.
 /// </summary>
+[Collection(nameof(DockerTests))]
+[CollectionDefinition(nameof(DockerTests), DisableParallelization = true)]
 public class DockerTests
 {
     private const string PythonImage = "teldanor/python:latest";
