@@ -15,6 +15,7 @@ using Avalonia.Styling;
 using TeldaNor.Core.Scripts;
 using TeldaNor.Desktop.Notifications;
 using TeldaNor.Desktop.ViewModels;
+using TeldaNor.Desktop.Views;
 
 namespace TeldaNor.Desktop;
 
@@ -31,8 +32,8 @@ public partial class MainWindow : Window
         Icon = new WindowIcon(AssetLoader.Open(new Uri("avares://TeldaNor.Desktop/Assets/Icons/teldanor_icon_windows.ico")));
 
         // Each view model type is mapped to a view builder. ContentControls bound to
-        // Navigation.Current, such as the page area, pick the view by the runtime type of the
-        // current view model. A view model with no entry here falls back to the default template.
+        // NavigationService.CurrentViewModel, such as the page area, pick the view by the runtime
+        // type of the current view model. A view model with no entry here falls back to the default template.
         AddViewTemplate<HomeViewModel>(CreateHomeView);
         AddViewTemplate<EditScriptViewModel>(CreateEditScriptView);
         AddViewTemplate<AddScriptViewModel>(CreateAddScriptView);
@@ -90,8 +91,29 @@ public partial class MainWindow : Window
     {
         // The builder runs once per templated item, so every page gets a fresh control tree rather
         // than a shared one.
-        DataTemplates.Add(new FuncDataTemplate<TViewModel>((_, _) => build()));
+        DataTemplates.Add(new FuncDataTemplate<TViewModel>(viewModel => viewModel is not null, (_, _) => build()));
     }
+
+    // One builder per page; each call makes a new view, which takes the page's view model as its
+    // DataContext from the template.
+    private static Control CreateHomeView() => new HomeView();
+    private static Control CreateEditScriptView() => new EditScriptView();
+    private static Control CreateAddScriptView() => new AddScriptView();
+    private static Control CreateScriptView() => new ScriptView();
+    private static Control CreateScriptRunHistoryView() => new ScriptRunHistoryView();
+    private static Control CreateScriptParameterSetsView() => new ScriptParameterSetsView();
+    private static Control CreateCatalogBrowserView() => new CatalogBrowserView();
+    private static Control CreateSearchResultsView() => new SearchResultsView();
+    private static Control CreateDockerImagesView() => new DockerImagesView();
+    private static Control CreateCredentialsView() => new CredentialsView();
+    private static Control CreateCloudView() => new CloudView();
+    private static Control CreateLoginView() => new LoginView();
+    private static Control CreatePreferencesView() => new PreferencesView();
+    private static Control CreateAboutView() => new AboutView();
+    private static Control CreateScriptsView() => new ScriptsView();
+    private static Control CreateDeletedScriptsView() => new DeletedScriptsView();
+    private static Control CreateScheduleManagerView() => new ScheduleManagerView();
+    private static Control CreateScheduleEditorView() => new ScheduleEditorView();
 
     private void AddStyles()
     {
@@ -153,7 +175,7 @@ public partial class MainWindow : Window
         });
 
         // The icon buttons are dimmed when disabled. This is how the back button shows that
-        // Navigation.CanGoBack is false.
+        // NavigationService.CanGoBack is false.
         Styles.Add(new Style(x => x.OfType<Button>().Class("icon").Class(":disabled"))
         {
             Setters =
@@ -292,7 +314,7 @@ public partial class MainWindow : Window
             FontWeight = FontWeight.SemiBold,
             TextWrapping = TextWrapping.Wrap,
         };
-        teamName.Bind(TextBlock.TextProperty, new Binding("CurrentTeam.Name"));
+        teamName.Bind(TextBlock.TextProperty, new Binding("CatalogSession.TeamName"));
 
         var changeTeam = new Button
         {
@@ -339,12 +361,12 @@ public partial class MainWindow : Window
                     Spacing = 8,
                     Children =
                     {
-                        CreateNavButton("Home", "GoHomeCommand"),
-                        CreateNavButton("Libraries", "GoLibrariesCommand"),
-                        CreateNavButton("Notebooks", "GoNotebooksCommand"),
-                        CreateNavButton("Scripts", "GoScriptsCommand"),
-                        CreateNavButton("Deleted scripts", "GoDeletedScriptsCommand"),
-                        CreateNavButton("Add Script", "AddScriptCommand"),
+                        CreateNavButton("Home", "NavigateToHomeView"),
+                        CreateNavButton("Libraries", "NavigateToLibrariesView"),
+                        CreateNavButton("Notebooks", "NavigateToNotebooksView"),
+                        CreateNavButton("Scripts", "NavigateToScriptsView"),
+                        CreateNavButton("Deleted scripts", "NavigateToDeletedScripts"),
+                        CreateNavButton("Add Script", "NavigateToAddScriptView"),
                         CreateNavButton("Quick Run", "QuickRunCommand"),
                     },
                 },
@@ -354,7 +376,7 @@ public partial class MainWindow : Window
                     Spacing = 8,
                     Children =
                     {
-                        CreateNavButton("Schedules", "GoSchedulesCommand"),
+                        CreateNavButton("Schedules", "NavigateToSchedules"),
                     },
                 },
                 CreateSectionHeader("Runtime", true),
@@ -363,9 +385,9 @@ public partial class MainWindow : Window
                     Spacing = 8,
                     Children =
                     {
-                        CreateNavButton("Docker images", "GoDockerImagesCommand"),
-                        CreateNavButton("Credentials", "GoCredentialsCommand"),
-                        CreateNavButton("TeldaNor Cloud", "GoCloudCommand"),
+                        CreateNavButton("Docker images", "NavigateToDockerImages"),
+                        CreateNavButton("Credentials", "NavigateToCredentials"),
+                        CreateNavButton("TeldaNor Cloud", "NavigateToCloud"),
                     },
                 },
                 CreateSectionHeader("Settings", true),
@@ -374,9 +396,9 @@ public partial class MainWindow : Window
                     Spacing = 8,
                     Children =
                     {
-                        CreateNavButton("Preferences", "GoPreferencesCommand"),
-                        CreateNavButton("About", "GoAboutCommand"),
-                        CreateNavButton("Exit", "ExitCommand", "Keep TeldaNor running in the background"),
+                        CreateNavButton("Preferences", "NavigateToPreferences"),
+                        CreateNavButton("About", "NavigateToAbout"),
+                        CreateNavButton("Exit", "ExitToBackgroundCommand", "Keep TeldaNor running in the background"),
                         CreateNavButton("Force Quit", "ForceQuitCommand", "Fully exit TeldaNor after a warning"),
                     },
                 },
@@ -443,7 +465,7 @@ public partial class MainWindow : Window
         var backButton = CreateIconButton(Dock.Left, new Thickness(0, 0, 8, 0), "GoBackCommand", "Back", "Icon.Back");
         // IsEnabled is bound separately, in addition to the command, so the back button tracks
         // navigation history directly.
-        backButton.Bind(Button.IsEnabledProperty, new Binding("Navigation.CanGoBack"));
+        backButton.Bind(Button.IsEnabledProperty, new Binding("NavigationService.CanGoBack"));
 
         var accountIcon = CreateIcon("Icon.Account");
         accountIcon.Width = 14;
@@ -462,8 +484,8 @@ public partial class MainWindow : Window
             Child = accountIcon,
         };
         // The signed-out and signed-in badges occupy the same spot, and exactly one is visible at
-        // a time through the negated binding on Session.IsSignedIn.
-        signedOutBadge.Bind(Border.IsVisibleProperty, new Binding("!Session.IsSignedIn"));
+        // a time through the negated binding on CloudSession.IsSignedIn.
+        signedOutBadge.Bind(Border.IsVisibleProperty, new Binding("!CloudSession.IsSignedIn"));
 
         var initials = new TextBlock
         {
@@ -473,7 +495,7 @@ public partial class MainWindow : Window
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        initials.Bind(TextBlock.TextProperty, new Binding("AccountInitials"));
+        initials.Bind(TextBlock.TextProperty, new Binding("AccountChipInitial"));
 
         var signedInBadge = new Border
         {
@@ -484,13 +506,13 @@ public partial class MainWindow : Window
             VerticalAlignment = VerticalAlignment.Center,
             Child = initials,
         };
-        signedInBadge.Bind(Border.IsVisibleProperty, new Binding("Session.IsSignedIn"));
+        signedInBadge.Bind(Border.IsVisibleProperty, new Binding("CloudSession.IsSignedIn"));
 
         var accountName = new TextBlock
         {
             VerticalAlignment = VerticalAlignment.Center,
         };
-        accountName.Bind(TextBlock.TextProperty, new Binding("AccountName"));
+        accountName.Bind(TextBlock.TextProperty, new Binding("AccountChipLabel"));
 
         var accountButton = new Button
         {
@@ -511,10 +533,10 @@ public partial class MainWindow : Window
         // to left. The search box is added last and fills what remains because LastChildFill is
         // true.
         DockPanel.SetDock(accountButton, Dock.Right);
-        accountButton.Bind(Button.CommandProperty, new Binding("AccountCommand"));
-        accountButton.Bind(ToolTip.TipProperty, new Binding("AccountToolTip"));
+        accountButton.Bind(Button.CommandProperty, new Binding("NavigateToAccountCommand"));
+        accountButton.Bind(ToolTip.TipProperty, new Binding("AccountChipTip"));
 
-        var settingsButton = CreateIconButton(Dock.Right, new Thickness(8, 0, 0, 0), "GoPreferencesCommand", "Settings", "Icon.Settings");
+        var settingsButton = CreateIconButton(Dock.Right, new Thickness(8, 0, 0, 0), "NavigateToPreferences", "Settings", "Icon.Settings");
         var searchButton = CreateIconButton(Dock.Right, new Thickness(8, 0, 0, 0), "SearchCommand", "Search", "Icon.Search");
 
         var searchBox = new AutoCompleteBox
@@ -530,8 +552,8 @@ public partial class MainWindow : Window
         // Registration is needed because the box is created in code rather than in markup, and the
         // Name alone does not put it in the window's scope.
         nameScope.Register("ScriptSearchBox", searchBox);
-        searchBox.Bind(AutoCompleteBox.ItemsSourceProperty, new Binding("Filtered"));
-        searchBox.Bind(AutoCompleteBox.SelectedItemProperty, new Binding("SelectedOverview"));
+        searchBox.Bind(AutoCompleteBox.ItemsSourceProperty, new Binding("Scripts"));
+        searchBox.Bind(AutoCompleteBox.SelectedItemProperty, new Binding("SelectedScript"));
         // The two-way binding lets the view model both filter on what is typed and clear or
         // replace the text.
         searchBox.Bind(AutoCompleteBox.TextProperty, new Binding("SearchText") { Mode = BindingMode.TwoWay });
@@ -554,9 +576,9 @@ public partial class MainWindow : Window
 
         var page = new ContentControl();
         Grid.SetRow(page, 1);
-        // The page area renders whatever view model Navigation.Current holds, through the view
-        // templates registered in InitializeLayout.
-        page.Bind(ContentControl.ContentProperty, new Binding("Navigation.Current"));
+        // The page area renders whatever view model NavigationService.CurrentViewModel holds,
+        // through the view templates registered in InitializeLayout.
+        page.Bind(ContentControl.ContentProperty, new Binding("NavigationService.CurrentViewModel"));
 
         var mainArea = new Grid
         {
@@ -606,10 +628,47 @@ public partial class MainWindow : Window
             ItemsPanel = new FuncTemplate<Panel?>(CreateToastPanel),
             ItemTemplate = new FuncDataTemplate<ToastMessage>((_, _) => CreateToast()),
         };
-        // Toasts are bound to the window DataContext's Notifications.Toasts, so adding or removing
+        // Toasts are bound to the window DataContext's Toasts.Items, so adding or removing
         // a ToastMessage there shows or hides a notice.
-        toasts.Bind(ItemsControl.ItemsSourceProperty, new Binding("Notifications.Toasts"));
+        toasts.Bind(ItemsControl.ItemsSourceProperty, new Binding("Toasts.Items"));
         return toasts;
+    }
+
+    /// <summary>
+    /// Newest toasts stack under the older ones, with a gap between cards.
+    /// </summary>
+    private static Panel? CreateToastPanel() => new StackPanel { Spacing = 8 };
+
+    /// <summary>
+    /// The card itself is the ToastMessage template in MainWindow.axaml; presenting the item here
+    /// lets the window's DataTemplates supply it.
+    /// </summary>
+    private static Control CreateToast()
+    {
+        var toast = new ContentControl();
+        toast.Bind(ContentControl.ContentProperty, new Binding());
+        return toast;
+    }
+
+    /// <summary>
+    /// A suggestion shows the script's name over its team / library / notebook, so scripts with the
+    /// same name can be told apart.
+    /// </summary>
+    private static Control CreateScriptSuggestion()
+    {
+        var name = new TextBlock();
+        name.Bind(TextBlock.TextProperty, new Binding(nameof(ScriptOverview.Name)));
+        var location = new TextBlock
+        {
+            FontSize = 11,
+            Foreground = Solid("#A3A3A3"),
+        };
+        location.Bind(TextBlock.TextProperty, new Binding(nameof(ScriptOverview.LocationDisplay)));
+        return new StackPanel
+        {
+            Spacing = 2,
+            Children = { name, location },
+        };
     }
 
     private static IBrush Solid(string color)
@@ -617,32 +676,5 @@ public partial class MainWindow : Window
         // Color.Parse accepts #AARRGGBB as well as #RRGGBB, which is how "#00FFFFFF" gives a fully
         // transparent brush. An invalid string throws while the window is being built.
         return new ImmutableSolidColorBrush(Color.Parse(color));
-    }
-
-    private void OnSearchKeyDown(object? sender, KeyEventArgs e)
-    {
-        // Enter only picks a result when the box's inherited DataContext is a ScriptsViewModel;
-        // under any other DataContext the key falls through unhandled, and the box keeps its
-        // default Enter behaviour.
-        if (e.Key != Key.Enter || sender is not AutoCompleteBox box || box.DataContext is not ViewModels.ScriptsViewModel vm)
-        {
-            return;
-        }
-
-        // The match is an exact name, case-insensitive and with the typed text trimmed, so "
-        // deploy " selects a script named "Deploy". With no exact match the first filtered item is
-        // taken, so Enter on a partial query opens the top suggestion.
-        var match = vm.Filtered.FirstOrDefault(s =>
-            string.Equals(s.Name, box.Text?.Trim(), StringComparison.OrdinalIgnoreCase))
-            ?? vm.Filtered.FirstOrDefault();
-        // When Filtered is empty nothing is selected and e.Handled stays false, which lets other
-        // handlers still see the Enter.
-        if (match is not null)
-        {
-            // Setting SelectedOverview is the same path as picking a suggestion, because the box's
-            // SelectedItem is bound to that property.
-            vm.SelectedOverview = match;
-            e.Handled = true;
-        }
     }
 }

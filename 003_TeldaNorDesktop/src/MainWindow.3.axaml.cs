@@ -6,9 +6,6 @@ using Avalonia.Input;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using TeldaNor.Core.Models;
-using TeldaNor.Core.Services;
-using TeldaNor.Desktop.Services;
 
 namespace TeldaNor.Desktop
 {

@@ -17,12 +17,14 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        InitializeLayout();
         AttachShortcuts();
     }
 
     public MainWindow(MainWindowViewModel viewModel, AppLifetimeHost lifetime)
     {
         InitializeComponent();
+        InitializeLayout();
         DataContext = viewModel;
         _lifetime = lifetime;
         AttachShortcuts();

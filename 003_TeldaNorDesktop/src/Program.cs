@@ -146,12 +146,12 @@ public static class Program
         // Updates
         services.AddSingleton(_ => new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(90) });
         // The final true is passed straight to the update service constructor along with the
-        // update endpoint.
+        // update endpoint, which TELDANOR_UPDATES_URL points elsewhere (a stand-in).
         services.AddSingleton<IAppUpdateService>(sp => new AppUpdateService(
             new System.Net.Http.HttpClient { Timeout = TimeSpan.FromMinutes(30) },
             sp.GetRequiredService<TeldaNor.Core.Preferences.IAppSettingsStore>(),
             sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<TeldaNor.Services.Updates.AppUpdateService>>(),
-            "https://updates.example",
+            Environment.GetEnvironmentVariable("TELDANOR_UPDATES_URL") ?? "https://updates.example",
             true));
         services.AddSingleton<AppUpdateHost>();
 

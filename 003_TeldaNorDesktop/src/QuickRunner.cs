@@ -30,7 +30,7 @@ public class QuickRunner
     }
     
     // Entry point to be used by the ViewModels.
-    public async Task<string> RunAsync(string scriptContent, ScriptType scriptType, ExecutionTarget executionTarget = ExecutionTarget.Host, RunEnvironmentRequest? environment = null, CancellationToken cancellationToken = default, IProgress<string>? outputProgress = null)
+    public async Task<string> RunAsync(string scriptContent, ScriptType scriptType, ExecutionTarget executionTarget = ExecutionTarget.Local, RunEnvironmentRequest? environment = null, CancellationToken cancellationToken = default, IProgress<string>? outputProgress = null)
     {
         // The Docker image only matters for the Docker target; a null environment resolves with no
         // image.

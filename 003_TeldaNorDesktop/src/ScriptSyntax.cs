@@ -30,8 +30,8 @@ internal static class ScriptSyntax
     {
         ScriptType.Python => [".py"],
         ScriptType.JavaScript => [".js"],
-        ScriptType.Shell => [".sh"],
-        ScriptType.Powershell => [".ps1"],
+        ScriptType.Bash => [".sh"],
+        ScriptType.PowerShell => [".ps1"],
         ScriptType.Java => [".java"],
         ScriptType.CSharp => [".cs", ".csx"],
         ScriptType.Sql => [".sql"],
@@ -42,8 +42,8 @@ internal static class ScriptSyntax
     {
         ScriptType.Python => "source.python",
         ScriptType.JavaScript => "source.js",
-        ScriptType.Shell => "source.shell",
-        ScriptType.Powershell => "source.powershell",
+        ScriptType.Bash => "source.shell",
+        ScriptType.PowerShell => "source.powershell",
         ScriptType.Java => "source.java",
         ScriptType.CSharp => "source.cs",
         ScriptType.Sql => "source.sql",

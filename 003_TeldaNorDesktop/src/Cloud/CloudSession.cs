@@ -11,7 +11,10 @@ public sealed class CloudSession : ReactiveObject
 
     public CloudSession(IAppSettingsStore store) => _store = store;
 
-    public string BaseUrl => "https://api.cloud-sync.example";
+    /// <summary>
+    /// TeldaNor Cloud's address; TELDANOR_CLOUD_URL points it elsewhere (a stand-in).
+    /// </summary>
+    public string BaseUrl => Environment.GetEnvironmentVariable("TELDANOR_CLOUD_URL") ?? "https://api.cloud-sync.example";
 
     public string? Username
     {

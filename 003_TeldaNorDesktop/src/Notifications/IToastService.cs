@@ -3,7 +3,7 @@ using System.Collections.ObjectModel;
 
 namespace TeldaNor.Desktop.Notifications;
 
-public enum ToastKind { Info, Error }
+public enum ToastKind { Info, Error, Success, Warning }
 
 public interface IToastService
 {

@@ -142,7 +142,7 @@ public class CatalogBrowserViewModel : ViewModelBase
     {
         Breadcrumbs.Clear();
         // Scopes at the first level show a single current crumb with no navigation.
-        if (_session.Scope == CatalogScope.Workspace)
+        if (_session.Scope == CatalogScope.Teams)
         {
             Breadcrumbs.Add(new CatalogBreadcrumb { Label = "Switch team", Kind = "Workspace", IsCurrent = true });
             return;

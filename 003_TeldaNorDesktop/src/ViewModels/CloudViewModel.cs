@@ -102,7 +102,7 @@ public sealed class CloudViewModel : ViewModelBase
 
         // A session change re-raises the sign-in visibility flags and reloads the team list; the
         // reload is fire-and-forget, and any failure is absorbed inside RefreshCloudTeamsAsync.
-        Session.Changed.Subscribe(_ =>
+        Session.Changed.Subscribe(change =>
         {
             this.RaisePropertyChanged(nameof(ShowSignedOut));
             this.RaisePropertyChanged(nameof(ShowSignedIn));

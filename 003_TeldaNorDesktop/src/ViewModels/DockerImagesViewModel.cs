@@ -154,14 +154,14 @@ public sealed class DockerImagesViewModel : ViewModelBase
         private set => this.RaiseAndSetIfChanged(ref _isBuilding, value);
     }
 
-    public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> RefreshCommand { get; }
-    public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> StartDockerCommand { get; }
-    public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> BuildAllCommand { get; }
-    public ReactiveCommand<DockerImageItem, System.Reactive.Unit> BuildImageCommand { get; }
-    public ReactiveCommand<DockerImageItem, System.Reactive.Unit> SaveBaseImageCommand { get; }
-    public ReactiveCommand<DockerImageItem, System.Reactive.Unit> ResetBaseImageCommand { get; }
-    public ReactiveCommand<DockerImageItem, System.Reactive.Unit> SaveDecorationsCommand { get; }
-    public ReactiveCommand<DockerImageItem, System.Reactive.Unit> RemoveImageCommand { get; }
+    public ReactiveCommand<Unit, Unit> RefreshCommand { get; }
+    public ReactiveCommand<Unit, Unit> StartDockerCommand { get; }
+    public ReactiveCommand<Unit, Unit> BuildAllCommand { get; }
+    public ReactiveCommand<DockerImageItem, Unit> BuildImageCommand { get; }
+    public ReactiveCommand<DockerImageItem, Unit> SaveBaseImageCommand { get; }
+    public ReactiveCommand<DockerImageItem, Unit> ResetBaseImageCommand { get; }
+    public ReactiveCommand<DockerImageItem, Unit> SaveDecorationsCommand { get; }
+    public ReactiveCommand<DockerImageItem, Unit> RemoveImageCommand { get; }
 
     private async Task RefreshAsync()
         => await RunExclusiveAsync(async () =>

@@ -318,7 +318,7 @@ public class EditScriptViewModel : ViewModelBase
             var environment = await _runPrompt.PromptAsync(
                 CurrentScript.Name,
                 SelectedScriptType,
-                content: Content,
+                scriptContent: Content,
                 scriptId: CurrentScript.Id);
 
             if (environment is null)

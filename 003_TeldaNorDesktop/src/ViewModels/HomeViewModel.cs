@@ -198,7 +198,7 @@ public class HomeViewModel : ViewModelBase
                     environment,
                     cancel,
                     progress,
-                    ScriptRunOrigin.HomeRun,
+                    ScriptRunOrigin.Manual,
                     null),
                 result => $"Run finished (exit {result.ExitCode})",
                 result => result.FormatForDisplay());

@@ -10,7 +10,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using TeldaNor.Core.Catalog;
-using TeldaNor.Core.Kernel;
 using TeldaNor.Core.Scripts;
 using TeldaNor.Desktop.Catalog;
 using TeldaNor.Desktop.Cloud;

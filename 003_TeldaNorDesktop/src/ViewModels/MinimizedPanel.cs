@@ -1,8 +1,5 @@
-using TeldaNor.Core.Models;
 using TeldaNor.Desktop.Notifications;
 using TeldaNor.Data;
-using TeldaNor.Services;
-using TeldaNor.Services.Teams;
 
 namespace TeldaNor.Desktop.ViewModels;
 

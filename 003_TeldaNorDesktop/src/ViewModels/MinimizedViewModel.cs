@@ -513,7 +513,7 @@ public sealed class MinimizedViewModel : ViewModelBase, IDisposable
         var scriptId = Selected.Script.Id;
         RequestClose?.Invoke();
         _lifetime.ShowMainWindow();
-        _navigation.NavigateToScript(scriptId, openRunner: false, openMinimized: false);
+        _navigation.NavigateToScript(scriptId, showParameterSets: false, showRunHistory: false);
     }
 
     private void OpenMain()

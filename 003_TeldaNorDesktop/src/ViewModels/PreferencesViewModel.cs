@@ -477,7 +477,7 @@ public sealed class PreferencesViewModel : ViewModelBase
 
             var selected = teams.Count == 1
                 ? teams[0]
-                : await MessageBox.PickAsync("Export team", teams);
+                : await MessageBox.PickAsync<Core.Catalog.TeamTree>("Export team", teams);
             // Null here means the pick dialog was dismissed.
             if (selected is null)
                 return;

@@ -106,7 +106,7 @@ public sealed class QuickRunViewModel : ViewModelBase, IDisposable
         var environment = await _runPrompt.PromptAsync(
             "Quick Run",
             ScriptType,
-            content: Content,
+            scriptContent: Content,
             owner: HostWindow);
         // A null result means the prompt was dismissed; the run is abandoned and the output pane
         // stays as it was.

@@ -53,7 +53,7 @@ public sealed class ScheduleEditorViewModel : ViewModelBase
         new ScheduleTriggerOption(ScheduleTriggerKind.Interval, "Interval"),
         new ScheduleTriggerOption(ScheduleTriggerKind.Daily, "Daily"),
         new ScheduleTriggerOption(ScheduleTriggerKind.Weekly, "Weekly"),
-        new ScheduleTriggerOption(ScheduleTriggerKind.OneShot, "One-shot")
+        new ScheduleTriggerOption(ScheduleTriggerKind.Once, "One-shot")
     };
 
     public ScheduleEditorViewModel(IScheduleService schedules, IScriptService scripts,
@@ -116,7 +116,7 @@ public sealed class ScheduleEditorViewModel : ViewModelBase
     public bool IsInterval => SelectedTrigger.Kind == ScheduleTriggerKind.Interval;
     public bool IsDaily => SelectedTrigger.Kind == ScheduleTriggerKind.Daily;
     public bool IsWeekly => SelectedTrigger.Kind == ScheduleTriggerKind.Weekly;
-    public bool IsOnce => SelectedTrigger.Kind == ScheduleTriggerKind.OneShot;
+    public bool IsOnce => SelectedTrigger.Kind == ScheduleTriggerKind.Once;
     public bool ShowsTimeOfDay => IsDaily || IsWeekly;
 
     public int IntervalMinutes

@@ -104,7 +104,7 @@ public sealed class ScheduleManagerViewModel : ViewModelBase
         _toasts = toasts;
 
         RefreshCommand = ReactiveCommand.CreateFromTask(LoadAsync);
-        CreateCommand = ReactiveCommand.Create(() => _navigation.NavigateToScheduleEditor());
+        CreateCommand = ReactiveCommand.Create(() => _navigation.NavigateToScheduleEditor(null));
         EditCommand = ReactiveCommand.Create(
             () =>
             {
@@ -202,7 +202,7 @@ public sealed class ScheduleManagerViewModel : ViewModelBase
                     title,
                     $"{scriptName} · {versionText}",
                     step.Order == 0 ? null : ScheduleConditionDisplay.Summarize(step),
-                    isEntry: step.Order == 0));
+                    isFirst: step.Order == 0));
             }
 
             // Only the 20 most recent runs are shown.
@@ -265,12 +265,12 @@ public sealed class ScheduleManagerViewModel : ViewModelBase
             // The message is built before LoadAsync, which can replace Selected.
             var message = run.Status switch
             {
-                ScheduleRunStatus.Completed => $"“{Selected.Name}” finished successfully",
+                ScheduleRunStatus.Succeeded => $"“{Selected.Name}” finished successfully",
                 ScheduleRunStatus.Stopped => $"“{Selected.Name}” stopped on a condition",
                 ScheduleRunStatus.Cancelled => $"“{Selected.Name}” was cancelled",
                 _ => $"“{Selected.Name}” ended with {run.Status}",
             };
-            var kind = run.Status == ScheduleRunStatus.Completed ? ToastKind.Success : ToastKind.Warning;
+            var kind = run.Status == ScheduleRunStatus.Succeeded ? ToastKind.Success : ToastKind.Warning;
             _toasts.Show(message, kind);
             // Reloads so the new run appears in the history list.
             await LoadAsync();

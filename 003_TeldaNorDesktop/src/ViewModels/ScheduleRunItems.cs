@@ -61,6 +61,8 @@ public sealed class ScheduleRunListItem : ReactiveObject
         // and zone, so this text is fixed when the item is built.
         WhenDisplay = run.StartedAt.ToLocalTime().ToString("g");
         Message = run.Message ?? string.Empty;
+        // A run that has not finished yet has no duration to show.
+        Duration = run.FinishedAt is { } finished ? (finished - run.StartedAt).ToString(@"h\:mm\:ss") : string.Empty;
 
         // Overview hints ("2/3 · 1 failed") fold in whatever steps were actually recorded; a
         // 0-step run still produces a row with just its outcome message.
@@ -95,6 +97,7 @@ public sealed class ScheduleRunListItem : ReactiveObject
     public string WhenDisplay { get; }
     public string Message { get; }
     public string StepSummary { get; }
+    public string Duration { get; }
     public bool HasMessage => !string.IsNullOrWhiteSpace(Message);
     /// <summary>
     /// Steps is filled only in the constructor, so this value is fixed even though no change is

@@ -1,3 +1,4 @@
+using TeldaNor.Core.Enums;
 using TeldaNor.Core.Scripts;
 using ReactiveUI;
 
@@ -29,6 +30,14 @@ public sealed class ScriptRunItem : ViewModelBase
     public string ContentDisplay => Run.ContentDisplay;
     public string ParametersDisplay => Run.ParametersDisplay;
     public bool HasParameters => Run.HasParametersDisplay;
+    public bool IsFailed => Run.Status == RunStatus.Failed;
+
+    /// <summary>
+    /// Empty while the run has no finish time, so a run still going shows no duration.
+    /// </summary>
+    public string DurationDisplay => Run.FinishedAt is { } finished
+        ? $"{Math.Max((finished - Run.StartedAt).TotalSeconds, 0):0.0}s"
+        : string.Empty;
 
     /// <summary>
     /// Falls back to the bare label when the version text is null or empty, so no dangling

@@ -8,7 +8,6 @@ using TeldaNor.Core.Catalog;
 using TeldaNor.Core.Enums;
 using TeldaNor.Core.Executions;
 using TeldaNor.Core.Scripts;
-using TeldaNor.Core.Workspace;
 using TeldaNor.Desktop.Dialogs;
 using TeldaNor.Desktop.MessageBuses;
 using TeldaNor.Desktop.Navigation;
@@ -229,10 +228,10 @@ public class ScriptViewModel : ViewModelBase
         _runPrompt = runPrompt;
         _navigation = navigation;
         _toasts = toasts;
-        History = historyFactory.Create(scriptId, useFullPageMaxHeight: false);
+        History = historyFactory.Create(scriptId, isFullView: false);
         History.CollapseRequested = () => ShowRunHistory = false;
         History.OpenFullViewRequested = OpenRunHistoryFullView;
-        ParameterSets = parameterSetsFactory.Create(scriptId, useFullPageMaxHeight: false);
+        ParameterSets = parameterSetsFactory.Create(scriptId, isFullView: false);
         ParameterSets.CollapseRequested = () => ShowParameterSets = false;
         ParameterSets.OpenFullViewRequested = OpenParameterSetsFullView;
         // Assigned to the fields so the setters do not raise change notifications before the

@@ -167,13 +167,13 @@ public class ScriptsViewModel : ViewModelBase
     public string EmptyMessage { get; private set; } = "No scripts yet.";
     public ObservableCollection<ScriptOverview> Scripts { get; } = [];
     public DataGridCollectionView ScriptsView { get; }
-    public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> LoadCommand { get; }
-    public ReactiveCommand<ScriptOverview, System.Reactive.Unit> EditScriptCommand { get; }
-    public ReactiveCommand<ScriptOverview, System.Reactive.Unit> DuplicateScriptCommand { get; }
-    public ReactiveCommand<ScriptOverview, System.Reactive.Unit> MoveScriptCommand { get; }
-    public ReactiveCommand<ScriptOverview, System.Reactive.Unit> RunScriptCommand { get; }
-    public ReactiveCommand<ScriptOverview, System.Reactive.Unit> RunScriptInDockerCommand { get; }
-    public ReactiveCommand<ScriptOverview, System.Reactive.Unit> DeleteScriptCommand { get; }
+    public ReactiveCommand<Unit, Unit> LoadCommand { get; }
+    public ReactiveCommand<ScriptOverview, Unit> EditScriptCommand { get; }
+    public ReactiveCommand<ScriptOverview, Unit> DuplicateScriptCommand { get; }
+    public ReactiveCommand<ScriptOverview, Unit> MoveScriptCommand { get; }
+    public ReactiveCommand<ScriptOverview, Unit> RunScriptCommand { get; }
+    public ReactiveCommand<ScriptOverview, Unit> RunScriptInDockerCommand { get; }
+    public ReactiveCommand<ScriptOverview, Unit> DeleteScriptCommand { get; }
 
     /// <summary>
     /// The search query is matched on top of the column filters, so a row must pass both to be

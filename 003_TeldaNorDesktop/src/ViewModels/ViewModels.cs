@@ -85,12 +85,45 @@ public sealed class ScheduleEditorStepItem : ReactiveObject
     private int _pinnedVersionNumber;
     private int _exitCode;
     private string? _conditionText;
-    private ExecutionTarget _executionTarget = ExecutionTarget.Host;
+    private ExecutionTarget _executionTarget = ExecutionTarget.Local;
     private string? _dockerImage;
     /// <summary>
     /// Bumped on each reload so that only the newest load may fill ParameterSets.
     /// </summary>
     private int _loadVersion;
+
+    /// <summary>
+    /// A saved step (<paramref name="existing"/>) brings back its script, condition, pin, target
+    /// and parameter set; a new step starts on the first condition and no script.
+    /// </summary>
+    public ScheduleEditorStepItem(IReadOnlyList<ScheduleScriptOption> scripts,
+        IReadOnlyList<ScheduleConditionOption> conditions,
+        Func<Guid, Task<IReadOnlyList<ScriptParameterSet>>> loadParameterSets,
+        SaveScheduleStepRequest? existing, bool isFirst)
+    {
+        Scripts = scripts;
+        Conditions = conditions;
+        _loadParameterSets = loadParameterSets;
+        IsFirst = isFirst;
+        ParameterSets = [ScheduleParameterSetOption.None];
+        _selectedCondition = conditions.FirstOrDefault(option => option.Kind == existing?.EntryConditionKind)
+            ?? conditions[0];
+        if (existing is null)
+            return;
+
+        Id = existing.Id;
+        _label = existing.Label;
+        _pinVersion = existing.PinVersionNumber is not null;
+        _pinnedVersionNumber = existing.PinVersionNumber ?? 0;
+        _exitCode = existing.EntryConditionExitCode ?? 0;
+        _conditionText = existing.EntryConditionText;
+        _executionTarget = existing.Environment.ExecutionTarget;
+        _dockerImage = existing.Environment.DockerImage;
+        _initialParameterSetName = existing.Environment.ParameterSetName;
+        // Set through the field so the setter's reload (which forgets the saved set) does not run.
+        _selectedScript = scripts.FirstOrDefault(option => option.Id == existing.ScriptId);
+        _ = ReloadParameterSetsAsync(_selectedScript?.Id, _initialParameterSetName);
+    }
 
     public Guid? Id { get; }
 
@@ -205,11 +238,11 @@ public sealed class ScheduleEditorStepItem : ReactiveObject
         }
     }
 
-    /// <summary>Two-state Host ↔ Docker selector.</summary>
+    /// <summary>Two-state Local ↔ Docker selector.</summary>
     public bool IsDocker
     {
         get => ExecutionTarget == ExecutionTarget.Docker;
-        set => ExecutionTarget = value ? ExecutionTarget.Docker : ExecutionTarget.Host;
+        set => ExecutionTarget = value ? ExecutionTarget.Docker : ExecutionTarget.Local;
     }
 
     public string? DockerImage
@@ -223,10 +256,10 @@ public sealed class ScheduleEditorStepItem : ReactiveObject
     /// condition is selected.
     /// </summary>
     public bool NeedsExitCode => !IsFirst
-        && SelectedCondition.Kind is ScheduleConditionKind.ExitCode or ScheduleConditionKind.Not;
+        && SelectedCondition.Kind is ScheduleConditionKind.ExitCodeEquals or ScheduleConditionKind.ExitCodeNotEquals;
 
     public bool NeedsText => !IsFirst
-        && SelectedCondition.Kind is ScheduleConditionKind.ActionBefore or ScheduleConditionKind.ActionAfter;
+        && SelectedCondition.Kind is ScheduleConditionKind.OutputContains or ScheduleConditionKind.ErrorContains;
 
     public bool ShowCondition => !IsFirst;
 
@@ -248,7 +281,7 @@ public sealed class ScheduleEditorStepItem : ReactiveObject
                 DockerImage = string.IsNullOrWhiteSpace(DockerImage) ? null : DockerImage.Trim(),
                 ParameterSetName = ParameterSetName
             },
-            EntryConditionKind = IsFirst ? ScheduleConditionKind.AlwaysRun : SelectedCondition.Kind,
+            EntryConditionKind = IsFirst ? ScheduleConditionKind.Always : SelectedCondition.Kind,
             EntryConditionExitCode = NeedsExitCode ? ExitCode : null,
             EntryConditionText = NeedsText ? ConditionText!.Trim() : null
         };

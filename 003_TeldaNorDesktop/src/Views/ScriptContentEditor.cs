@@ -56,10 +56,10 @@ public partial class ScriptContentEditor : UserControl
             Dispatcher.UIThread.Post(ApplyHighlighting, DispatcherPriority.Render);
         };
 
-        GetObservable(TextProperty).Subscribe(OnTextPropertyChanged);
-        GetObservable(ScriptTypeProperty).Subscribe(_ => ApplyHighlighting());
-        GetObservable(ShowHintProperty).Subscribe(_ => ApplyHintVisibility());
-        GetObservable(IsReadOnlyProperty).Subscribe(_ => ApplyReadOnly());
+        this.GetObservable(TextProperty).Subscribe(OnTextPropertyChanged);
+        this.GetObservable(ScriptTypeProperty).Subscribe(_ => ApplyHighlighting());
+        this.GetObservable(ShowHintProperty).Subscribe(_ => ApplyHintVisibility());
+        this.GetObservable(IsReadOnlyProperty).Subscribe(_ => ApplyReadOnly());
     }
 
     public string Text
