@@ -557,7 +557,8 @@ public partial class MainWindow : Window
         // The two-way binding lets the view model both filter on what is typed and clear or
         // replace the text.
         searchBox.Bind(AutoCompleteBox.TextProperty, new Binding("SearchText") { Mode = BindingMode.TwoWay });
-        searchBox.KeyDown += OnSearchKeyDown;
+        // Tunnelled, so Enter reaches the handler before an open suggestion list takes it.
+        searchBox.AddHandler(InputElement.KeyDownEvent, OnSearchKeyDown, RoutingStrategies.Tunnel);
 
         var topBar = new Border
         {

@@ -122,6 +122,7 @@ public partial class MainWindow : Window
         if (DataContext is MainWindowViewModel vm)
         {
             vm.Search();
+            picker.IsDropDownOpen = false;
             e.Handled = true;
         }
     }

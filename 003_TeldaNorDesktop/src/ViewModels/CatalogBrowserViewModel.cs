@@ -322,6 +322,9 @@ public class CatalogBrowserViewModel : ViewModelBase
                 item.Name = name;
                 item.IsEditing = false;
                 item.Error = null;
+                // The rows' open actions hold the tree they were built from, so it is reloaded
+                // for the new name to reach the session's breadcrumbs when the row is opened.
+                await LoadAsync();
             }
         }
         catch (Exception ex) { item.Error = ex.Message; }

@@ -234,11 +234,12 @@ public class MainWindowViewModel : ReactiveObject
             this.RaiseAndSetIfChanged(ref _searchText, value);
             // Typing text that no longer matches the selected script's name clears the selection
             // directly, without going through the setter. That way no navigation fires, and a
-            // later pick of the same script counts as a change again.
+            // later pick of the same script counts as a change again. No change is raised: the
+            // search box clears its own selection, and a null pushed into it would put its last
+            // typed text back over what is being typed.
             if (_selectedScript is not null && !string.Equals(_selectedScript.Name, value, StringComparison.Ordinal))
             {
                 _selectedScript = null;
-                this.RaisePropertyChanged(nameof(SelectedScript));
             }
         }
     }

@@ -1,0 +1,89 @@
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.VisualTree;
+using TeldaNor.Core.Catalog;
+using TeldaNor.Core.Enums;
+using TeldaNor.Core.Scripts;
+using TeldaNor.Desktop;
+using TeldaNor.Desktop.Catalog;
+using TeldaNor.Desktop.Navigation;
+using TeldaNor.Desktop.Notifications;
+using TeldaNor.Desktop.ViewModels;
+
+namespace TeldaNor.Tests;
+
+[Collection(HeadlessCollection.Name)]
+public class CatalogViewModelTests(HeadlessFixture headless)
+{
+    [Fact]
+    public Task RenamedLibraryOpensUnderItsNewName() => headless.Dispatch(async () =>
+    {
+        await using var services = new ProgramServices();
+        var session = services.Get<CatalogSession>();
+        var navigation = services.Get<INavigationService>();
+        session.SetTeam(DefaultCatalog.TeamId, DefaultCatalog.TeamName);
+        session.ShowLibraries();
+        navigation.NavigateTo<CatalogBrowserViewModel>();
+        var browser = Assert.IsType<CatalogBrowserViewModel>(navigation.CurrentViewModel);
+        await UntilAsync(() => browser.Folders.Count == 1);
+
+        var row = browser.Folders[0];
+        row.BeginRenameCommand!.Execute(null);
+        row.DraftName = "Tooling";
+        row.CommitCommand!.Execute(null);
+        await UntilAsync(() => browser.Folders.Count == 1 && browser.Folders[0] != row);
+        browser.Folders[0].OpenCommand!.Execute(null);
+
+        Assert.Equal("Tooling", session.LibraryName);
+    });
+
+    [Fact]
+    public Task AddScriptRefusesABlankName() => headless.Dispatch(async () =>
+    {
+        await using var services = new ProgramServices();
+        services.Get<INavigationService>().NavigateToAddScript();
+        var addScript = Assert.IsType<AddScriptViewModel>(services.Get<INavigationService>().CurrentViewModel);
+        addScript.Name = "  ";
+        addScript.Content = "echo hi";
+
+        addScript.CreateScriptCommand.Execute(null);
+        var toasts = services.Get<IToastService>();
+        await UntilAsync(() => toasts.Items.Count > 0);
+
+        Assert.Contains("Name is required.", toasts.Items[0].Message);
+        Assert.Empty(await services.Get<IScriptService>().ListScriptsAsync());
+    });
+
+    [Fact]
+    public Task TypingAfterAPickedSuggestionKeepsTheTypedText() => headless.Dispatch(async () =>
+    {
+        await using var services = new ProgramServices();
+        await services.Get<IScriptService>().CreateAsync(
+            new NewScriptRequest { Name = "hello.sh", ScriptType = ScriptType.Bash, Content = "echo hi" });
+        var viewModel = services.Get<MainWindowViewModel>();
+        await viewModel.LoadScriptsAsync();
+        var window = services.Get<MainWindow>();
+        window.Show();
+        var box = window.GetVisualDescendants().OfType<AutoCompleteBox>().Single();
+
+        box.SelectedItem = viewModel.Scripts.Single();
+        var text = box.GetVisualDescendants().OfType<TextBox>().First();
+        text.Focus();
+        text.SelectAll();
+        window.KeyTextInput("h");
+
+        Assert.Equal(("h", "h"), (box.Text, viewModel.SearchText));
+        window.Hide();
+    });
+
+    /// <summary>
+    /// Waits, at most two seconds, for a view model's fire-and-forget load or command to land.
+    /// </summary>
+    private static async Task UntilAsync(Func<bool> condition)
+    {
+        for (var wait = 0; !condition() && wait < 80; wait++)
+        {
+            await Task.Delay(25);
+        }
+    }
+}
