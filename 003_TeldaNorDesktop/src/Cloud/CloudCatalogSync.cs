@@ -4,6 +4,7 @@ using TeldaNor.Core.Transfer;
 using TeldaNor.Desktop.Catalog;
 using TeldaNor.Desktop.MessageBuses;
 using TeldaNor.Desktop.Notifications;
+using Avalonia.Threading;
 using Microsoft.Extensions.Logging;
 using ReactiveUI;
 using ReactiveUI.Avalonia;
@@ -215,8 +216,10 @@ public sealed class CloudCatalogSync : ICloudCatalogSync, IDisposable
         var result = await _appState.ApplyCloudSyncAsync(snapshot, cancellationToken);
         // Applying the snapshot may delete or replace the selected team, so the selection is reset
         // to a team that still exists.
+        // The debounced sync runs on the thread pool, while the catalog session and the listeners of
+        // the message are bound to the UI, so both changes are made on the UI thread.
         await RestoreCatalogSessionAsync();
-        MessageBus.Current.SendMessage(new AppStateImportedMessage());
+        await Dispatcher.UIThread.InvokeAsync(() => MessageBus.Current.SendMessage(new AppStateImportedMessage()));
 
         var removedNote = removed == 0
             ? string.Empty
@@ -242,7 +245,7 @@ public sealed class CloudCatalogSync : ICloudCatalogSync, IDisposable
             ?? teams.FirstOrDefault(item => item.IsDefault)
             ?? teams.FirstOrDefault();
         if (current is not null)
-            _catalogSession.SetTeam(current.Id, current.Name);
+            await Dispatcher.UIThread.InvokeAsync(() => _catalogSession.SetTeam(current.Id, current.Name));
     }
 
     private static string DescribeFailure(Exception ex)
