@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # Starts TeldaNor on this machine: the stand-in server of stubs/cloud on 127.0.0.1, the three
-# TELDANOR_* addresses pointed at it, stubs/docker first on PATH, and the program under Xvfb when
-# no display is set (Debian's xvfb, installed here when it is missing).
+# TELDANOR_* addresses pointed at it, stubs/docker first on PATH (and stubs/browser when there is
+# no xdg-open), and the program under Xvfb when no display is set (Debian's xvfb, installed here
+# when it is missing).
 set -euo pipefail
 cd "$(dirname "$0")"
 port=${TELDANOR_STUB_PORT:-5080}
@@ -19,6 +20,8 @@ export TELDANOR_CLOUD_URL=http://127.0.0.1:$port
 export TELDANOR_GOOGLE_AUTH_URL=$TELDANOR_CLOUD_URL/google/authorize
 export TELDANOR_UPDATES_URL=$TELDANOR_CLOUD_URL/updates
 export PATH=$PWD/stubs/docker:$PATH
+# With no browser here, Google sign-in's page is fetched by the stand-in browser.
+command -v xdg-open >/dev/null || export PATH=$PWD/stubs/browser:$PATH
 
 if [[ -n ${DISPLAY:-} ]]; then
     dotnet run --project 003_TeldaNorDesktop

@@ -14,6 +14,7 @@ public class CatalogAndScriptTests
         using var services = new TestServices();
         await using var context = await services.Get<IDbContextFactory<TeldaNorDbContext>>().CreateDbContextAsync();
         Assert.Empty(await context.Database.GetPendingMigrationsAsync());
+        Assert.False(context.Database.HasPendingModelChanges());
         Assert.Empty(await context.ScheduleSteps.ToListAsync());
 
         var tree = await services.Get<ICatalogService>().ListTreeAsync();

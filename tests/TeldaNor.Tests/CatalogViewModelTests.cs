@@ -77,12 +77,17 @@ public class CatalogViewModelTests(HeadlessFixture headless)
     });
 
     /// <summary>
-    /// Waits, at most two seconds, for a view model's fire-and-forget load or command to land.
+    /// Waits, at most five seconds, for a view model's fire-and-forget load or command to land.
     /// </summary>
     private static async Task UntilAsync(Func<bool> condition)
     {
-        for (var wait = 0; !condition() && wait < 80; wait++)
+        for (var wait = 0; !condition(); wait++)
         {
+            if (wait == 200)
+            {
+                throw new TimeoutException("The view model did not reach the expected state.");
+            }
+
             await Task.Delay(25);
         }
     }

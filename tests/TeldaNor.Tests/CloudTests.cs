@@ -1,10 +1,9 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Text;
 using TeldaNor.Core.Cloud;
 using TeldaNor.Core.Transfer;
+using TeldaNor.Desktop.Cloud;
 using TeldaNor.Services.Cloud;
 
 namespace TeldaNor.Tests;
@@ -142,26 +141,15 @@ public sealed class CloudTests : IClassFixture<CloudStubServer>
     [Fact]
     public async Task GoogleCodeFromTheLoopbackRedirectSignsIn()
     {
+        // The browser stand-in follows the authorize address's redirect to the loopback listener.
+        var root = AppContext.BaseDirectory[..AppContext.BaseDirectory.IndexOf("tests", StringComparison.Ordinal)];
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(root, "stubs", "browser") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        Environment.SetEnvironmentVariable("TELDANOR_GOOGLE_AUTH_URL", _url + "/google/authorize");
         var config = await _cloud.GetAuthConfigAsync(_url);
-        var verifier = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
-        var challenge = Convert.ToBase64String(SHA256.HashData(Encoding.ASCII.GetBytes(verifier)))
-            .TrimEnd('=').Replace('+', '-').Replace('/', '_');
-        var redirect = $"http://127.0.0.1:{CloudStubServer.FreePort()}/";
-        using var listener = new HttpListener();
-        listener.Prefixes.Add(redirect);
-        listener.Start();
 
-        // The browser: follows Google's redirect to the loopback listener.
-        using var browser = new HttpClient();
-        var page = browser.GetAsync($"{_url}/google/authorize?client_id={config.GoogleClientId}&response_type=code"
-            + $"&redirect_uri={Uri.EscapeDataString(redirect)}&code_challenge={challenge}&code_challenge_method=S256&state=s1");
-        var context = await listener.GetContextAsync();
-        var code = context.Request.QueryString["code"]!;
-        context.Response.Close();
-        await page;
+        var authorization = await new GooglePkceSignIn().SignInAsync(config.GoogleClientId);
+        var result = await _cloud.LoginWithGoogleAsync(_url, authorization);
 
-        var result = await _cloud.LoginWithGoogleAsync(_url, new GooglePkceAuthorization { Code = code, CodeVerifier = verifier, RedirectUri = redirect });
-        Assert.Equal("s1", context.Request.QueryString["state"]);
         Assert.Equal("google.user@example.com", result.Email);
         await _cloud.DownloadSyncAsync(_url, result.Token);
     }

@@ -13,11 +13,22 @@ namespace TeldaNor.Tests;
 /// </summary>
 [Collection(nameof(DockerTests))]
 [CollectionDefinition(nameof(DockerTests), DisableParallelization = true)]
-public class DockerTests
+public class DockerTests : IDisposable
 {
     private const string PythonImage = "teldanor/python:latest";
 
     private static readonly string StandInFolder = FindStandInFolder();
+
+    private readonly string? _path = Environment.GetEnvironmentVariable("PATH");
+
+    /// <summary>
+    /// PATH and the state folder go back as they were, so later tests see this machine's own.
+    /// </summary>
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("PATH", _path);
+        Environment.SetEnvironmentVariable("TELDANOR_DOCKER_STATE", null);
+    }
 
     [Fact]
     public async Task ListShowsTheCatalogWithTheDaemonRunningAndNoImage()

@@ -1,14 +1,13 @@
 using TeldaNor.Core.Enums;
 using TeldaNor.Core.Scheduling;
 using TeldaNor.Core.Scripts;
-using Xunit;
 
 namespace TeldaNor.Tests;
 
 public sealed class ScheduleTests
 {
     [Fact]
-    public async Task RunNow_runs_both_steps_and_records_scheduled_script_runs()
+    public async Task RunNowRunsBothStepsAndRecordsScheduledScriptRuns()
     {
         using var services = new TestServices();
         var (schedule, first, second) = await SaveTwoStepScheduleAsync(services);
@@ -28,7 +27,7 @@ public sealed class ScheduleTests
     }
 
     [Fact]
-    public async Task Failing_first_step_skips_the_second_and_stops_the_run()
+    public async Task FailingFirstStepSkipsTheSecondAndStopsTheRun()
     {
         using var services = new TestServices();
         var (schedule, first, second) = await SaveTwoStepScheduleAsync(services);
@@ -47,7 +46,7 @@ public sealed class ScheduleTests
     }
 
     [Fact]
-    public async Task Reordered_steps_with_a_new_step_save_again()
+    public async Task ReorderedStepsWithANewStepSaveAgain()
     {
         using var services = new TestServices();
         var (schedule, first, second) = await SaveTwoStepScheduleAsync(services);
@@ -65,7 +64,7 @@ public sealed class ScheduleTests
     }
 
     [Fact]
-    public async Task Tick_runs_a_due_schedule_and_leaves_one_not_due()
+    public async Task TickRunsADueScheduleAndLeavesOneNotDue()
     {
         using var services = new TestServices();
         var (schedule, _, _) = await SaveTwoStepScheduleAsync(services);
@@ -83,7 +82,7 @@ public sealed class ScheduleTests
     }
 
     [Fact]
-    public async Task Pausing_clears_the_next_run()
+    public async Task PausingClearsTheNextRun()
     {
         using var services = new TestServices();
         var (schedule, _, _) = await SaveTwoStepScheduleAsync(services);
@@ -95,7 +94,7 @@ public sealed class ScheduleTests
     }
 
     [Fact]
-    public async Task Recover_fails_a_run_left_unfinished()
+    public async Task RecoverFailsARunLeftUnfinished()
     {
         using var services = new TestServices();
         var (schedule, _, _) = await SaveTwoStepScheduleAsync(services);

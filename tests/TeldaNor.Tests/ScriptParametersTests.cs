@@ -1,6 +1,5 @@
 using TeldaNor.Core.Enums;
 using TeldaNor.Core.Scripts;
-using Xunit;
 
 namespace TeldaNor.Tests;
 

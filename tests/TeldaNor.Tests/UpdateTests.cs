@@ -34,7 +34,7 @@ public sealed class UpdateTests : IClassFixture<CloudStubServer>
     public async Task ServedManifestPicksTheNewerVersionAndEachPlatformsInstaller()
     {
         using var http = new HttpClient();
-        var manifest = (await http.GetFromJsonAsync<AppUpdateManifest>(_server.UpdatesUrl + AppUpdateService.ManifestPath))!;
+        var manifest = (await http.GetFromJsonAsync<AppUpdateManifest>(_server.UpdatesUrl + "/latest.json"))!;
 
         Assert.True(AppUpdateVersion.IsNewer(manifest.Version, "1.9.9-beta"));
         Assert.False(AppUpdateVersion.IsNewer(manifest.Version, manifest.Version + "+build"));

@@ -6,7 +6,7 @@ namespace TeldaNor.Core.Helpers;
 /// </summary>
 public static class DbPathProvider
 {
-    public const string FileName = "teldanor.db";
+    private const string FileName = "teldanor.db";
 
     public static string GetDbPath()
     {

@@ -104,9 +104,7 @@ public static class DockerDecorationCatalog
             : DockerPackageFamily.Debian;
 
         var pipInstall = new List<string>();
-        // A pinned boto3 among the pip packages wins over the plain decoration.
-        if (selection.Has(DockerDecoratorIds.Boto3)
-            && !pip.Any(package => Regex.IsMatch(package, @"^boto3(?![A-Za-z0-9._\-])", RegexOptions.IgnoreCase)))
+        if (selection.Has(DockerDecoratorIds.Boto3))
         {
             pipInstall.Add("boto3");
         }

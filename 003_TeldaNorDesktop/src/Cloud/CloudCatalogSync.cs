@@ -216,8 +216,8 @@ public sealed class CloudCatalogSync : ICloudCatalogSync, IDisposable
         var result = await _appState.ApplyCloudSyncAsync(snapshot, cancellationToken);
         // Applying the snapshot may delete or replace the selected team, so the selection is reset
         // to a team that still exists.
-        // The debounced sync runs on the thread pool, while the catalog session and the listeners of
-        // the message are bound to the UI, so both changes are made on the UI thread.
+        // The sync may run off the UI thread (the start-up sync does), while the catalog session and
+        // the listeners of the message are bound to the UI, so both changes are made on the UI thread.
         await RestoreCatalogSessionAsync();
         await Dispatcher.UIThread.InvokeAsync(() => MessageBus.Current.SendMessage(new AppStateImportedMessage()));
 

@@ -17,12 +17,12 @@ public sealed class GooglePkceSignIn
     /// <summary>
     /// Google's authorize address; TELDANOR_GOOGLE_AUTH_URL points it elsewhere (a stand-in).
     /// </summary>
-    public static string AuthorizeUrl =>
+    private static string AuthorizeUrl =>
         Environment.GetEnvironmentVariable("TELDANOR_GOOGLE_AUTH_URL") ?? "https://accounts.google.com/o/oauth2/v2/auth";
 
-    public static readonly TimeSpan Timeout = TimeSpan.FromMinutes(5);
+    private static readonly TimeSpan Timeout = TimeSpan.FromMinutes(5);
 
-    public async Task<GooglePkceAuthorization> SignInAsync(string? clientId, CancellationToken cancellationToken = default)
+    public async Task<GooglePkceAuthorization> SignInAsync(string? clientId)
     {
         if (string.IsNullOrWhiteSpace(clientId))
             throw new InvalidOperationException("TeldaNor Cloud does not offer Google sign-in.");
@@ -45,28 +45,17 @@ public sealed class GooglePkceSignIn
             + "&state=" + state;
         Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
 
-        // Stray requests (a favicon) are answered and skipped until the redirect with our state
-        // arrives.
-        while (true)
-        {
-            var context = await listener.GetContextAsync().WaitAsync(Timeout, cancellationToken);
-            var query = context.Request.QueryString;
-            if (query["state"] != state)
-            {
-                context.Response.StatusCode = 404;
-                context.Response.Close();
-                continue;
-            }
+        // The redirect back is the first request; a state other than ours is not our sign-in.
+        var context = await listener.GetContextAsync().WaitAsync(Timeout);
+        var query = context.Request.QueryString;
+        var code = query["state"] == state ? query["code"] : null;
+        await RespondAsync(context, code is null
+            ? "Google sign-in failed. You can close this window."
+            : "Signed in. You can close this window and return to TeldaNor.");
+        if (code is null)
+            throw new InvalidOperationException("Google sign-in failed: " + (query["error"] ?? "no code returned") + ".");
 
-            var code = query["code"];
-            await RespondAsync(context, code is null
-                ? "Google sign-in failed. You can close this window."
-                : "Signed in. You can close this window and return to TeldaNor.");
-            if (code is null)
-                throw new InvalidOperationException("Google sign-in failed: " + (query["error"] ?? "no code returned") + ".");
-
-            return new GooglePkceAuthorization { Code = code, CodeVerifier = verifier, RedirectUri = redirectUri };
-        }
+        return new GooglePkceAuthorization { Code = code, CodeVerifier = verifier, RedirectUri = redirectUri };
     }
 
     private static async Task RespondAsync(HttpListenerContext context, string text)

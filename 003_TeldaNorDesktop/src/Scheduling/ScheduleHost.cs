@@ -12,13 +12,12 @@ public sealed class ScheduleHost
     /// <summary>
     /// Schedules are set to the minute, so a half-minute tick starts each one within its minute.
     /// </summary>
-    public static readonly TimeSpan TickInterval = TimeSpan.FromSeconds(30);
+    private static readonly TimeSpan TickInterval = TimeSpan.FromSeconds(30);
 
     private readonly IScheduleService _schedules;
     private readonly ILogger<ScheduleHost> _logger;
     private readonly CancellationTokenSource _stop = new();
     private Task _loop = Task.CompletedTask;
-    private int _started;
 
     public ScheduleHost(IScheduleService schedules, ILogger<ScheduleHost> logger)
     {
@@ -28,8 +27,6 @@ public sealed class ScheduleHost
 
     public void Start()
     {
-        if (Interlocked.Exchange(ref _started, 1) == 1) return;
-
         // The loop runs on the thread pool, so it never waits for the UI thread that StopAsync
         // blocks on quit.
         _loop = Task.Run(() => RunAsync(_stop.Token));

@@ -10,13 +10,12 @@ namespace TeldaNor.Desktop.Updates;
 /// </summary>
 public sealed class AppUpdateHost : IDisposable
 {
-    public static readonly TimeSpan MaxCheckAge = TimeSpan.FromDays(1);
-    public static readonly TimeSpan PollInterval = TimeSpan.FromHours(1);
+    private static readonly TimeSpan MaxCheckAge = TimeSpan.FromDays(1);
+    private static readonly TimeSpan PollInterval = TimeSpan.FromHours(1);
 
     private readonly IAppUpdateService _updates;
     private readonly ILogger<AppUpdateHost> _logger;
     private readonly CancellationTokenSource _stop = new();
-    private int _started;
 
     public AppUpdateHost(IAppUpdateService updates, ILogger<AppUpdateHost> logger)
     {
@@ -26,8 +25,6 @@ public sealed class AppUpdateHost : IDisposable
 
     public void Start()
     {
-        if (Interlocked.Exchange(ref _started, 1) == 1) return;
-
         _ = RunAsync(_stop.Token);
     }
 

@@ -33,10 +33,11 @@ public sealed class ScriptRunItem : ViewModelBase
     public bool IsFailed => Run.Status == RunStatus.Failed;
 
     /// <summary>
-    /// Empty while the run has no finish time, so a run still going shows no duration.
+    /// Empty while the run has no finish time, so a run still going shows no duration; otherwise
+    /// the run title's rule: whole milliseconds under one second, else one-decimal seconds.
     /// </summary>
     public string DurationDisplay => Run.FinishedAt is { } finished
-        ? $"{Math.Max((finished - Run.StartedAt).TotalSeconds, 0):0.0}s"
+        ? (finished - Run.StartedAt).TotalMilliseconds is var ms && ms < 1000 ? $"{Math.Max(ms, 0):0} ms" : $"{ms / 1000:0.0}s"
         : string.Empty;
 
     /// <summary>

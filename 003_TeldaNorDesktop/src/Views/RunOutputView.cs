@@ -38,7 +38,6 @@ public sealed class RunOutputView : UserControl
     private readonly Border _findBar;
     private readonly TextBox _findBox;
     private readonly TextBlock _findStatus;
-    private readonly TextBlock _frozenNote;
 
     /// <summary>
     /// The shown text, one "\n" between lines, so find offsets are the text block's offsets.
@@ -84,26 +83,14 @@ public sealed class RunOutputView : UserControl
         findRow.Children.Add(closeButton);
         _findBar = new Border { Child = findRow, Margin = new Thickness(0, 0, 0, 8), IsVisible = false };
 
-        _frozenNote = new TextBlock
-        {
-            Text = "Frozen: new output is held back until you unfreeze.",
-            Foreground = new SolidColorBrush(Color.Parse("#A3A3A3")),
-            FontSize = 12,
-            Margin = new Thickness(0, 0, 0, 8),
-            IsVisible = false,
-        };
-
         var layout = new DockPanel();
         DockPanel.SetDock(_findBar, Dock.Top);
-        DockPanel.SetDock(_frozenNote, Dock.Top);
         layout.Children.Add(_findBar);
-        layout.Children.Add(_frozenNote);
         layout.Children.Add(_scroller);
         Content = layout;
 
         this.GetObservable(LinesProperty).Subscribe(_ => Render());
         this.GetObservable(TimestampColorProperty).Subscribe(_ => Render());
-        this.GetObservable(IsFrozenProperty).Subscribe(frozen => _frozenNote.IsVisible = frozen);
     }
 
     public IReadOnlyList<RunOutputLine>? Lines

@@ -152,18 +152,18 @@ public sealed class DockerImageService : IDockerImageService
             return Failed(error);
         }
 
-        // The Dockerfile is generated from the base image and decorations, so it is written to a
-        // scratch folder and passed with -f; the catalog folder stays the build context.
+        // The Dockerfile is generated rather than read from the catalog folder, so
+        // the build runs in a scratch context holding only that file.
         var scratch = Path.Combine(Path.GetTempPath(), "teldanor-docker-build", Guid.NewGuid().ToString("N"));
         // Each build gets its own GUID folder, so two concurrent builds of the same or different
-        // images never share or delete each other's scratch Dockerfile.
+        // images never share or delete each other's scratch context.
         Directory.CreateDirectory(scratch);
         try
         {
             await File.WriteAllTextAsync(Path.Combine(scratch, "Dockerfile"), dockerfile, cancellationToken);
 
             var result = await _docker.RunAsync(
-                ["build", "--build-arg", $"BASE_IMAGE={baseImage}", "-t", spec.Image, "-f", Path.Combine(scratch, "Dockerfile"), context],
+                ["build", "--build-arg", $"BASE_IMAGE={baseImage}", "-t", spec.Image, scratch],
                 cancellationToken);
 
             return new DockerImageCommandResult

@@ -334,7 +334,7 @@ public sealed class ScheduleService : IScheduleService
                 schedule.Name);
 
             stepRun.ScriptRunId = result.ScriptRunId;
-            stepRun.Status = StatusFrom(result);
+            stepRun.Status = Scripts.ScriptService.StatusFrom(result);
             stepRun.ExitCode = result.ExitCode;
             stepRun.Output = result.Output;
             stepRun.Error = result.Error;
@@ -377,15 +377,5 @@ public sealed class ScheduleService : IScheduleService
             ParameterSetName = set.Name,
             DockerImage = environment.DockerImage
         };
-    }
-
-    /// <summary>
-    /// The same rule the script service uses for the status it records in the script's history.
-    /// </summary>
-    private static RunStatus StatusFrom(ScriptRunResult result)
-    {
-        if (string.Equals(result.Error, "Execution cancelled", StringComparison.OrdinalIgnoreCase))
-            return RunStatus.Cancelled;
-        return result.ExitCode == 0 ? RunStatus.Succeeded : RunStatus.Failed;
     }
 }

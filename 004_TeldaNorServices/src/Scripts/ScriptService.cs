@@ -397,7 +397,7 @@ public class ScriptService : IScriptService
     /// </summary>
     private void NotifyChanged() => _changes?.NotifyChanged();
 
-    private static RunStatus StatusFrom(ScriptRunResult result)
+    internal static RunStatus StatusFrom(ScriptRunResult result)
     {
         // Cancellation is recognised only by this message text, which the
         // OperationCanceledException handler in RunAsync sets. A failed run whose error text is

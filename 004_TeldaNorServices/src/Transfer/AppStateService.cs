@@ -13,15 +13,16 @@ namespace TeldaNor.Services.Transfer;
 
 /// <summary>
 /// Moves the app state in and out of an <see cref="AppStateDocument"/>. Credentials, run history
-/// and the cloud session token belong to this computer: they are never written out, and an import
+/// and the cloud session (user and token) belong to this computer: they are never written out, and an import
 /// leaves them in place.
 /// </summary>
 public sealed class AppStateService : IAppStateService
 {
     /// <summary>
-    /// The setting CloudSession keeps the signed-in token under.
+    /// The settings CloudSession keeps the signed-in session under; the user and the token go
+    /// together, so neither leaves or replaces this computer's session.
     /// </summary>
-    private const string SessionTokenKey = "cloud.sessionToken";
+    private static readonly string[] SessionKeys = ["cloud.sessionToken", "cloud.username"];
 
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web)
     {
@@ -92,9 +93,9 @@ public sealed class AppStateService : IAppStateService
         if (options.ReplaceSettings)
         {
             // The session token is neither removed nor taken from the file.
-            await db.AppSettings.Where(setting => setting.Key != SessionTokenKey).ExecuteDeleteAsync(cancellationToken);
+            await db.AppSettings.Where(setting => !SessionKeys.Contains(setting.Key)).ExecuteDeleteAsync(cancellationToken);
             db.AppSettings.AddRange(document.Settings
-                .Where(setting => setting.Key != SessionTokenKey)
+                .Where(setting => !SessionKeys.Contains(setting.Key))
                 .Select(setting => new AppSetting { Key = setting.Key, Value = setting.Value }));
         }
 
@@ -272,7 +273,7 @@ public sealed class AppStateService : IAppStateService
 
         document.Settings = await db.AppSettings
             .AsNoTracking()
-            .Where(setting => setting.Key != SessionTokenKey)
+            .Where(setting => !SessionKeys.Contains(setting.Key))
             .OrderBy(setting => setting.Key)
             // A stored null stays null in the file, so the import stores null again.
             .Select(setting => new AppStateSetting { Key = setting.Key, Value = setting.Value! })

@@ -17,7 +17,7 @@ public sealed class AppUpdateService : IAppUpdateService, IDisposable
     /// <summary>
     /// The manifest's path on the update site; installer paths in it are relative to the same site.
     /// </summary>
-    public const string ManifestPath = "/latest.json";
+    private const string ManifestPath = "/latest.json";
 
     private const string LastCheckKey = "updates.lastCheckUtc";
 
