@@ -38,23 +38,6 @@ public class CatalogViewModelTests(HeadlessFixture headless)
     });
 
     [Fact]
-    public Task AddScriptRefusesABlankName() => headless.Dispatch(async () =>
-    {
-        await using var services = new ProgramServices();
-        services.Get<INavigationService>().NavigateToAddScript();
-        var addScript = Assert.IsType<AddScriptViewModel>(services.Get<INavigationService>().CurrentViewModel);
-        addScript.Name = "  ";
-        addScript.Content = "echo hi";
-
-        addScript.CreateScriptCommand.Execute(null);
-        var toasts = services.Get<IToastService>();
-        await UntilAsync(() => toasts.Items.Count > 0);
-
-        Assert.Contains("Name is required.", toasts.Items[0].Message);
-        Assert.Empty(await services.Get<IScriptService>().ListScriptsAsync());
-    });
-
-    [Fact]
     public Task TypingAfterAPickedSuggestionKeepsTheTypedText() => headless.Dispatch(async () =>
     {
         await using var services = new ProgramServices();

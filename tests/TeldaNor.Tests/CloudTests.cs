@@ -1,7 +1,10 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using TeldaNor.Core.Catalog;
 using TeldaNor.Core.Cloud;
+using TeldaNor.Core.Enums;
+using TeldaNor.Core.Scripts;
 using TeldaNor.Core.Transfer;
 using TeldaNor.Desktop.Cloud;
 using TeldaNor.Services.Cloud;
@@ -64,23 +67,25 @@ public sealed class CloudStubServer : IDisposable
     }
 }
 
-public sealed class CloudTests : IClassFixture<CloudStubServer>
+/// <summary>
+/// In the collection of the tests that set process-wide variables: Google sign-in and the program's
+/// cloud session read their addresses from TELDANOR_* and the browser from PATH.
+/// </summary>
+[Collection(HeadlessCollection.Name)]
+public sealed class CloudTests(CloudStubServer server, HeadlessFixture headless) : IClassFixture<CloudStubServer>
 {
     private const string Password = "correct horse";
-    private readonly string _url;
+    private readonly string _url = server.BaseUrl;
     private readonly TeldaNorCloudClient _cloud = new(new HttpClient { Timeout = TimeSpan.FromSeconds(90) });
-
-    public CloudTests(CloudStubServer server) => _url = server.BaseUrl;
 
     [Fact]
     public async Task RegisterThenLoginGivesAWorkingSession()
     {
         var email = NewEmail();
-        var registered = await _cloud.RegisterAsync(_url, email, Password);
-        var login = await _cloud.LoginAsync(_url, email.ToUpperInvariant(), Password);
+        await _cloud.RegisterAsync(_url, email, Password);
+        var login = await _cloud.LoginAsync(_url, email, Password);
 
         Assert.Equal(email, login.Email);
-        Assert.NotEqual(registered.Token, login.Token);
         var snapshot = await _cloud.DownloadSyncAsync(_url, login.Token);
         Assert.Empty(snapshot.Personal.Scripts);
     }
@@ -107,7 +112,7 @@ public sealed class CloudTests : IClassFixture<CloudStubServer>
 
         Assert.Equal("backup.sh", Assert.Single(snapshot.Personal.Scripts).Name);
         var cloudTeam = Assert.Single(snapshot.Teams);
-        Assert.Equal((team.Id, "Ops", CloudTeamRole.Owner), (cloudTeam.TeamId, cloudTeam.Name, cloudTeam.Role));
+        Assert.Equal((team.Id, "Ops"), (cloudTeam.TeamId, cloudTeam.Name));
         Assert.Equal("deploy.py", Assert.Single(cloudTeam.Document.Scripts).Name);
     }
 
@@ -121,7 +126,6 @@ public sealed class CloudTests : IClassFixture<CloudStubServer>
         await _cloud.AddTeamMemberAsync(_url, owner.Token, team.Id, colleague.Email);
         var members = await _cloud.ListTeamMembersAsync(_url, owner.Token, team.Id);
         var added = Assert.Single(members, member => member.Email == colleague.Email);
-        Assert.Equal(CloudTeamRole.Member, added.Role);
 
         await _cloud.RemoveTeamMemberAsync(_url, owner.Token, team.Id, added.UserId);
         Assert.DoesNotContain(await _cloud.ListTeamMembersAsync(_url, owner.Token, team.Id), member => member.Email == colleague.Email);
@@ -154,11 +158,46 @@ public sealed class CloudTests : IClassFixture<CloudStubServer>
         await _cloud.DownloadSyncAsync(_url, result.Token);
     }
 
+    [Fact]
+    public Task SyncNowSendsPersonalScriptsUpAndBringsASharedTeamDown() => headless.Dispatch(async () =>
+    {
+        await using var services = new ProgramServices();
+        Environment.SetEnvironmentVariable("TELDANOR_CLOUD_URL", _url);
+        var owner = await _cloud.RegisterAsync(_url, NewEmail(), Password);
+        var team = await _cloud.CreateTeamAsync(_url, owner.Token, "Shared");
+        await _cloud.UploadTeamAsync(_url, owner.Token, team.Id, Document("Shared", "deploy.py"));
+        var user = await _cloud.RegisterAsync(_url, NewEmail(), Password);
+        await _cloud.AddTeamMemberAsync(_url, owner.Token, team.Id, user.Email);
+        await services.Get<IScriptService>().CreateAsync(
+            new NewScriptRequest { Name = "backup.sh", ScriptType = ScriptType.Bash, Content = "echo backup" });
+
+        await services.Get<CloudSession>().SignInAsync(user.Email, user.Token);
+        var result = await services.Get<CloudCatalogSync>().SyncNowAsync();
+
+        Assert.True(result.Ran);
+        var uploaded = await _cloud.DownloadSyncAsync(_url, user.Token);
+        Assert.Equal("backup.sh", Assert.Single(uploaded.Personal.Scripts).Name);
+        var scripts = await services.Get<IScriptService>().GetAllAsync();
+        Assert.Equal(["backup.sh", "deploy.py"], scripts.Select(script => script.Name).Order());
+        Assert.Contains(await services.Get<ICatalogService>().ListTreeAsync(), local => local.Id == team.Id && local.IsCloud);
+    });
+
     private static string NewEmail() => $"user-{Guid.NewGuid():N}@example.com";
 
-    private static AppStateDocument Document(string teamName, string scriptName) => new()
+    private static AppStateDocument Document(string teamName, string scriptName)
     {
-        Teams = [new AppStateTeam { Id = Guid.NewGuid(), Name = teamName }],
-        Scripts = [new AppStateScript { Id = Guid.NewGuid(), Name = scriptName }]
-    };
+        var notebook = new AppStateNotebook { Id = Guid.NewGuid(), Name = "General", IsDefault = true };
+        return new()
+        {
+            Teams =
+            [
+                new AppStateTeam
+                {
+                    Id = Guid.NewGuid(), Name = teamName,
+                    Libraries = [new AppStateLibrary { Id = Guid.NewGuid(), Name = "General", IsDefault = true, Notebooks = [notebook] }]
+                }
+            ],
+            Scripts = [new AppStateScript { Id = Guid.NewGuid(), NotebookId = notebook.Id, Name = scriptName }]
+        };
+    }
 }

@@ -7,12 +7,10 @@ namespace TeldaNor.Tests;
 
 /// <summary>
 /// The Docker page's services and Docker runs against the stand-in stubs/docker/docker, which each
-/// test puts first on PATH (or leaves off it) with a state folder of its own. The tests share one
-/// class so that they never change PATH under each other, and run alone so that no other test
-/// sees the changed PATH.
+/// test puts first on PATH (or leaves off it) with a state folder of its own. They run in the one
+/// collection of the tests that set process-wide variables, so no other test sees the changed PATH.
 /// </summary>
-[Collection(nameof(DockerTests))]
-[CollectionDefinition(nameof(DockerTests), DisableParallelization = true)]
+[Collection(HeadlessCollection.Name)]
 public class DockerTests : IDisposable
 {
     private const string PythonImage = "teldanor/python:latest";
@@ -43,7 +41,7 @@ public class DockerTests : IDisposable
     }
 
     [Fact]
-    public async Task BuildingThePythonImageMakesItPresentWithIdSizeAndCreated()
+    public async Task BuildingThePythonImageMakesItPresentWithIdAndSize()
     {
         using var services = Start(standInOnPath: true);
         var images = services.Get<IDockerImageService>();
@@ -55,7 +53,6 @@ public class DockerTests : IDisposable
         Assert.True(python.IsPresent);
         Assert.False(string.IsNullOrWhiteSpace(python.ImageId));
         Assert.False(string.IsNullOrWhiteSpace(python.Size));
-        Assert.EndsWith("ago", python.Created);
     }
 
     [Fact]

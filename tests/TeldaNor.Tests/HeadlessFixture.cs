@@ -1,4 +1,3 @@
-using System.Reflection;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
@@ -31,15 +30,9 @@ public sealed class HeadlessFixture : IDisposable
     /// desktop one.
     /// </summary>
     public static AppBuilder BuildAvaloniaApp()
-    {
-        var builder = AppBuilder.Configure<App>()
+        => AppBuilder.Configure<DesktopApp>()
             .UseHeadless(new AvaloniaHeadlessPlatformOptions())
             .UseReactiveUI(_ => { });
-        // SetupWithLifetime would set the app up here and now, but the session sets it up on its
-        // own thread; so the lifetime goes into the field SetupWithLifetime fills.
-        typeof(AppBuilder).GetField("_lifetime", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(builder, Desktop);
-        return builder;
-    }
 
     /// <summary>
     /// Runs the test body on the session's UI thread and waits until it and its awaits finish.
@@ -52,9 +45,26 @@ public sealed class HeadlessFixture : IDisposable
         }, CancellationToken.None);
 
     public void Dispose() => Session.Dispose();
+
+    /// <summary>
+    /// The program's App, handed the desktop lifetime while it registers its services: the session
+    /// sets the app up on its own thread, and the lifetime can be set only until then.
+    /// </summary>
+    private sealed class DesktopApp : App
+    {
+        public override void RegisterServices()
+        {
+            ApplicationLifetime = Desktop;
+            base.RegisterServices();
+        }
+    }
 }
 
-[CollectionDefinition(Name)]
+/// <summary>
+/// Also holds every test that sets a process-wide variable (PATH, XDG_DATA_HOME, TELDANOR_*), so
+/// that they run one after another and alone, and no other test sees a changed variable.
+/// </summary>
+[CollectionDefinition(Name, DisableParallelization = true)]
 public sealed class HeadlessCollection : ICollectionFixture<HeadlessFixture>
 {
     public const string Name = "Headless";

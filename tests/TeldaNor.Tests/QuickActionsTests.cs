@@ -1,5 +1,6 @@
 using System.Reactive.Linq;
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.VisualTree;
@@ -34,8 +35,10 @@ public class QuickActionsTests(HeadlessFixture headless)
         var main = HeadlessFixture.Desktop.MainWindow!;
         try
         {
+            MinimizedWindow? opened = null;
+            using var watch = Window.WindowOpenedEvent.AddClassHandler<MinimizedWindow>((shown, _) => opened = shown);
             services.Get<MinimizedViewHost>().Show();
-            var window = await UntilAsync(() => HeadlessFixture.Desktop.Windows.OfType<MinimizedWindow>().FirstOrDefault(w => w.IsVisible));
+            var window = await UntilAsync(() => opened is { IsVisible: true } ? opened : null);
             var quick = (MinimizedViewModel)window.GetVisualDescendants().OfType<MinimizedView>().Single().DataContext!;
 
             window.KeyTextInput("hello");

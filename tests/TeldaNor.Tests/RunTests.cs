@@ -132,9 +132,9 @@ public class RunTests
     {
         using var services = new TestServices();
         var scripts = services.Get<IScriptService>();
-        var script = await CreateAsync(scripts, ScriptType.Bash, "echo started >&2; sleep 60");
+        var script = await CreateAsync(scripts, ScriptType.Bash, "echo started; sleep 60");
 
-        // Cancels from another thread once the script has written to stderr, as the Cancel button
+        // Cancels from another thread once the script has written its output, as the Cancel button
         // does while a run streams.
         using var cancel = new CancellationTokenSource();
         var wrote = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);

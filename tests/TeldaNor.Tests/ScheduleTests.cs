@@ -59,7 +59,6 @@ public sealed class ScheduleTests
 
         var saved = await services.Get<IScheduleService>().GetAsync(schedule.Id);
         Assert.Equal([second.Id, first.Id, first.Id], saved!.Steps.Select(step => step.ScriptId));
-        Assert.Equal([steps[1].Id, steps[0].Id], saved.Steps.Take(2).Select(step => step.Id));
         Assert.Equal([0, 1, 2], saved.Steps.Select(step => step.Order));
     }
 

@@ -90,31 +90,15 @@ public sealed class ScheduleRepository(IDbContextFactory<TeldaNorDbContext> cont
             existing.OnceAtUtc = schedule.OnceAtUtc;
             existing.NextRunAtUtc = schedule.NextRunAtUtc;
             existing.UpdatedAt = schedule.UpdatedAt;
-            // Steps are replaced wholesale: the stored rows are deleted and saved in a separate
-            // round trip before the incoming list is added, so a kept step Id or a reused Order
-            // never meets the row it replaces, and steps dropped by the caller are deleted.
-            context.ScheduleSteps.RemoveRange(existing.Steps.ToList());
-            existing.Steps.Clear();
-            await context.SaveChangesAsync();
-            foreach (var step in schedule.Steps)
+            // Steps are replaced wholesale: the stored rows are removed and the incoming list is
+            // attached with its ScheduleId forced to the existing schedule, so steps dropped by
+            // the caller are deleted.
+            context.ScheduleSteps.RemoveRange(existing.Steps);
+            existing.Steps = schedule.Steps.Select(step =>
             {
-                // Fresh entities are added explicitly, because a step with a preset Id reached
-                // only through the navigation would be taken for a stored row; ScheduleId always
-                // points at the existing schedule.
-                context.ScheduleSteps.Add(new ScheduleStep
-                {
-                    Id = step.Id,
-                    ScheduleId = existing.Id,
-                    Order = step.Order,
-                    ScriptId = step.ScriptId,
-                    PinVersionNumber = step.PinVersionNumber,
-                    Label = step.Label,
-                    EnvironmentJson = step.EnvironmentJson,
-                    EntryConditionKind = step.EntryConditionKind,
-                    EntryConditionExitCode = step.EntryConditionExitCode,
-                    EntryConditionText = step.EntryConditionText
-                });
-            }
+                step.ScheduleId = existing.Id;
+                return step;
+            }).ToList();
         }
 
         await context.SaveChangesAsync();

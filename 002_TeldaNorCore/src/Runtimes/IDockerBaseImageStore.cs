@@ -10,8 +10,5 @@ public interface IDockerBaseImageStore
     /// </summary>
     Task<IReadOnlyDictionary<string, string>> ListAsync(CancellationToken cancellationToken = default);
 
-    /// <summary>
-    /// A null or blank base image removes the override, so the image follows the default again.
-    /// </summary>
-    Task SetAsync(string image, string? baseImage, CancellationToken cancellationToken = default);
+    Task SetAsync(string image, string baseImage, CancellationToken cancellationToken = default);
 }

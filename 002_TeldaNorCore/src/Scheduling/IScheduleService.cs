@@ -7,7 +7,7 @@ public interface IScheduleService
 {
     Task<IReadOnlyList<ScheduleOverview>> ListOverviewsAsync();
 
-    Task<Schedule?> GetAsync(Guid id);
+    Task<Schedule> GetAsync(Guid id);
 
     Task<Schedule> SaveAsync(SaveScheduleRequest request);
 

@@ -14,7 +14,7 @@ public class ScriptParameterSet
 
   public string Name { get; set; } = null!;
 
-  /// <summary>JSON object: { "paramName": "value", ... }; a sensitive value is { "value": "...", "sensitive": true }.</summary>
+  /// <summary>JSON object: { "paramName": "value", ... }</summary>
   public string ValuesJson { get; set; } = "{}";
 
   public DateTime CreatedAt { get; set; }

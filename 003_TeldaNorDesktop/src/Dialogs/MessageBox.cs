@@ -279,7 +279,7 @@ public static class MessageBox
         return result;
     }
 
-    // Used by the script editor's Generate Parameter flow. The "Sensitive"
+    // Used by the graph editor's parameter creation flow. The "Sensitive"
     // checkbox sets the generated parameter's IsSensitive flag. Returns null
     // on cancel.
     public static async Task<GeneratedParameter?> AskParameterAsync(

@@ -269,9 +269,6 @@ public class AddScriptViewModel : ViewModelBase
             // Runs again just before saving, so a name typed after the type was chosen still gets
             // the extension.
             ApplyAutoExtensionToName();
-            // A blank name is refused here, so nothing is stored and the catch below shows why.
-            if (string.IsNullOrWhiteSpace(Name))
-                throw new InvalidOperationException("Name is required.");
 
             var script = await _scriptService.CreateAsync(new NewScriptRequest
             {

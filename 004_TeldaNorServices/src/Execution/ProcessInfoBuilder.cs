@@ -132,12 +132,11 @@ public static class ProcessInfoBuilder
 
     private static string FormatLocalArguments(string filePath, string? arguments)
     {
-        // The local form is one string parsed into arguments, so the file path is quoted to keep a
-        // temp path with spaces (such as a Windows user name) in one argument.
-        filePath = $"\"{filePath}\"";
         if (string.IsNullOrWhiteSpace(arguments))
             return filePath;
 
+        // The local form is one string parsed by the OS, so a file path with spaces is not quoted
+        // here.
         return arguments.Contains("{scriptFile}", StringComparison.Ordinal)
             ? arguments.Replace("{scriptFile}", filePath)
             : $"{arguments} {filePath}";

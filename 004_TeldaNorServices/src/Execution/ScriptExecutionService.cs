@@ -73,13 +73,12 @@ public class ScriptExecutionService : IScriptExecutionService
             {
                 TryKill(process);
                 // After a cancel, waits at most 2 seconds for the pumps, since a killed docker
-                // client may leave pipes open; output may be cut short. The error is always the
-                // fixed text that ScriptService recognises as a cancelled run.
+                // client may leave pipes open; output may be cut short.
                 await Task.WhenAny(Task.WhenAll(stdoutTask, stderrTask), Task.Delay(TimeSpan.FromSeconds(2)));
                 return new ScriptRunResult
                 {
                     Output = stdout.ToString(),
-                    Error = "Execution cancelled",
+                    Error = string.IsNullOrEmpty(stderr.ToString()) ? "Execution cancelled" : stderr.ToString(),
                     ExitCode = -1,
                 };
             }

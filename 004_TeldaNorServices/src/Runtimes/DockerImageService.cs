@@ -565,5 +565,5 @@ public sealed class DockerImageService : IDockerImageService
         return first.TrimEnd() + "\n" + second;
     }
 
-    private sealed record LocalDockerImage(string Name, string? Id, string? Size, string? Created);
+    private sealed record LocalDockerImage(string Name, string Id, string Size, string Created);
 }

@@ -47,7 +47,7 @@ public sealed class ScheduleService : IScheduleService
             IsRunning(schedule.Id))).ToList();
     }
 
-    public Task<Schedule?> GetAsync(Guid id) => _repository.GetByIdAsync(id);
+    public Task<Schedule> GetAsync(Guid id) => _repository.GetByIdAsync(id)!;
 
     /// <summary>
     /// Checks what the planner needs to compute a next run, keeps the stored run history fields,
@@ -79,7 +79,6 @@ public sealed class ScheduleService : IScheduleService
             UpdatedAt = now,
             Steps = request.Steps.Select((step, index) => new ScheduleStep
             {
-                Id = step.Id ?? Guid.NewGuid(),
                 Order = index,
                 ScriptId = step.ScriptId,
                 PinVersionNumber = step.PinVersionNumber,
