@@ -1,3 +1,4 @@
+using System.Reactive.Linq;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.VisualTree;
@@ -35,6 +36,28 @@ public class CatalogViewModelTests(HeadlessFixture headless)
         browser.Folders[0].OpenCommand!.Execute(null);
 
         Assert.Equal("Tooling", session.LibraryName);
+    });
+
+    [Fact]
+    public Task AfterSaveTheEditorShowsTheSavedVersionAndTheNextSaveKeepsItsContent() => headless.Dispatch(async () =>
+    {
+        await using var services = new ProgramServices();
+        var scripts = services.Get<IScriptService>();
+        var script = await scripts.CreateAsync(
+            new NewScriptRequest { Name = "hello.py", ScriptType = ScriptType.Python, Content = "print(1)" });
+        var navigation = services.Get<INavigationService>();
+        navigation.NavigateToEditScript(script.Id);
+        var editor = Assert.IsType<EditScriptViewModel>(navigation.CurrentViewModel);
+        await UntilAsync(() => editor.Content == "print(1)");
+
+        editor.Content = "print(2)";
+        await editor.SaveCommand.Execute();
+        Assert.Equal((2, "print(2)"), (editor.SelectedVersionNumber, editor.Content));
+
+        editor.TagsText = "demo";
+        await editor.SaveCommand.Execute();
+        var saved = (await scripts.GetByIdAsync(script.Id))!.CurrentVersion!;
+        Assert.Equal((3, "print(2)"), (saved.VersionNumber, saved.Content));
     });
 
     [Fact]

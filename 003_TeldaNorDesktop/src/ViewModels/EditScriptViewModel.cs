@@ -217,8 +217,8 @@ public class EditScriptViewModel : ViewModelBase
         {
             SelectedScriptType = CurrentScript.Type;
             this.RaisePropertyChanged(nameof(TagsText));
-            // Remembered before the list is rebuilt so a reload after save keeps the user on the
-            // same version if it still exists.
+            // Remembered before the list is rebuilt so a reload keeps the user on the same version
+            // if it still exists; Save clears it first, so its reload shows the version just saved.
             var keepVersion = _selectedVersionNumber;
             RefreshVersionItems();
             // Falls back to the current version, then the newest listed one, then zero when there
@@ -365,7 +365,9 @@ public class EditScriptViewModel : ViewModelBase
                 ScriptType = SelectedScriptType,
                 Content = Content
             });
-            // Reloads so the version list and default flag reflect what the service stored.
+            // Reloads so the version list and default flag reflect what the service stored, and
+            // shows the new default: the next save then starts from the content just saved.
+            _selectedVersionNumber = 0;
             await LoadAsync();
             await MessageBox.ShowAsync("Script saved", $"\"{CurrentScript.Name}\" was saved on this computer.");
         }
