@@ -72,12 +72,14 @@ public sealed class ScheduleTests
         await schedules.TickAsync();
         Assert.Empty(await schedules.ListRunsAsync(schedule.Id));
 
-        await services.Get<IScheduleRepository>().UpdateTimingAsync(schedule.Id, DateTime.UtcNow.AddMinutes(-1), null, null);
+        var due = DateTime.UtcNow.AddSeconds(-1);
+        await services.Get<IScheduleRepository>().UpdateTimingAsync(schedule.Id, due, null, null);
         await schedules.TickAsync();
 
         var run = Assert.Single(await schedules.ListRunsAsync(schedule.Id));
         Assert.Equal((ScheduleRunTrigger.Schedule, ScheduleRunStatus.Succeeded), (run.TriggeredBy, run.Status));
-        Assert.True((await schedules.GetAsync(schedule.Id))!.NextRunAtUtc > DateTime.UtcNow);
+        // The next run is one interval after the time the run was due, not after its start.
+        Assert.Equal(due.AddMinutes(60), (await schedules.GetAsync(schedule.Id)).NextRunAtUtc);
     }
 
     [Fact]

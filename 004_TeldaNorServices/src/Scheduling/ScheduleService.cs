@@ -231,12 +231,15 @@ public sealed class ScheduleService : IScheduleService
             run.FinishedAt = DateTime.UtcNow;
             await _repository.UpdateRunAsync(run);
 
-            // The schedule is read again because it may have been paused or edited while it ran;
-            // its next run counts from this run's start.
+            // The schedule is read again because it may have been paused or edited while it ran.
+            // A run the scheduler started counts its next run from the time it was due, so the
+            // check's beat does not push it back; a Run now counts from its start.
             var current = await _repository.GetByIdAsync(schedule.Id);
             if (current is not null)
             {
-                current.LastRunAtUtc = run.StartedAt;
+                current.LastRunAtUtc = trigger == ScheduleRunTrigger.Schedule
+                    ? schedule.NextRunAtUtc ?? run.StartedAt
+                    : run.StartedAt;
                 var next = SchedulePlanner.ComputeNextRunUtc(current, DateTime.UtcNow);
                 await _repository.UpdateTimingAsync(schedule.Id, next, run.StartedAt, run.Status);
             }
