@@ -16,7 +16,8 @@ public partial class App : Application
 
     /// <summary>
     /// The main window comes from the services, so it shares their singletons; the lifetime host
-    /// takes over closing and quitting, and the minimized view's global shortcut is registered.
+    /// takes over closing and quitting and serves the tray icon's commands, and the minimized view's
+    /// global shortcut is registered.
     /// Without services (the designer) nothing is shown.
     /// </summary>
     public override void OnFrameworkInitializationCompleted()
@@ -24,6 +25,7 @@ public partial class App : Application
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop && Program.Services is { } services)
         {
             desktop.MainWindow = services.GetRequiredService<MainWindow>();
+            DataContext = services.GetRequiredService<AppLifetimeHost>();
             services.GetRequiredService<AppLifetimeHost>().Attach(desktop);
             services.GetRequiredService<MinimizedViewHost>().Start();
         }

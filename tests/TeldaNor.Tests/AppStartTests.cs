@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Interactivity;
 using Avalonia.Logging;
 using Avalonia.VisualTree;
 using TeldaNor.Core.Enums;
@@ -7,6 +8,7 @@ using TeldaNor.Core.Scripts;
 using TeldaNor.Desktop;
 using TeldaNor.Desktop.Catalog;
 using TeldaNor.Desktop.Cloud;
+using TeldaNor.Desktop.Lifecycle;
 using TeldaNor.Desktop.Navigation;
 using TeldaNor.Desktop.Scheduling;
 using TeldaNor.Desktop.Updates;
@@ -90,6 +92,48 @@ public class AppStartTests(HeadlessFixture headless)
         finally
         {
             Logger.Sink = null;
+            HeadlessFixture.Desktop.MainWindow = null;
+        }
+    });
+
+    [Fact]
+    public Task ExitToTheBackgroundHidesTheWindowAndTheTrayIconBringsItBack() => headless.Dispatch(async () =>
+    {
+        await using var services = new ProgramServices();
+        var app = (App)Application.Current!;
+        app.OnFrameworkInitializationCompleted();
+        var window = HeadlessFixture.Desktop.MainWindow!;
+        var host = services.Get<AppLifetimeHost>();
+        try
+        {
+            window.Show();
+            Window? prompt = null;
+            using var watch = Window.WindowOpenedEvent.AddClassHandler<Window>((opened, _) => prompt = opened == window ? prompt : opened);
+            var exit = host.ExitToBackgroundAsync();
+            for (var wait = 0; prompt is null && wait < 200; wait++)
+            {
+                await Task.Delay(25);
+            }
+
+            prompt!.GetVisualDescendants().OfType<Button>().Single(button => Equals(button.Content, "Keep running"))
+                .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await exit;
+            Assert.False(window.IsVisible);
+
+            var tray = Assert.Single(TrayIcon.GetIcons(app)!);
+            tray.Command!.Execute(null);
+            for (var wait = 0; !window.IsVisible && wait < 200; wait++)
+            {
+                await Task.Delay(25);
+            }
+
+            Assert.True(window.IsVisible);
+            var forceQuit = tray.Menu!.Items.OfType<NativeMenuItem>().Single(item => item.Header == "Force Quit TeldaNor");
+            Assert.Same(host.ForceQuitCommand, forceQuit.Command);
+        }
+        finally
+        {
+            window.Hide();
             HeadlessFixture.Desktop.MainWindow = null;
         }
     });
