@@ -25,8 +25,9 @@ public partial class App : Application
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop && Program.Services is { } services)
         {
             desktop.MainWindow = services.GetRequiredService<MainWindow>();
-            DataContext = services.GetRequiredService<AppLifetimeHost>();
-            services.GetRequiredService<AppLifetimeHost>().Attach(desktop);
+            var lifetimeHost = services.GetRequiredService<AppLifetimeHost>();
+            DataContext = lifetimeHost;
+            lifetimeHost.Attach(desktop);
             services.GetRequiredService<MinimizedViewHost>().Start();
         }
 

@@ -110,11 +110,7 @@ public class AppStartTests(HeadlessFixture headless)
             Window? prompt = null;
             using var watch = Window.WindowOpenedEvent.AddClassHandler<Window>((opened, _) => prompt = opened == window ? prompt : opened);
             var exit = host.ExitToBackgroundAsync();
-            for (var wait = 0; prompt is null && wait < 200; wait++)
-            {
-                await Task.Delay(25);
-            }
-
+            await HeadlessFixture.UntilAsync(() => prompt is not null);
             prompt!.GetVisualDescendants().OfType<Button>().Single(button => Equals(button.Content, "Keep running"))
                 .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             await exit;
@@ -122,11 +118,7 @@ public class AppStartTests(HeadlessFixture headless)
 
             var tray = Assert.Single(TrayIcon.GetIcons(app)!);
             tray.Command!.Execute(null);
-            for (var wait = 0; !window.IsVisible && wait < 200; wait++)
-            {
-                await Task.Delay(25);
-            }
-
+            await HeadlessFixture.UntilAsync(() => window.IsVisible);
             Assert.True(window.IsVisible);
             var forceQuit = tray.Menu!.Items.OfType<NativeMenuItem>().Single(item => item.Header == "Force Quit TeldaNor");
             Assert.Same(host.ForceQuitCommand, forceQuit.Command);

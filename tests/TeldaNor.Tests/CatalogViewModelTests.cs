@@ -26,13 +26,13 @@ public class CatalogViewModelTests(HeadlessFixture headless)
         session.ShowLibraries();
         navigation.NavigateTo<CatalogBrowserViewModel>();
         var browser = Assert.IsType<CatalogBrowserViewModel>(navigation.CurrentViewModel);
-        await UntilAsync(() => browser.Folders.Count == 1);
+        await HeadlessFixture.UntilAsync(() => browser.Folders.Count == 1);
 
         var row = browser.Folders[0];
         row.BeginRenameCommand!.Execute(null);
         row.DraftName = "Tooling";
         row.CommitCommand!.Execute(null);
-        await UntilAsync(() => browser.Folders.Count == 1 && browser.Folders[0] != row);
+        await HeadlessFixture.UntilAsync(() => browser.Folders.Count == 1 && browser.Folders[0] != row);
         browser.Folders[0].OpenCommand!.Execute(null);
 
         Assert.Equal("Tooling", session.LibraryName);
@@ -48,7 +48,7 @@ public class CatalogViewModelTests(HeadlessFixture headless)
         var navigation = services.Get<INavigationService>();
         navigation.NavigateToEditScript(script.Id);
         var editor = Assert.IsType<EditScriptViewModel>(navigation.CurrentViewModel);
-        await UntilAsync(() => editor.Content == "print(1)");
+        await HeadlessFixture.UntilAsync(() => editor.Content == "print(1)");
 
         editor.Content = "print(2)";
         await editor.SaveCommand.Execute();
@@ -81,20 +81,4 @@ public class CatalogViewModelTests(HeadlessFixture headless)
         Assert.Equal(("h", "h"), (box.Text, viewModel.SearchText));
         window.Hide();
     });
-
-    /// <summary>
-    /// Waits, at most five seconds, for a view model's fire-and-forget load or command to land.
-    /// </summary>
-    private static async Task UntilAsync(Func<bool> condition)
-    {
-        for (var wait = 0; !condition(); wait++)
-        {
-            if (wait == 200)
-            {
-                throw new TimeoutException("The view model did not reach the expected state.");
-            }
-
-            await Task.Delay(25);
-        }
-    }
 }

@@ -44,6 +44,22 @@ public sealed class HeadlessFixture : IDisposable
             return true;
         }, CancellationToken.None);
 
+    /// <summary>
+    /// Waits, at most five seconds, for a view model's or window's fire-and-forget work to land.
+    /// </summary>
+    public static async Task UntilAsync(Func<bool> condition)
+    {
+        for (var wait = 0; !condition(); wait++)
+        {
+            if (wait == 200)
+            {
+                throw new TimeoutException("The view model did not reach the expected state.");
+            }
+
+            await Task.Delay(25);
+        }
+    }
+
     public void Dispose() => Session.Dispose();
 
     /// <summary>

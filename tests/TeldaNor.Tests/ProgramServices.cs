@@ -31,10 +31,7 @@ public sealed class ProgramServices : IAsyncDisposable
         Environment.SetEnvironmentVariable("TELDANOR_UPDATES_URL", Nowhere);
         Environment.SetEnvironmentVariable("TELDANOR_GOOGLE_AUTH_URL", Nowhere);
 
-        var services = new ServiceCollection();
-        typeof(Program).GetMethod("ConfigureServices", BindingFlags.NonPublic | BindingFlags.Static)!
-            .Invoke(null, [services]);
-        Provider = services.BuildServiceProvider();
+        Provider = Configure().BuildServiceProvider();
         typeof(Program).GetProperty(nameof(Program.Services))!.SetValue(null, Provider);
 
         using (var context = Get<IDbContextFactory<TeldaNorDbContext>>().CreateDbContext())
@@ -52,6 +49,17 @@ public sealed class ProgramServices : IAsyncDisposable
     public ServiceProvider Provider { get; }
 
     public T Get<T>() where T : notnull => Provider.GetRequiredService<T>();
+
+    /// <summary>
+    /// The registrations of Program.ConfigureServices, which is private to the program.
+    /// </summary>
+    public static ServiceCollection Configure()
+    {
+        var services = new ServiceCollection();
+        typeof(Program).GetMethod("ConfigureServices", BindingFlags.NonPublic | BindingFlags.Static)!
+            .Invoke(null, [services]);
+        return services;
+    }
 
     /// <summary>
     /// Stops the background hosts Main starts, then drops the provider undisposed, as the program

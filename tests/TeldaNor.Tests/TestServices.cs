@@ -1,9 +1,7 @@
-using System.Reflection;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using TeldaNor.Core.Catalog;
 using TeldaNor.Data;
-using TeldaNor.Desktop;
 
 namespace TeldaNor.Tests;
 
@@ -17,9 +15,7 @@ public sealed class TestServices : IDisposable
     public TestServices()
     {
         Folder = Directory.CreateTempSubdirectory("teldanor-test-").FullName;
-        var services = new ServiceCollection();
-        typeof(Program).GetMethod("ConfigureServices", BindingFlags.NonPublic | BindingFlags.Static)!
-            .Invoke(null, [services]);
+        var services = ProgramServices.Configure();
         // Applied after the program's own options, so this connection string wins.
         services.ConfigureDbContext<TeldaNorDbContext>(options =>
             options.UseSqlite("Data Source=" + Path.Combine(Folder, "teldanor.db") + ";Pooling=False"));
