@@ -97,7 +97,7 @@ public class AppStartTests(HeadlessFixture headless)
     });
 
     [Fact]
-    public Task ExitToTheBackgroundHidesTheWindowAndTheTrayIconBringsItBack() => headless.Dispatch(async () =>
+    public Task ExitToTheBackgroundHidesTheWindowAndTheTrayIconBringsItBackOrAsksToForceQuit() => headless.Dispatch(async () =>
     {
         await using var services = new ProgramServices();
         var app = (App)Application.Current!;
@@ -109,19 +109,32 @@ public class AppStartTests(HeadlessFixture headless)
             window.Show();
             Window? prompt = null;
             using var watch = Window.WindowOpenedEvent.AddClassHandler<Window>((opened, _) => prompt = opened == window ? prompt : opened);
-            var exit = host.ExitToBackgroundAsync();
-            await HeadlessFixture.UntilAsync(() => prompt is not null);
-            prompt!.GetVisualDescendants().OfType<Button>().Single(button => Equals(button.Content, "Keep running"))
-                .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-            await exit;
+            async Task AnswerAsync(Task asking, string title, string answer)
+            {
+                await Task.WhenAny(asking, HeadlessFixture.UntilAsync(() => prompt is not null));
+                Assert.False(asking.IsFaulted, asking.Exception?.InnerException?.Message);
+                Assert.Equal(title, prompt!.Title);
+                prompt.GetVisualDescendants().OfType<Button>().Single(button => Equals(button.Content, answer))
+                    .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                await asking;
+                prompt = null;
+            }
+
+            await AnswerAsync(host.ExitToBackgroundAsync(), "TeldaNor stays running", "Keep running");
             Assert.False(window.IsVisible);
 
             var tray = Assert.Single(TrayIcon.GetIcons(app)!);
             tray.Command!.Execute(null);
             await HeadlessFixture.UntilAsync(() => window.IsVisible);
             Assert.True(window.IsVisible);
+
+            // Force Quit from the tray while hidden brings the window back to own its question.
+            await AnswerAsync(host.ExitToBackgroundAsync(), "TeldaNor stays running", "Keep running");
             var forceQuit = tray.Menu!.Items.OfType<NativeMenuItem>().Single(item => item.Header == "Force Quit TeldaNor");
             Assert.Same(host.ForceQuitCommand, forceQuit.Command);
+            await AnswerAsync(host.ForceQuitAsync(), "Force Quit TeldaNor?", "Cancel");
+            Assert.True(window.IsVisible);
+            Assert.False(host.IsQuitting);
         }
         finally
         {

@@ -179,8 +179,10 @@ public sealed class AppLifetimeHost
         try
         {
             // The confirmation needs the main window on screen, which matters when the quit
-            // arrives while the app is backgrounded.
+            // arrives while the app is backgrounded. The show is posted, so wait for it to run
+            // before the dialog looks for its owner.
             ShowMainWindow();
+            await Dispatcher.UIThread.InvokeAsync(() => { }, DispatcherPriority.Input);
             if (!await MessageBox.ConfirmAsync(
                     "Force Quit TeldaNor?",
                     "TeldaNor will stop completely. Background sync and any running scripts will stop.",
