@@ -2,6 +2,7 @@ using TeldaNor.Core.Enums;
 using TeldaNor.Core.Executions;
 using TeldaNor.Core.Runtimes;
 using TeldaNor.Core.Scripts;
+using TeldaNor.Services.Execution;
 
 namespace TeldaNor.Tests;
 
@@ -96,6 +97,14 @@ public class DockerTests : IDisposable
         var run = Assert.Single(await scripts.ListRunsAsync(script.Id));
         Assert.Equal((ExecutionTarget.Docker, PythonImage, RunStatus.Succeeded), (run.ExecutionTarget, run.DockerImage, run.Status));
         Assert.Equal("hello from docker True", run.Result!.Output!.Trim());
+
+        // The value reaches the container through the docker client's environment, not its
+        // command line, where any local user could read a secret.
+        var startInfo = ProcessInfoBuilder.BuildStartInfo(Path.Combine(services.Folder, "script.py"),
+            new Runtime { Type = RuntimeType.Docker, DockerImage = PythonImage, Command = "python3" },
+            new ScriptExecutionOptions { Environment = [new RunEnvironmentVariable("GREETING", "docker")] });
+        Assert.DoesNotContain(startInfo.ArgumentList, argument => argument.Contains("GREETING="));
+        Assert.Equal("docker", startInfo.Environment["GREETING"]);
     }
 
     [Fact]

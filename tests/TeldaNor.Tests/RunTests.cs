@@ -39,12 +39,23 @@ public class RunTests
             "echo \"$GOOGLE_APPLICATION_CREDENTIALS\"; cat \"$GOOGLE_APPLICATION_CREDENTIALS\"; echo oops >&2; exit 3");
 
         var streamed = new System.Text.StringBuilder();
-        var result = await scripts.RunAsync(script, 1, environment: new RunEnvironmentRequest
+        // The run's temp folder path holds a space, as it does under a user name with a space.
+        var temp = Environment.GetEnvironmentVariable("TMPDIR");
+        Environment.SetEnvironmentVariable("TMPDIR", Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "teldanor temp")).FullName);
+        ScriptRunResult result;
+        try
         {
-            CredentialIds = [aws.Id, gcp.Id],
-            ExtraVariables = [new RunEnvironmentVariable(" EXTRA ", "more")],
-            Parameters = [new ScriptParameterValue("who", "you")],
-        }, outputProgress: new SyncProgress(chunk => streamed.Append(chunk)));
+            result = await scripts.RunAsync(script, 1, environment: new RunEnvironmentRequest
+            {
+                CredentialIds = [aws.Id, gcp.Id],
+                ExtraVariables = [new RunEnvironmentVariable(" EXTRA ", "more")],
+                Parameters = [new ScriptParameterValue("who", "you")],
+            }, outputProgress: new SyncProgress(chunk => streamed.Append(chunk)));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TMPDIR", temp);
+        }
 
         var lines = result.Output!.Split('\n');
         Assert.Equal("hi you AKIA1 s3cret more", lines[0]);

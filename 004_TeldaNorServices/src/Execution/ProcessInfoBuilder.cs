@@ -88,8 +88,9 @@ public static class ProcessInfoBuilder
             }
         }
 
-        // Environment is passed with -e because the docker client's own environment does not reach
-        // the container. The host-side PYTHONUNBUFFERED set later affects only the docker client.
+        // Each variable is named with -e and no value: the docker client copies the value from its
+        // own environment, where ApplyEnvironment puts it, so no value (a secret among them) shows
+        // on the command line. The client's environment does not otherwise reach the container.
         var hasUnbuffered = false;
         if (options?.Environment is not null)
         {
@@ -98,7 +99,7 @@ public static class ProcessInfoBuilder
                 if (string.Equals(variable.Name, "PYTHONUNBUFFERED", StringComparison.Ordinal))
                     hasUnbuffered = true;
                 startInfo.ArgumentList.Add("-e");
-                startInfo.ArgumentList.Add($"{variable.Name}={variable.Value}");
+                startInfo.ArgumentList.Add(variable.Name);
             }
         }
         if (!hasUnbuffered)
@@ -132,14 +133,15 @@ public static class ProcessInfoBuilder
 
     private static string FormatLocalArguments(string filePath, string? arguments)
     {
+        // The local form is one string split into arguments, so the file path is quoted to stay one
+        // argument when it holds a space.
+        var quotedPath = $"\"{filePath}\"";
         if (string.IsNullOrWhiteSpace(arguments))
-            return filePath;
+            return quotedPath;
 
-        // The local form is one string parsed by the OS, so a file path with spaces is not quoted
-        // here.
         return arguments.Contains("{scriptFile}", StringComparison.Ordinal)
-            ? arguments.Replace("{scriptFile}", filePath)
-            : $"{arguments} {filePath}";
+            ? arguments.Replace("{scriptFile}", quotedPath)
+            : $"{arguments} {quotedPath}";
     }
 
     private static IEnumerable<string> SplitArguments(string? arguments)

@@ -73,12 +73,16 @@ public class ScriptExecutionService : IScriptExecutionService
             {
                 TryKill(process);
                 // After a cancel, waits at most 2 seconds for the pumps, since a killed docker
-                // client may leave pipes open; output may be cut short.
+                // client may leave pipes open; output may be cut short. Pumps still running then
+                // append under the builders' locks, so the text is read under them too.
                 await Task.WhenAny(Task.WhenAll(stdoutTask, stderrTask), Task.Delay(TimeSpan.FromSeconds(2)));
+                string output, error;
+                lock (stdout) output = stdout.ToString();
+                lock (stderr) error = stderr.ToString();
                 return new ScriptRunResult
                 {
-                    Output = stdout.ToString(),
-                    Error = string.IsNullOrEmpty(stderr.ToString()) ? "Execution cancelled" : stderr.ToString(),
+                    Output = output,
+                    Error = string.IsNullOrEmpty(error) ? "Execution cancelled" : error,
                     ExitCode = -1,
                 };
             }
@@ -139,7 +143,7 @@ public class ScriptExecutionService : IScriptExecutionService
             if (read == 0)
                 break;
             var chunk = new string(buffer, 0, read);
-            accumulator.Append(chunk);
+            lock (accumulator) accumulator.Append(chunk);
             outputProgress?.Report(chunk);
         }
     }

@@ -41,13 +41,14 @@ public static class SecretFileMaterializer
 
         foreach (var file in options.SecretFiles)
         {
-            // File names are combined without checks, so a name with directory parts is written
-            // outside creds.
-            var hostPath = Path.Combine(credsDirectory, file.FileName);
+            // Only the name's last part is used, so a name with directory parts or an absolute
+            // path still lands in creds, where the mount path also points.
+            var fileName = Path.GetFileName(file.FileName);
+            var hostPath = Path.Combine(credsDirectory, fileName);
             await File.WriteAllTextAsync(hostPath, file.Content, cancellationToken);
 
             var pathForScript = docker
-                ? $"/teldanor/creds/{file.FileName}"
+                ? $"/teldanor/creds/{fileName}"
                 : hostPath;
 
             // Each file's environment variable holds the path the script sees: the mount path in

@@ -109,9 +109,9 @@ public class AdvancedRuntimeResolver : IRuntimeResolver
             var stderr = await process.StandardError.ReadToEndAsync();
             await process.WaitForExitAsync();
 
-            // Some runtimes print version info to stderr or return non-zero — treat as found
-            // as long as the executable ran without an OS-level error
-            if (process.ExitCode != 0 && string.IsNullOrWhiteSpace(stdout) && string.IsNullOrWhiteSpace(stderr))
+            // A non-zero exit is a launcher that failed, whatever it printed (a "not installed"
+            // message, or a flag spelling it rejects), so the next candidate is tried.
+            if (process.ExitCode != 0)
                 return null;
 
             // Falls back to stderr for runtimes that print their version there.
