@@ -83,6 +83,20 @@ public sealed class ScheduleTests
     }
 
     [Fact]
+    public void DailyTimeInTheHourSkippedAtSpringForwardRunsAnHourLater()
+    {
+        var schedule = new Schedule
+        {
+            Enabled = true, TriggerKind = ScheduleTriggerKind.Daily, TimeOfDayMinutes = 150, TimeZoneId = "America/New_York"
+        };
+
+        // 01:00 on the day New York's clocks go from 02:00 to 03:00; 03:30 there is 07:30 UTC.
+        var next = SchedulePlanner.ComputeNextRunUtc(schedule, new DateTime(2026, 3, 8, 6, 0, 0, DateTimeKind.Utc));
+
+        Assert.Equal(new DateTime(2026, 3, 8, 7, 30, 0, DateTimeKind.Utc), next);
+    }
+
+    [Fact]
     public async Task PausingClearsTheNextRun()
     {
         using var services = new TestServices();

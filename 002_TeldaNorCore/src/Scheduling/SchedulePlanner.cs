@@ -144,11 +144,17 @@ public static class SchedulePlanner
 
     /// <summary>
     /// ConvertTimeToUtc needs an Unspecified kind to interpret the value in the given zone; a Local
-    /// kind with a non-local zone throws.
+    /// kind with a non-local zone throws. A time in the hour skipped at spring-forward does not
+    /// exist there; it is read with the zone's standard offset, so 02:30 runs at 03:30.
     /// </summary>
     private static DateTime ToUtc(DateTime localUnspecified, TimeZoneInfo zone)
     {
         var unspecified = DateTime.SpecifyKind(localUnspecified, DateTimeKind.Unspecified);
+        if (zone.IsInvalidTime(unspecified))
+        {
+            return DateTime.SpecifyKind(unspecified - zone.GetUtcOffset(unspecified), DateTimeKind.Utc);
+        }
+
         return TimeZoneInfo.ConvertTimeToUtc(unspecified, zone);
     }
 

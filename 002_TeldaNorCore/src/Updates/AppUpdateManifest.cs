@@ -11,9 +11,11 @@ public sealed class AppUpdateManifest
     public DateTimeOffset? PublishedAt { get; set; }
 
     /// <summary>
-    /// Keys match case-insensitively, so "OSX-ARM64" still finds the "osx-arm64" entry.
+    /// Keys match case-insensitively, so "OSX-ARM64" still finds the "osx-arm64" entry; the reader
+    /// fills this dictionary instead of replacing it with a case-sensitive one.
     /// </summary>
     [JsonPropertyName("files")]
+    [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
     public Dictionary<string, AppUpdatePlatformFiles> Files { get; set; } =
         new(StringComparer.OrdinalIgnoreCase);
 }
