@@ -22,8 +22,9 @@ internal static class ScriptSyntax
             if (!string.IsNullOrWhiteSpace(scope)) break;
         }
 
-        // Unknown script types fall back to a null scope, which the editor receives as is.
-        installation.SetGrammar(scope ?? FallbackScope(scriptType));
+        // A blank scope takes the fixed one too; unknown script types fall back to a null scope,
+        // which the editor receives as is.
+        installation.SetGrammar(string.IsNullOrWhiteSpace(scope) ? FallbackScope(scriptType) : scope);
     }
 
     private static string[] ExtensionsFor(ScriptType scriptType) => scriptType switch

@@ -58,6 +58,13 @@ public class CatalogViewModelTests(HeadlessFixture headless)
         await editor.SaveCommand.Execute();
         var saved = (await scripts.GetByIdAsync(script.Id))!.CurrentVersion!;
         Assert.Equal((3, "print(2)"), (saved.VersionNumber, saved.Content));
+
+        // Setting an older version as default keeps the editor's unsaved text for it.
+        editor.SelectedVersionNumber = 1;
+        editor.Content = "print(0)";
+        await editor.SetAsDefaultCommand.Execute();
+        Assert.Equal((1, "print(0)"), (editor.SelectedVersionNumber, editor.Content));
+        Assert.Equal(1, (await scripts.GetByIdAsync(script.Id))!.CurrentVersion!.VersionNumber);
     });
 
     [Fact]

@@ -92,7 +92,8 @@ public sealed class CloudCatalogSync : ICloudCatalogSync, IDisposable
         if (!_session.IsSignedIn) return;
 
         // Edits made while a sync holds the gate only set the flag; the running loop sees it and
-        // does another round instead of queueing a delay.
+        // does another round instead of queueing a delay, or, past its last check, the release
+        // schedules one.
         Interlocked.Exchange(ref _dirty, 1);
         if (_gate.CurrentCount == 0)
             return;
@@ -173,6 +174,8 @@ public sealed class CloudCatalogSync : ICloudCatalogSync, IDisposable
         finally
         {
             _gate.Release();
+            if (Volatile.Read(ref _dirty) == 1 && !cancellationToken.IsCancellationRequested)
+                Schedule(Debounce);
         }
     }
 

@@ -118,9 +118,9 @@ public class AddScriptViewModel : ViewModelBase
             ApplyDraft(draft);
 
         CreateScriptCommand = ReactiveCommand.CreateFromTask(CreateScriptAsync);
-        // Fire-and-forget: the constructor does not wait, so Libraries starts empty and an error
-        // from the load is not observed here.
-        _ = LoadCatalogAsync();
+        // Fire-and-forget: the constructor does not wait, so Libraries starts empty; an error from
+        // the load is shown in a message box.
+        _ = ObserveAsync(LoadCatalogAsync(), ex => _ = MessageBox.ShowAsync("Could not load the catalog", ex.Message));
     }
 
     public void InferTypeFromName()

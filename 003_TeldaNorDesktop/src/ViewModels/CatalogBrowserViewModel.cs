@@ -51,7 +51,11 @@ public class CatalogBrowserViewModel : ViewModelBase
         _toasts = toasts;
         _cloudSession = cloudSession;
         _cloud = cloud;
-        AddCommand = ReactiveCommand.CreateFromTask(BeginAddAsync);
+        var add = ReactiveCommand.CreateFromTask(BeginAddAsync);
+        // The team-wide notebooks view reads the tree again before it adds a draft; a failure
+        // there is shown instead of escaping the command.
+        add.ThrownExceptions.Subscribe(ex => _toasts.Show(ex.Message, ToastKind.Error));
+        AddCommand = add;
         // Loading is fire-and-forget from the constructor; LoadAsync catches its own exceptions,
         // so a failure never goes unobserved.
         _ = LoadAsync();

@@ -101,7 +101,7 @@ public sealed class CloudViewModel : ViewModelBase
         RemoveMemberCommand = ReactiveCommand.CreateFromTask(RemoveMemberAsync);
 
         // A session change re-raises the sign-in visibility flags and reloads the team list; the
-        // reload is fire-and-forget, and any failure is absorbed inside RefreshCloudTeamsAsync.
+        // reload is fire-and-forget, and RefreshCloudTeamsAsync shows any failure itself.
         Session.Changed.Subscribe(change =>
         {
             this.RaisePropertyChanged(nameof(ShowSignedOut));
@@ -132,8 +132,9 @@ public sealed class CloudViewModel : ViewModelBase
         {
             IsBusy = true;
             var result = await _sync.SyncNowAsync();
-            await RefreshCloudTeamsAsync();
             SetOk(result.Message);
+            // After the sync's message, so a failed team list load shows over it.
+            await RefreshCloudTeamsAsync();
         }
         catch (Exception ex)
         {
@@ -252,10 +253,11 @@ public sealed class CloudViewModel : ViewModelBase
             SelectedCloudTeam = CloudTeams.FirstOrDefault(item => item.Id == selectedId)
                 ?? CloudTeams.FirstOrDefault();
         }
-        catch
+        catch (Exception ex)
         {
             CloudTeams.Clear();
             SelectedCloudTeam = null;
+            SetError($"Could not load teams: {ex.Message}");
         }
     }
 

@@ -149,11 +149,14 @@ public sealed class CredentialsViewModel : ViewModelBase
         SaveCommand = ReactiveCommand.CreateFromTask(SaveAsync);
         CancelEditCommand = ReactiveCommand.Create(CancelEdit);
         EditCommand = ReactiveCommand.CreateFromTask<CredentialItem>(BeginEditAsync);
+        // A credential that cannot be loaded (removed meanwhile, unreadable storage) is reported
+        // instead of escaping the command.
+        EditCommand.ThrownExceptions.Subscribe(exception => _toasts.Show(exception.Message, ToastKind.Error));
         DeleteCommand = ReactiveCommand.CreateFromTask<CredentialItem>(DeleteAsync);
 
         // The load is started without being awaited, so the constructor returns before the list is
-        // filled and any failure in ListAsync is never observed.
-        _ = LoadAsync();
+        // filled; a failure in ListAsync is shown as a toast.
+        _ = ObserveAsync(LoadAsync(), exception => _toasts.Show(exception.Message, ToastKind.Error));
     }
 
     private async Task LoadAsync()

@@ -34,9 +34,9 @@ public class DeletedScriptsViewModel : ViewModelBase
         // for as long as the message bus holds it.
         MessageBus.Current.Listen<ScriptCreatedMessage>().Subscribe(_ => LoadAsync());
 
-        // The initial load is fire-and-forget; any error from ListDeletedScriptsAsync is not
-        // observed here.
-        LoadAsync();
+        // The initial load is fire-and-forget; an error from ListDeletedScriptsAsync is shown as a
+        // toast.
+        _ = ObserveAsync(LoadAsync(), exception => _toasts.Show(exception.Message, ToastKind.Error));
     }
 
     private async Task LoadAsync()

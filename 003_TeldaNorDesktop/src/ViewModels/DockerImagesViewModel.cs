@@ -334,6 +334,7 @@ public sealed class DockerImagesViewModel : ViewModelBase
         // This check makes a second call return at once instead of running alongside the first.
         if (IsBusy) return;
 
+        var status = DockerStatus;
         IsBusy = true;
         DockerStatus = busyMessage;
         try
@@ -354,6 +355,9 @@ public sealed class DockerImagesViewModel : ViewModelBase
             // IsBuilding is only ever set inside a work delegate, so clearing it here covers both
             // success and exceptions.
             IsBuilding = false;
+            // Work that did not read the daemon's status again (a save, or a failure) puts back
+            // the status from before it.
+            if (DockerStatus == busyMessage) DockerStatus = status;
         }
     }
 

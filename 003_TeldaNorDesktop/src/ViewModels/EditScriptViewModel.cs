@@ -58,8 +58,8 @@ public class EditScriptViewModel : ViewModelBase
             this.WhenAnyValue(vm => vm.CanDeleteVersion));
 
         // The load is started without awaiting, so properties stay empty or zero until the script
-        // arrives.
-        _ = LoadAsync();
+        // arrives; a failed load is shown in a message box.
+        _ = ObserveAsync(LoadAsync(), ex => _ = MessageBox.ShowAsync("Could not load script", ex.Message));
     }
 
     public Guid ScriptId { get; }
@@ -386,8 +386,12 @@ public class EditScriptViewModel : ViewModelBase
 
         try
         {
+            // The reload reads the stored versions again, so the editor's unsaved text for the
+            // selected version is put back after it.
+            var unsaved = Content;
             await _scriptService.SetCurrentVersionAsync(CurrentScript.Id, SelectedVersionNumber);
             await LoadAsync();
+            Content = unsaved;
         }
         catch (Exception ex)
         {

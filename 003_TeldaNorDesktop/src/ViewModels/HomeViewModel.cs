@@ -35,9 +35,13 @@ public class HomeViewModel : ViewModelBase
         RunSelectedCommand = ReactiveCommand.CreateFromTask(RunSelectedAsync);
         EditSelectedCommand = ReactiveCommand.Create(EditSelected);
 
-        // Fire-and-forget: the constructor cannot await, so the list fills in later and any load
-        // exception is not observed here.
-        LoadAsync();
+        // Fire-and-forget: the constructor cannot await, so the list fills in later; a failed load
+        // replaces the empty message with the reason.
+        _ = ObserveAsync(LoadAsync(), ex =>
+        {
+            EmptyMessage = $"Could not load recent scripts: {ex.Message}";
+            this.RaisePropertyChanged(nameof(EmptyMessage));
+        });
     }
 
     public ObservableCollection<RecentScriptItem> RecentScripts { get; } = [];

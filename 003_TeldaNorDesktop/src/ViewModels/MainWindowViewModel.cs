@@ -29,6 +29,7 @@ namespace TeldaNor.Desktop.ViewModels;
 public class MainWindowViewModel : ReactiveObject
 {
     private object? _currentViewModel;
+    private int _scriptsLoad;
     private readonly QuickRunner _quickRunner;
     private readonly IScriptService _scriptService;
     private readonly ICatalogService _catalogService;
@@ -124,7 +125,7 @@ public class MainWindowViewModel : ReactiveObject
         });
 
         // This is started without awaiting because a constructor cannot be async. Home is shown
-        // only after the team and the scripts are ready.
+        // once the team and the scripts are ready, or their load has failed.
         _ = InitializeAsync();
     }
 
@@ -132,8 +133,17 @@ public class MainWindowViewModel : ReactiveObject
     {
         // The active team has to be settled before scripts are listed, because the list is
         // filtered by the session's team id.
-        await EnsureActiveTeamAsync();
-        await LoadScriptsAsync();
+        try
+        {
+            await EnsureActiveTeamAsync();
+            await LoadScriptsAsync();
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Loading the active team at start failed");
+            Toasts.Show($"Could not load the catalog: {ex.Message}", ToastKind.Error);
+        }
+
         NavigationService.NavigateTo<HomeViewModel>();
     }
 
@@ -192,9 +202,18 @@ public class MainWindowViewModel : ReactiveObject
     public async Task LoadScriptsAsync()
     {
         // The two nulls leave the other filters open, so every script of the active team is
-        // listed.
-        var scripts = await _scriptService.ListScriptsAsync(CatalogSession.TeamId, null, null);
-        Scripts = scripts;
+        // listed. Loads overlap (start, team switches, messages); only the latest one is applied,
+        // so an earlier one that ends later cannot put an older team's list back.
+        var load = ++_scriptsLoad;
+        try
+        {
+            var scripts = await _scriptService.ListScriptsAsync(CatalogSession.TeamId, null, null);
+            if (load == _scriptsLoad) Scripts = scripts;
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Loading the scripts for search failed");
+        }
     }
 
     public string Output

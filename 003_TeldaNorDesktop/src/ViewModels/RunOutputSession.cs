@@ -163,9 +163,14 @@ public sealed class RunOutputSession : ReactiveObject, IDisposable
             _cts.Dispose();
             _cts = new CancellationTokenSource();
         }
-        // A fresh Progress replaces the old one so the next run gets a new reporter; any older
-        // reporter still feeds the same OnChunk.
-        _progress = new Progress<string>(OnChunk);
+        // A fresh Progress replaces the old one so the next run gets a new reporter; a late chunk
+        // of an older reporter is dropped, so it cannot land in this run's buffer.
+        Progress<string>? progress = null;
+        progress = new Progress<string>(chunk =>
+        {
+            if (ReferenceEquals(progress, _progress)) OnChunk(chunk);
+        });
+        _progress = progress;
     }
 
     private void ToggleFreeze()

@@ -73,7 +73,7 @@ public sealed class ScheduleEditorViewModel : ViewModelBase
         SaveCommand = ReactiveCommand.CreateFromTask(SaveAsync);
         CancelCommand = ReactiveCommand.Create(() => _navigation.NavigateTo<ScheduleManagerViewModel>());
 
-        _ = InitializeAsync();
+        _ = ObserveAsync(InitializeAsync(), ex => SetError(ex.Message));
     }
 
     public string Title { get => _title; private set => this.RaiseAndSetIfChanged(ref _title, value); }

@@ -124,8 +124,8 @@ public sealed class ScheduleManagerViewModel : ViewModelBase
         ToggleRunExpandedCommand = ReactiveCommand.Create<ScheduleRunListItem>(item => item.ToggleExpanded());
 
         // Starts loading in the constructor without awaiting, so the view opens before the list
-        // arrives.
-        _ = LoadAsync();
+        // arrives; a failed load shows as the status message.
+        _ = ObserveAsync(LoadAsync(), ex => SetError(ex.Message));
     }
 
     private async Task LoadAsync()
@@ -261,14 +261,16 @@ public sealed class ScheduleManagerViewModel : ViewModelBase
         ClearStatus();
         try
         {
+            // The name is taken before the run, since another schedule may be selected while it
+            // is awaited, and LoadAsync can replace Selected.
+            var name = Selected.Name;
             var run = await _schedules.RunNowAsync(Selected.Id);
-            // The message is built before LoadAsync, which can replace Selected.
             var message = run.Status switch
             {
-                ScheduleRunStatus.Succeeded => $"“{Selected.Name}” finished successfully",
-                ScheduleRunStatus.Stopped => $"“{Selected.Name}” stopped on a condition",
-                ScheduleRunStatus.Cancelled => $"“{Selected.Name}” was cancelled",
-                _ => $"“{Selected.Name}” ended with {run.Status}",
+                ScheduleRunStatus.Succeeded => $"“{name}” finished successfully",
+                ScheduleRunStatus.Stopped => $"“{name}” stopped on a condition",
+                ScheduleRunStatus.Cancelled => $"“{name}” was cancelled",
+                _ => $"“{name}” ended with {run.Status}",
             };
             var kind = run.Status == ScheduleRunStatus.Succeeded ? ToastKind.Success : ToastKind.Warning;
             _toasts.Show(message, kind);

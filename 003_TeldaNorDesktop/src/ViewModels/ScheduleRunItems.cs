@@ -133,8 +133,7 @@ public sealed class ScheduleListItem : ReactiveObject
         TriggerSummary = overview.TriggerSummary;
         NextRunDisplay = FormatWhen(overview.NextRunAtUtc);
         LastRunDisplay = FormatLast(overview.LastRunAtUtc, overview.LastRunStatus);
-        // Set through the property, but no change fires for StatusChip, so a later IsRunning
-        // change leaves a bound chip stale unless the view also watches IsRunning.
+        // Set through the property, which also raises StatusChip for every later change.
         IsRunning = overview.IsRunning;
     }
 
@@ -148,7 +147,11 @@ public sealed class ScheduleListItem : ReactiveObject
     public bool IsRunning
     {
         get => _isRunning;
-        set => this.RaiseAndSetIfChanged(ref _isRunning, value);
+        set
+        {
+            this.RaiseAndSetIfChanged(ref _isRunning, value);
+            this.RaisePropertyChanged(nameof(StatusChip));
+        }
     }
 
     /// <summary>The status chip on the index row: running, enabled, or paused.</summary>

@@ -17,11 +17,12 @@ namespace TeldaNor.Desktop.ViewModels;
 /// <summary>
 /// View model for one script's past runs; a run is always selected whenever any exist.
 /// </summary>
-public sealed class ScriptRunHistoryViewModel : ViewModelBase
+public sealed class ScriptRunHistoryViewModel : ViewModelBase, IDisposable
 {
     private readonly IScriptService _scriptService;
     private readonly INavigationService _navigation;
     private readonly IToastService _toasts;
+    private readonly IDisposable _preferencesSubscription;
     private ScriptRunItem? _selectedRun;
 
     public ScriptRunHistoryViewModel(
@@ -39,8 +40,8 @@ public sealed class ScriptRunHistoryViewModel : ViewModelBase
         _toasts = toasts;
         Preferences = preferences;
         // TimestampHighlightColor is forwarded from preferences, so bound views update when that
-        // setting changes.
-        preferences
+        // setting changes, until Dispose lets the long-lived preferences go of this view model.
+        _preferencesSubscription = preferences
             .WhenAnyValue(pref => pref.TimestampHighlightColor)
             .Subscribe(_ => this.RaisePropertyChanged(nameof(TimestampHighlightColor)));
 
@@ -50,11 +51,14 @@ public sealed class ScriptRunHistoryViewModel : ViewModelBase
         RequestDeleteCommand = ReactiveCommand.CreateFromTask<ScriptRunItem>(DeleteAsync);
         ClearCommand = ReactiveCommand.CreateFromTask(ClearAsync);
 
-        // Fire-and-forget initial load; Runs is empty until it completes.
-        _ = ReloadAsync();
+        // Fire-and-forget initial load; Runs is empty until it completes, and a failed load is shown
+        // as a toast.
+        _ = ObserveAsync(ReloadAsync(), ex => _toasts.Show(ex.Message, ToastKind.Error));
     }
 
     public Guid ScriptId { get; }
+
+    public void Dispose() => _preferencesSubscription.Dispose();
 
     public bool IsFullView { get; }
 

@@ -15,7 +15,7 @@ using TeldaNor.Desktop.Notifications;
 
 namespace TeldaNor.Desktop.ViewModels;
 
-public class ScriptViewModel : ViewModelBase
+public class ScriptViewModel : ViewModelBase, IDisposable
 {
     private readonly IScriptService _scriptService;
     private readonly ICatalogService _catalogService;
@@ -247,10 +247,13 @@ public class ScriptViewModel : ViewModelBase
             SetAsDefaultAsync,
             this.WhenAnyValue(vm => vm.CanSetAsDefault));
 
-        // Fire-and-forget load. Exceptions from this call are not observed, and the page shows
-        // empty values until the load completes.
-        _ = LoadAsync();
+        // Fire-and-forget load; the page shows empty values until the load completes, and a failed
+        // load as a toast.
+        _ = ObserveAsync(LoadAsync(), ex => _toasts.Show(ex.Message, ToastKind.Error));
     }
+
+    /// <summary>The embedded run history goes with the page.</summary>
+    public void Dispose() => History.Dispose();
 
     private void OpenParameterSetsFullView()
     {

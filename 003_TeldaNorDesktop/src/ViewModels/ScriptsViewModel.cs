@@ -95,14 +95,16 @@ public class ScriptsViewModel : ViewModelBase
         DeleteScriptCommand = ReactiveCommand.CreateFromTask<ScriptOverview>(DeleteScriptAsync);
 
         // Any script created, moved, deleted or restored elsewhere reloads this list; the returned
-        // task is not awaited.
+        // task is not awaited, and a failed load is shown as a toast.
         MessageBus.Current.Listen<ScriptCreatedMessage>()
-            .Subscribe(_ => LoadAsync());
+            .Subscribe(_ => ObserveAsync(LoadAsync(), ShowLoadFailure));
 
         // Loading starts from the constructor without awaiting it, so the list may still be empty
         // when the view first binds.
-        LoadAsync();
+        _ = ObserveAsync(LoadAsync(), ShowLoadFailure);
     }
+
+    private void ShowLoadFailure(Exception ex) => _toasts.Show($"Could not load scripts: {ex.Message}", ToastKind.Error);
 
     public IReadOnlyList<ScriptTypeFilter> TypeFilters => TypeFilterItems;
 

@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using Avalonia.Controls;
 using TeldaNor.Desktop.ViewModels;
 
@@ -15,23 +16,34 @@ public partial class ScriptView : UserControl
 
     private ScriptViewModel? ViewModel => DataContext as ScriptViewModel;
 
+    private ScriptViewModel? _subscribed;
+
     private void OnDataContextChanged(object? sender, EventArgs e)
     {
+        // The earlier view model's handler is removed, so handlers do not pile up and no view
+        // model keeps this view.
+        if (_subscribed is not null)
+        {
+            _subscribed.PropertyChanged -= OnViewModelPropertyChanged;
+        }
+
+        _subscribed = ViewModel;
         if (ViewModel is null)
         {
             return;
         }
 
-        // The handler is never removed, so each new view model keeps this view subscribed.
-        ViewModel.PropertyChanged += (_, args) =>
-        {
-            if (args.PropertyName == nameof(ScriptViewModel.BottomExpanded))
-            {
-                ApplyBottomLayout();
-            }
-        };
+        ViewModel.PropertyChanged += OnViewModelPropertyChanged;
 
         ApplyBottomLayout();
+    }
+
+    private void OnViewModelPropertyChanged(object? sender, PropertyChangedEventArgs args)
+    {
+        if (args.PropertyName == nameof(ScriptViewModel.BottomExpanded))
+        {
+            ApplyBottomLayout();
+        }
     }
 
     private void ApplyBottomLayout()

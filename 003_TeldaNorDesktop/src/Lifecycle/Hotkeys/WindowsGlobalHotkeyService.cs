@@ -14,6 +14,10 @@ public sealed class WindowsGlobalHotkeyService : IGlobalHotkeyService
     private const int WmHotkey = 0x0312;
     private const int HotkeyId = 0x4547;
     /// <summary>
+    /// This value sits in the WM_APP range and asks the window thread to run the pending call.
+    /// </summary>
+    private const int WmAppCall = 0x8001;
+    /// <summary>
     /// This value sits in the WM_APP range and is used only to stop the message loop.
     /// </summary>
     private const int WmAppQuit = 0x8002;
@@ -24,6 +28,8 @@ public sealed class WindowsGlobalHotkeyService : IGlobalHotkeyService
     private IntPtr _hwnd;
     private uint _threadId;
     private Action? _onPressed;
+    private Func<bool>? _windowCall;
+    private bool _windowCallResult;
     private bool _registered;
     private bool _disposed;
 
@@ -53,13 +59,14 @@ public sealed class WindowsGlobalHotkeyService : IGlobalHotkeyService
 
             if (_registered)
             {
-                _ = UnregisterHotKey(_hwnd, HotkeyId);
+                _ = OnWindowThread(() => UnregisterHotKey(_hwnd, HotkeyId));
                 _registered = false;
             }
 
-            // RegisterHotKey runs here on the calling thread, not the window thread, and fails
-            // when another application already owns the combination.
-            if (!RegisterHotKey(_hwnd, HotkeyId, modifiers, virtualKey))
+            // RegisterHotKey runs on the window thread, since the OS takes it for a window only
+            // from the thread that created it; it fails when another application already owns the
+            // combination.
+            if (!OnWindowThread(() => RegisterHotKey(_hwnd, HotkeyId, modifiers, virtualKey)))
                 return false;
 
             _registered = true;
@@ -73,7 +80,7 @@ public sealed class WindowsGlobalHotkeyService : IGlobalHotkeyService
         {
             if (_hwnd != IntPtr.Zero && _registered)
             {
-                _ = UnregisterHotKey(_hwnd, HotkeyId);
+                _ = OnWindowThread(() => UnregisterHotKey(_hwnd, HotkeyId));
                 _registered = false;
             }
 
@@ -157,6 +164,15 @@ public sealed class WindowsGlobalHotkeyService : IGlobalHotkeyService
                                 });
                             }
                         }
+                        else if (msg.message == WmAppCall)
+                        {
+                            lock (_gate)
+                            {
+                                _windowCallResult = _windowCall?.Invoke() ?? false;
+                                _windowCall = null;
+                                Monitor.PulseAll(_gate);
+                            }
+                        }
                         else if (msg.message == WmAppQuit)
                         {
                             break;
@@ -197,6 +213,31 @@ public sealed class WindowsGlobalHotkeyService : IGlobalHotkeyService
             if (startError is not null || _hwnd == IntPtr.Zero)
                 throw startError ?? new InvalidOperationException("Global hotkey window failed to start.");
         }
+    }
+
+    /// <summary>
+    /// Runs a call on the window thread and returns its result. The caller holds _gate; waiting
+    /// releases it, so the window thread can take it to run the call.
+    /// </summary>
+    private bool OnWindowThread(Func<bool> call)
+    {
+        _windowCall = call;
+        if (!PostThreadMessage(_threadId, WmAppCall, IntPtr.Zero, IntPtr.Zero))
+        {
+            _windowCall = null;
+            return false;
+        }
+
+        while (_windowCall is not null)
+        {
+            if (!Monitor.Wait(_gate, TimeSpan.FromSeconds(5)))
+            {
+                _windowCall = null;
+                return false;
+            }
+        }
+
+        return _windowCallResult;
     }
 
     private static IntPtr CreateMessageWindow()
