@@ -32,12 +32,14 @@ public class DeletedScriptsViewModel : ViewModelBase
         PermanentDeleteCommand = ReactiveCommand.CreateFromTask<ScriptOverview>(PermanentDeleteAsync);
         // The returned subscription is never disposed, so this view model keeps receiving messages
         // for as long as the message bus holds it.
-        MessageBus.Current.Listen<ScriptCreatedMessage>().Subscribe(_ => LoadAsync());
+        MessageBus.Current.Listen<ScriptCreatedMessage>().Subscribe(_ => ObserveAsync(LoadAsync(), ShowLoadFailure));
 
         // The initial load is fire-and-forget; an error from ListDeletedScriptsAsync is shown as a
         // toast.
-        _ = ObserveAsync(LoadAsync(), exception => _toasts.Show(exception.Message, ToastKind.Error));
+        _ = ObserveAsync(LoadAsync(), ShowLoadFailure);
     }
+
+    private void ShowLoadFailure(Exception exception) => _toasts.Show(exception.Message, ToastKind.Error);
 
     private async Task LoadAsync()
     {
