@@ -65,7 +65,7 @@ public class DesktopShellTests(HeadlessFixture headless)
         await HeadlessFixture.UntilAsync(() => page.Credentials.Count == 1);
         await credentials.DeleteAsync(page.Credentials[0].Id);
         ((ICommand)page.EditCommand).Execute(page.Credentials[0]);
-        await HeadlessFixture.UntilAsync(() => toasts.Items.Any(toast => toast.Kind == ToastKind.Error));
+        await HeadlessFixture.UntilAsync(() => Told("Credential was not found"));
 
         // The catalog and the scripts can no longer be read.
         await using (var context = await services.Get<IDbContextFactory<TeldaNorDbContext>>().CreateDbContextAsync())
