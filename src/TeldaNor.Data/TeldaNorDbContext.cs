@@ -22,10 +22,7 @@ public class TeldaNorDbContext(DbContextOptions<TeldaNorDbContext> options) : Db
     public DbSet<Script> Scripts { get; set; }
     public DbSet<ScriptRun> ScriptRuns { get; set; }
     public DbSet<ScriptParameterSet> ScriptParameterSets { get; set; }
-    /// <summary>
-    /// Qualified because the bare name Runtime would be ambiguous here.
-    /// </summary>
-    public DbSet<Core.Runtimes.Runtime> Runtimes { get; set; }
+    public DbSet<Runtime> Runtimes { get; set; }
     public DbSet<DockerBaseImageOverride> DockerBaseImageOverrides { get; set; }
     public DbSet<DockerImageDecoration> DockerImageDecorations { get; set; }
     public DbSet<CloudCredential> CloudCredentials { get; set; }
@@ -70,10 +67,10 @@ public class TeldaNorDbContext(DbContextOptions<TeldaNorDbContext> options) : Db
 
         // The image string itself is the primary key, so each image has at most one override row.
         modelBuilder.Entity<DockerBaseImageOverride>()
-            .HasKey(setting => setting.Image);
+            .HasKey(imageOverride => imageOverride.Image);
 
         modelBuilder.Entity<DockerImageDecoration>()
-            .HasKey(setting => setting.Image);
+            .HasKey(decoration => decoration.Image);
 
         // The key string is the primary key, so saving the same key twice is a duplicate-key
         // failure, not a second row.
@@ -168,8 +165,8 @@ public class TeldaNorDbContext(DbContextOptions<TeldaNorDbContext> options) : Db
 
         modelBuilder.Entity<ScheduleRun>()
             .HasMany(run => run.StepRuns)
-            .WithOne(step => step.ScheduleRun)
-            .HasForeignKey(step => step.ScheduleRunId)
+            .WithOne(stepRun => stepRun.ScheduleRun)
+            .HasForeignKey(stepRun => stepRun.ScheduleRunId)
             .OnDelete(DeleteBehavior.Cascade);
 
         // Supports listing one schedule's runs by start time.

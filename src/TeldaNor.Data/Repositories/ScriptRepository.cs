@@ -54,32 +54,29 @@ public class ScriptRepository : IScriptRepository
         await using var context = await _contextFactory.CreateDbContextAsync();
         // Notebook, library and team are loaded because ToOverview reads all three names; dropping
         // an Include here would break it.
-        var scriptsQuery = context
+        var scripts = await context
             .Scripts.AsNoTracking()
             .Where(script => script.DeletedAt == null)
             .Include(script => script.Notebook)
             .ThenInclude(notebook => notebook.Library)
-            .ThenInclude(library => library.Team);
-
-        var scripts = await scriptsQuery.OrderBy(s => s.Name).ToListAsync();
+            .ThenInclude(library => library.Team)
+            .OrderBy(s => s.Name)
+            .ToListAsync();
 
         if (notebookId.HasValue)
         {
-            var selectedNotebookId = notebookId.Value;
-            scripts = scripts.Where(script => script.NotebookId == selectedNotebookId).ToList();
+            scripts = scripts.Where(script => script.NotebookId == notebookId.Value).ToList();
         }
         else if (libraryId.HasValue)
         {
-            var selectedLibraryId = libraryId.Value;
             scripts = scripts
-                .Where(script => script.Notebook.LibraryId == selectedLibraryId)
+                .Where(script => script.Notebook.LibraryId == libraryId.Value)
                 .ToList();
         }
         else if (teamId.HasValue)
         {
-            var selectedTeamId = teamId.Value;
             scripts = scripts
-                .Where(script => script.Notebook.Library.TeamId == selectedTeamId)
+                .Where(script => script.Notebook.Library.TeamId == teamId.Value)
                 .ToList();
         }
 
@@ -455,12 +452,12 @@ public class ScriptRepository : IScriptRepository
     {
         await using var context = await _contextFactory.CreateDbContextAsync();
 
-        var allRuns = await context
+        var runs = await context
             .ScriptRuns.Include(item => item.Result)
             .Where(item => item.ScriptId == scriptId)
             .ToListAsync();
 
-        context.ScriptRuns.RemoveRange(allRuns);
+        context.ScriptRuns.RemoveRange(runs);
         await context.SaveChangesAsync();
     }
 
