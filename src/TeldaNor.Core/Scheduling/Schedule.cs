@@ -13,33 +13,34 @@ public class Schedule
 
   public bool Enabled { get; set; } = true;
 
-  /// <summary>Interval / daily workflow / one-shot — see <see cref="ScheduleTriggerKind"/>.</summary>
+  /// <summary>Interval / daily / weekly / one-shot — see <see cref="ScheduleTriggerKind"/>.</summary>
   public ScheduleTriggerKind TriggerKind { get; set; } = ScheduleTriggerKind.Interval;
 
   /// <summary>
   /// Minutes between runs for <see cref="ScheduleTriggerKind.Interval"/> schedules.
-  /// Ignored when <see cref="TriggerKind"/> is <see cref="ScheduleTriggerKind.DailyWorkflow"/>.
+  /// Ignored for every other <see cref="TriggerKind"/>.
   /// </summary>
   public int? IntervalMinutes { get; set; }
 
   /// <summary>
-  /// Minutes from local midnight (0–1439) for <see cref="ScheduleTriggerKind.DailyWorkflow"/> schedules.
+  /// Minutes from local midnight (0–1439) for <see cref="ScheduleTriggerKind.Daily"/> and
+  /// <see cref="ScheduleTriggerKind.Weekly"/> schedules.
   /// Null when <see cref="TriggerKind"/> is interval or one-shot.
   /// </summary>
   public int? TimeOfDayMinutes { get; set; }
 
   /// <summary>
-  /// Bitmask of allowed offline catch-up weekdays (0–127): bit <c>i</c> = <c>DayOfWeek</c> <c>i</c>
-  /// (Sunday = 0 … Saturday = 6). Daily workflow only; null for one-shot / legacy rows.
+  /// Bitmask of the weekdays a <see cref="ScheduleTriggerKind.Weekly"/> schedule runs on (0–127): bit
+  /// <c>i</c> = <c>DayOfWeek</c> <c>i</c> (Sunday = 0 … Saturday = 6). Null for the other trigger kinds.
   /// </summary>
   public int? DaysOfWeekMask { get; set; }
 
   /// <summary>
-  /// One-shot absolute UTC instant (<see cref="ScheduleTriggerKind.OnceAt"/> only).
+  /// One-shot absolute UTC instant (<see cref="ScheduleTriggerKind.Once"/> only).
   /// </summary>
   public DateTime? OnceAtUtc { get; set; }
 
-  /// <summary>IANA or Windows zone id for <see cref="TimeOfDayMinutes"/> (daily workflow) display/compute.</summary>
+  /// <summary>IANA or Windows zone id for <see cref="TimeOfDayMinutes"/> (daily and weekly) display/compute.</summary>
   public string TimeZoneId { get; set; } = TimeZoneInfo.Local.Id;
 
   /// <summary>

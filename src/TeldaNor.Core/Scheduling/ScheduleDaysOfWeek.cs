@@ -1,7 +1,7 @@
 namespace TeldaNor.Core.Scheduling;
 
 /// <summary>
-/// Bitmask helpers for <see cref="Schedule.DaysOfWeekMask"/> (daily workflow catch-up window).
+/// Bitmask helpers for <see cref="Schedule.DaysOfWeekMask"/> (the days a weekly schedule runs on).
 /// Bit <c>i</c> corresponds to <c>DayOfWeek</c> <c>i</c>: Sunday = 0 … Saturday = 6.
 /// </summary>
 public static class ScheduleDaysOfWeek
@@ -22,7 +22,7 @@ public static class ScheduleDaysOfWeek
 
   public static bool Includes(int mask, DayOfWeek day) => (mask & (1 << (int)day)) != 0;
 
-  /// <summary>Human-readable catch-up allow-list (for hints and copy).</summary>
+  /// <summary>Human-readable day list for the weekly trigger summary.</summary>
   public static string Format(int? mask)
   {
     // Null and 0 both render as "—"; days are listed Sunday first using three-letter English

@@ -123,12 +123,11 @@ public class ScriptRun
   {
     get
     {
-      var target = ExecutionTargetDisplay;
       // With no version number, VersionDisplay is empty and the segment is dropped to avoid a
       // doubled " · " separator.
       return string.IsNullOrEmpty(VersionDisplay)
-        ? $"{OriginDisplay} · {target} · {WhenDisplay}"
-        : $"{OriginDisplay} · {VersionDisplay} · {target} · {WhenDisplay}";
+        ? $"{OriginDisplay} · {ExecutionTargetDisplay} · {WhenDisplay}"
+        : $"{OriginDisplay} · {VersionDisplay} · {ExecutionTargetDisplay} · {WhenDisplay}";
     }
   }
   

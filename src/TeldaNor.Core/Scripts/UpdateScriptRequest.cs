@@ -3,7 +3,7 @@ using TeldaNor.Core.Enums;
 namespace TeldaNor.Core.Scripts;
 
 /// <summary>
-/// Input for <c>IScriptService.UpdateScript</c> — edit an existing script.
+/// Input for <see cref="IScriptService.UpdateAsync"/> — edit an existing script.
 /// </summary>
 public sealed class UpdateScriptRequest
 {
