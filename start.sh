@@ -24,7 +24,7 @@ export PATH=$PWD/stubs/docker:$PATH
 command -v xdg-open >/dev/null || export PATH=$PWD/stubs/browser:$PATH
 
 if [[ -n ${DISPLAY:-} ]]; then
-    dotnet run --project 003_TeldaNorDesktop
+    dotnet run --project src/TeldaNor.Desktop
 else
-    xvfb-run -a -s "-screen 0 1400x900x24" dotnet run --project 003_TeldaNorDesktop
+    xvfb-run -a -s "-screen 0 1400x900x24" dotnet run --project src/TeldaNor.Desktop
 fi
