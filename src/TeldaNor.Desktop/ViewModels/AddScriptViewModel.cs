@@ -281,7 +281,7 @@ public class AddScriptViewModel : ViewModelBase
                 NotebookId = SelectedNotebook?.Id
             });
 
-            MessageBus.Current.SendMessage(new ScriptCreatedMessage());
+            MessageBus.Current.SendMessage(new ScriptsChangedMessage());
             // Navigation happens before the message box, so the dialog appears over the
             // destination view.
             LeaveCreateView(script.Id);

@@ -299,9 +299,8 @@ public sealed class CloudViewModel : ViewModelBase
 
     private static string DescribeCloudFailure(string action, Exception ex)
     {
-        // Cancellation is checked first and reported as a timeout; TaskCanceledException derives
-        // from OperationCanceledException, so the second pattern alone already covers both.
-        if (ex is TaskCanceledException or OperationCanceledException)
+        // Cancellation is checked first and reported as a timeout.
+        if (ex is OperationCanceledException)
         {
             return action + " timed out talking to TeldaNor Cloud. Catalog storage may be unreachable.";
         }

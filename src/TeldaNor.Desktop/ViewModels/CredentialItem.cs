@@ -21,10 +21,7 @@ public sealed class CredentialItem
 
     public string ProviderDisplay => Credential.ProviderDisplay;
 
-    /// <summary>
-    /// Fully qualified, presumably to avoid a clash with another type of the same name in scope.
-    /// </summary>
-    public TeldaNor.Core.Enums.CloudProvider Provider => Credential.Provider;
+    public CloudProvider Provider => Credential.Provider;
 
     /// <summary>
     /// The stored timestamp is converted to local time and shown in the current culture's short

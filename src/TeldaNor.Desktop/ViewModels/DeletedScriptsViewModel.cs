@@ -32,7 +32,7 @@ public class DeletedScriptsViewModel : ViewModelBase
         PermanentDeleteCommand = ReactiveCommand.CreateFromTask<ScriptOverview>(PermanentDeleteAsync);
         // The returned subscription is never disposed, so this view model keeps receiving messages
         // for as long as the message bus holds it.
-        MessageBus.Current.Listen<ScriptCreatedMessage>().Subscribe(_ => ObserveAsync(LoadAsync(), ShowLoadFailure));
+        MessageBus.Current.Listen<ScriptsChangedMessage>().Subscribe(_ => ObserveAsync(LoadAsync(), ShowLoadFailure));
 
         // The initial load is fire-and-forget; an error from ListDeletedScriptsAsync is shown as a
         // toast.
@@ -76,9 +76,9 @@ public class DeletedScriptsViewModel : ViewModelBase
         try
         {
             await _scripts.RestoreAsync(overview.Id);
-            // ScriptCreatedMessage is also handled by this class's own subscription, so one
+            // ScriptsChangedMessage is also handled by this class's own subscription, so one
             // restore triggers a reload here as well as in other listeners.
-            MessageBus.Current.SendMessage(new ScriptCreatedMessage());
+            MessageBus.Current.SendMessage(new ScriptsChangedMessage());
             _toasts.Show($"Restored script '{overview.Name}'.");
             await LoadAsync();
         }
@@ -101,7 +101,7 @@ public class DeletedScriptsViewModel : ViewModelBase
         try
         {
             await _scripts.PermanentlyDeleteAsync(overview.Id);
-            MessageBus.Current.SendMessage(new ScriptCreatedMessage());
+            MessageBus.Current.SendMessage(new ScriptsChangedMessage());
             _toasts.Show($"Permanently deleted script '{overview.Name}'.");
             await LoadAsync();
         }

@@ -29,9 +29,9 @@ public sealed class DockerImageItem : ReactiveObject
         _draftBaseImage = image.BaseImage;
         // The decorator ids checked here must match the ones DraftDecoratorIds writes, or
         // CanSaveDecorations will report changes right after loading.
-        _pythonEnabled = image.Decorations.Has("python");
-        _awsCliEnabled = image.Decorations.Has("awscli");
-        _boto3Enabled = image.Decorations.Has("boto3");
+        _pythonEnabled = image.Decorations.Has(DockerDecoratorIds.Python);
+        _awsCliEnabled = image.Decorations.Has(DockerDecoratorIds.AwsCli);
+        _boto3Enabled = image.Decorations.Has(DockerDecoratorIds.Boto3);
         // The saved package lists are joined with single spaces, so the draft text compares equal
         // to the saved set until the user edits it.
         _draftPipPackages = string.Join(' ', image.Decorations.PipPackages);
@@ -244,11 +244,11 @@ public sealed class DockerImageItem : ReactiveObject
             // Python is left out for PowerShell even if the flag is set, so a hidden toggle never
             // ends up in the saved ids.
             if (ShowPythonDecorator && PythonEnabled)
-                ids.Add("python");
+                ids.Add(DockerDecoratorIds.Python);
             if (AwsCliEnabled)
-                ids.Add("awscli");
+                ids.Add(DockerDecoratorIds.AwsCli);
             if (Boto3Enabled)
-                ids.Add("boto3");
+                ids.Add(DockerDecoratorIds.Boto3);
             return ids;
         }
     }
@@ -273,6 +273,18 @@ public sealed class DockerImageItem : ReactiveObject
                 || !normalized.OsPackages.SequenceEqual(current.OsPackages, StringComparer.OrdinalIgnoreCase);
         }
     }
+}
+
+/// <summary>
+/// Tracks one image's build lifecycle; NeedsRebuild marks an image built before but now stale.
+/// </summary>
+public enum DockerImageBuildStatus
+{
+    NotBuilt,
+    NeedsRebuild,
+    Building,
+    Succeeded,
+    Failed
 }
 
 /// <summary>

@@ -22,17 +22,17 @@ public sealed class DockerImagesViewModel : ViewModelBase
         // IsBusy only gates commands that talk to the image service without needing Docker
         // running. CanMutate also requires the daemon to be available.
         var idle = this.WhenAnyValue(vm => vm.IsBusy).Select(busy => !busy);
-        var canMutateCommand = this.WhenAnyValue(vm => vm.CanMutate);
+        var canMutate = this.WhenAnyValue(vm => vm.CanMutate);
         var canStartDocker = this.WhenAnyValue(vm => vm.CanStartDockerNow);
 
         RefreshCommand = ReactiveCommand.CreateFromTask(RefreshAsync, idle);
         StartDockerCommand = ReactiveCommand.CreateFromTask(StartDockerAsync, canStartDocker);
-        BuildAllCommand = ReactiveCommand.CreateFromTask(BuildAllAsync, canMutateCommand);
-        BuildImageCommand = ReactiveCommand.CreateFromTask<DockerImageItem>(BuildImageAsync, canMutateCommand);
+        BuildAllCommand = ReactiveCommand.CreateFromTask(BuildAllAsync, canMutate);
+        BuildImageCommand = ReactiveCommand.CreateFromTask<DockerImageItem>(BuildImageAsync, canMutate);
         SaveBaseImageCommand = ReactiveCommand.CreateFromTask<DockerImageItem>(SaveBaseImageAsync, idle);
         ResetBaseImageCommand = ReactiveCommand.CreateFromTask<DockerImageItem>(ResetBaseImageAsync, idle);
         SaveDecorationsCommand = ReactiveCommand.CreateFromTask<DockerImageItem>(SaveDecorationsAsync, idle);
-        RemoveImageCommand = ReactiveCommand.CreateFromTask<DockerImageItem>(RemoveImageAsync, canMutateCommand);
+        RemoveImageCommand = ReactiveCommand.CreateFromTask<DockerImageItem>(RemoveImageAsync, canMutate);
 
         // This is fire-and-forget. RunExclusiveAsync catches its exceptions, so nothing is left
         // unobserved, and IsBusy blocks overlapping commands until it finishes.

@@ -248,9 +248,9 @@ public class EditScriptViewModel : ViewModelBase
     private async Task RefreshLocationAsync()
     {
         var pickers = await _catalogService.ListNotebookPickersAsync();
-        var id = pickers.FirstOrDefault(item => item.Id == CurrentScript?.NotebookId);
+        var notebook = pickers.FirstOrDefault(item => item.Id == CurrentScript?.NotebookId);
         // Shown when the notebook is not among the pickers.
-        LocationDisplay = id?.Label ?? "Unknown location";
+        LocationDisplay = notebook?.Label ?? "Unknown location";
     }
 
     private async Task MoveAsync()
@@ -274,7 +274,7 @@ public class EditScriptViewModel : ViewModelBase
             CurrentScript.NotebookId = notebookId.Value;
             await RefreshLocationAsync();
             // Tells other views the catalog changed so they reload their lists.
-            MessageBus.Current.SendMessage(new ScriptCreatedMessage());
+            MessageBus.Current.SendMessage(new ScriptsChangedMessage());
         }
         catch (Exception ex)
         {
@@ -422,7 +422,7 @@ public class EditScriptViewModel : ViewModelBase
         try
         {
             await _scriptService.DeleteVersionAsync(CurrentScript.Id, versionNumber);
-            MessageBus.Current.SendMessage(new ScriptCreatedMessage());
+            MessageBus.Current.SendMessage(new ScriptsChangedMessage());
             await LoadAsync();
         }
         catch (Exception ex)
@@ -455,7 +455,7 @@ public class EditScriptViewModel : ViewModelBase
         var items = (CurrentScript?.Versions ?? [])
             .OrderByDescending(version => version.VersionNumber)
             .Select(version => new ScriptVersionItem(version.VersionNumber, version.VersionNumber == defaultNumber))
-            .ToArray() ?? System.Array.Empty<ScriptVersionItem>();
+            .ToArray();
 
         // Cleared before swapping the list so a selection lookup cannot match a version from the
         // old list during the change.

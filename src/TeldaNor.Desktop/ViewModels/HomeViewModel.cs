@@ -143,8 +143,7 @@ public class HomeViewModel : ViewModelBase
     internal void OpenScript(RecentScriptItem item)
     {
         Select(item);
-        // Both flags are passed as false; their meaning lives in the navigation service.
-        _navigationService.NavigateToScript(item.Script.Id, false, false);
+        _navigationService.NavigateToScript(item.Script.Id, showParameterSets: false, showRunHistory: false);
     }
 
     private void EditSelected()

@@ -252,9 +252,7 @@ public sealed class LoginViewModel : ViewModelBase
 
     private string DescribeFailure(Exception ex)
     {
-        // TaskCanceledException derives from OperationCanceledException, so the first test is
-        // already covered by the second.
-        if (ex is TaskCanceledException or OperationCanceledException)
+        if (ex is OperationCanceledException)
         {
             return "The request timed out. Try again.";
         }

@@ -96,7 +96,7 @@ public class MainWindowViewModel : ReactiveObject
         _logger = logger;
         NavigationService = navigationService;
         DismissToastCommand = ReactiveCommand.Create<ToastMessage>(Toasts.Dismiss);
-        registerCommands();
+        RegisterCommands();
 
         // The account chip properties are computed from CloudSession and have no backing fields,
         // so they are re-raised on every session change.
@@ -115,7 +115,7 @@ public class MainWindowViewModel : ReactiveObject
                 _ = LoadScriptsAsync();
             });
 
-        MessageBus.Current.Listen<ScriptCreatedMessage>().Subscribe(message =>
+        MessageBus.Current.Listen<ScriptsChangedMessage>().Subscribe(message =>
         {
             _ = LoadScriptsAsync();
         });
@@ -159,7 +159,7 @@ public class MainWindowViewModel : ReactiveObject
         CatalogSession.SetTeam(current.Id, current.Name);
     }
 
-    private void registerCommands()
+    private void RegisterCommands()
     {
         QuickRunCommand = new AsyncCommand(QuickRunAsync);
         GoBackCommand = ReactiveCommand.Create(() => NavigationService.GoBack());
@@ -240,7 +240,7 @@ public class MainWindowViewModel : ReactiveObject
             this.RaiseAndSetIfChanged(ref _selectedScript, value);
             // Choosing a suggestion opens that script straight away. Clearing the selection to
             // null does not navigate.
-            if (value is not null) NavigationService.NavigateToScript(value.Id, false, false);
+            if (value is not null) NavigationService.NavigateToScript(value.Id, showParameterSets: false, showRunHistory: false);
         }
     }
 
@@ -314,10 +314,9 @@ public class MainWindowViewModel : ReactiveObject
 
     private async Task QuickRunAsync()
     {
-        var prefs = Program.Services.GetRequiredService<UiPreferences>();
         // The view model is disposed when the dialog closes, because the await below finishes only
         // after the window has been closed.
-        using var viewModel = new QuickRunViewModel(_quickRunner, _runPrompt, prefs);
+        using var viewModel = new QuickRunViewModel(_quickRunner, _runPrompt, Program.Services.GetRequiredService<UiPreferences>());
         var window = new QuickRunWindow { DataContext = viewModel };
         // This lets the view model close its own window without holding a reference to the view
         // type.

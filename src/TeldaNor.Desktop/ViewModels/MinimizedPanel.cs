@@ -1,6 +1,3 @@
-using TeldaNor.Desktop.Notifications;
-using TeldaNor.Data;
-
 namespace TeldaNor.Desktop.ViewModels;
 
 /// <summary>

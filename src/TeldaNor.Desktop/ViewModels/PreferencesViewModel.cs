@@ -55,8 +55,8 @@ public sealed class PreferencesViewModel : ViewModelBase
     private string _statusMessage = string.Empty;
     private bool _advancedOutputFind;
     private bool _autoAppendScriptExtension;
-    private string _minimizedViewHotkey = "Ctrl+Shift+E";
-    private string _minimizedViewHotkeyDisplay = HotkeyBinding.DisplayLabel("Ctrl+Shift+E");
+    private string _minimizedViewHotkey = HotkeyBinding.DefaultGesture;
+    private string _minimizedViewHotkeyDisplay = HotkeyBinding.DisplayLabel(HotkeyBinding.DefaultGesture);
     private bool _isRecordingHotkey;
 
     public PreferencesViewModel(
@@ -318,8 +318,7 @@ public sealed class PreferencesViewModel : ViewModelBase
             await _preferences.SaveMinimizedViewHotkeyAsync();
             // Program.Services and the MinimizedViewHost may both be missing. In that case the new
             // shortcut is saved but no live binding is refreshed.
-            var host = Program.Services?.GetService<MinimizedViewHost>();
-            host?.Rebind();
+            Program.Services?.GetService<MinimizedViewHost>()?.Rebind();
             IsError = false;
             StatusMessage = "Saved.";
         }
@@ -330,13 +329,10 @@ public sealed class PreferencesViewModel : ViewModelBase
         }
     }
 
-    /// <summary>
-    /// The default "Ctrl+Shift+E" must match the field initialisers above if it is changed.
-    /// </summary>
     private async Task ResetHotkeyAsync()
     {
         IsRecordingHotkey = false;
-        MinimizedViewHotkey = "Ctrl+Shift+E";
+        MinimizedViewHotkey = HotkeyBinding.DefaultGesture;
         _preferences.MinimizedViewHotkey = MinimizedViewHotkey;
         await PersistHotkeyAsync();
     }

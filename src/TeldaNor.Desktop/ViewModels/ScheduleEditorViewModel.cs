@@ -359,7 +359,7 @@ public sealed class ScheduleEditorViewModel : ViewModelBase
         _scripts.ListParameterSetsAsync(scriptId);
 
     private void AttachStep(ScheduleEditorStepItem step) =>
-        step.Changed += (_, _) => RefreshPreview();
+        step.StepChanged += (_, _) => RefreshPreview();
 
     private void RemoveStep(ScheduleEditorStepItem step)
     {
@@ -399,7 +399,7 @@ public sealed class ScheduleEditorViewModel : ViewModelBase
     private void RenumberFirstFlags()
     {
         // Each step is rebuilt rather than flagged in place, because isFirst is only passed to the
-        // step item's constructor. Rebuilding also drops the old Changed handlers, so AttachStep
+        // step item's constructor. Rebuilding also drops the old StepChanged handlers, so AttachStep
         // must be called again on every new item or preview refreshes stop.
         var snapshot = Steps.ToList();
         Steps.Clear();
@@ -495,18 +495,18 @@ public sealed class ScheduleEditorViewModel : ViewModelBase
                     // The first step is always saved with the Always condition and no exit code or
                     // text, whatever its item holds. ToRequest can throw here, and that lands in
                     // the catch as a status error.
-                    var r = step.ToRequest();
+                    var stepRequest = step.ToRequest();
                     return index == 0
                         ? new SaveScheduleStepRequest
                         {
-                            Id = r.Id,
-                            ScriptId = r.ScriptId,
-                            PinVersionNumber = r.PinVersionNumber,
-                            Label = r.Label,
-                            Environment = r.Environment,
+                            Id = stepRequest.Id,
+                            ScriptId = stepRequest.ScriptId,
+                            PinVersionNumber = stepRequest.PinVersionNumber,
+                            Label = stepRequest.Label,
+                            Environment = stepRequest.Environment,
                             EntryConditionKind = ScheduleConditionKind.Always
                         }
-                        : r;
+                        : stepRequest;
                 }).ToArray()
             };
 

@@ -196,7 +196,7 @@ public sealed class ScheduleManagerViewModel : ViewModelBase
                 var title = string.IsNullOrWhiteSpace(step.Label) ? scriptName : step.Label!;
                 // A pinned version shows as, for example, "v3"; an unpinned step runs the current
                 // script version.
-                var versionText = step.PinVersionNumber is { } vk ? $"v{vk}" : "current";
+                var versionText = step.PinVersionNumber is { } pinned ? $"v{pinned}" : "current";
                 FlowNodes.Add(new ScheduleFlowNode(
                     step.Order,
                     title,

@@ -384,9 +384,8 @@ public class ScriptViewModel : ViewModelBase, IDisposable
             // view model is navigated away from.
             Guid scriptId = CurrentScript.Id;
             await _scriptService.DeleteAsync(scriptId);
-            // The same message is sent on delete and on restore so that other lists reload. Its
-            // name says "created", but it is used for both.
-            MessageBus.Current.SendMessage(new ScriptCreatedMessage());
+            // The same message is sent on delete and on restore so that other lists reload.
+            MessageBus.Current.SendMessage(new ScriptsChangedMessage());
             _toasts.Show($"Deleted script '{name}'.", ToastKind.Info, "Undo", () => _ = RestoreDeletedAsync(scriptId, name));
             // Navigation away happens only after the delete succeeds. If the delete fails, the
             // user stays on the page and sees an error toast.
@@ -410,7 +409,7 @@ public class ScriptViewModel : ViewModelBase, IDisposable
         try
         {
             await _scriptService.RestoreAsync(scriptId);
-            MessageBus.Current.SendMessage(new ScriptCreatedMessage());
+            MessageBus.Current.SendMessage(new ScriptsChangedMessage());
             _toasts.Show($"Restored script '{name}'.", ToastKind.Info);
         }
         catch (Exception ex)

@@ -96,7 +96,7 @@ public class ScriptsViewModel : ViewModelBase
 
         // Any script created, moved, deleted or restored elsewhere reloads this list; the returned
         // task is not awaited, and a failed load is shown as a toast.
-        MessageBus.Current.Listen<ScriptCreatedMessage>()
+        MessageBus.Current.Listen<ScriptsChangedMessage>()
             .Subscribe(_ => ObserveAsync(LoadAsync(), ShowLoadFailure));
 
         // Loading starts from the constructor without awaiting it, so the list may still be empty
@@ -322,7 +322,7 @@ public class ScriptsViewModel : ViewModelBase
             await _scriptService.MoveAsync(overview.Id, target.Value);
             // Tells other open lists about the move; the awaited reload below still updates this
             // list.
-            MessageBus.Current.SendMessage(new ScriptCreatedMessage());
+            MessageBus.Current.SendMessage(new ScriptsChangedMessage());
             await LoadAsync();
         }
         catch (Exception ex)
@@ -397,7 +397,7 @@ public class ScriptsViewModel : ViewModelBase
         try
         {
             await _scriptService.DeleteAsync(overview.Id);
-            MessageBus.Current.SendMessage(new ScriptCreatedMessage());
+            MessageBus.Current.SendMessage(new ScriptsChangedMessage());
             // The Undo action holds the deleted row's overview, so the restore works after the
             // list has reloaded without it.
             _toasts.Show(
@@ -418,7 +418,7 @@ public class ScriptsViewModel : ViewModelBase
         try
         {
             await _scriptService.RestoreAsync(overview.Id);
-            MessageBus.Current.SendMessage(new ScriptCreatedMessage());
+            MessageBus.Current.SendMessage(new ScriptsChangedMessage());
             _toasts.Show($"Restored script '{overview.Name}'.", ToastKind.Info);
             await LoadAsync();
         }

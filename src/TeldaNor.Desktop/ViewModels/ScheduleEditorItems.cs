@@ -135,7 +135,7 @@ public sealed class ScheduleEditorStepItem : ReactiveObject
 
     public ObservableCollection<ScheduleParameterSetOption> ParameterSets { get; }
 
-    public event EventHandler? Changed;
+    public event EventHandler? StepChanged;
 
     public ScheduleScriptOption? SelectedScript
     {
@@ -143,13 +143,13 @@ public sealed class ScheduleEditorStepItem : ReactiveObject
         set
         {
             // A same-id option only refreshes the reference; parameter sets are reloaded and
-            // Changed raised only when the script id actually differs.
+            // StepChanged raised only when the script id actually differs.
             if (_selectedScript?.Id == value?.Id)
                 this.RaiseAndSetIfChanged(ref _selectedScript, value);
             else
             {
                 this.RaiseAndSetIfChanged(ref _selectedScript, value);
-                Changed?.Invoke(this, EventArgs.Empty);
+                StepChanged?.Invoke(this, EventArgs.Empty);
                 // Fire-and-forget: the reload catches its own load failures, so nothing is awaited
                 // here.
                 _ = ReloadParameterSetsAsync(value?.Id);
@@ -164,7 +164,7 @@ public sealed class ScheduleEditorStepItem : ReactiveObject
         {
             // Null falls back to None, so SelectedParameterSet is never null.
             this.RaiseAndSetIfChanged(ref _selectedParameterSet, value ?? ScheduleParameterSetOption.None);
-            Changed?.Invoke(this, EventArgs.Empty);
+            StepChanged?.Invoke(this, EventArgs.Empty);
         }
     }
 
@@ -180,7 +180,7 @@ public sealed class ScheduleEditorStepItem : ReactiveObject
         set
         {
             this.RaiseAndSetIfChanged(ref _label, value);
-            Changed?.Invoke(this, EventArgs.Empty);
+            StepChanged?.Invoke(this, EventArgs.Empty);
         }
     }
 
@@ -204,7 +204,7 @@ public sealed class ScheduleEditorStepItem : ReactiveObject
             this.RaiseAndSetIfChanged(ref _selectedCondition, value);
             this.RaisePropertyChanged(nameof(NeedsExitCode));
             this.RaisePropertyChanged(nameof(NeedsText));
-            Changed?.Invoke(this, EventArgs.Empty);
+            StepChanged?.Invoke(this, EventArgs.Empty);
         }
     }
 
@@ -214,7 +214,7 @@ public sealed class ScheduleEditorStepItem : ReactiveObject
         set
         {
             this.RaiseAndSetIfChanged(ref _exitCode, value);
-            Changed?.Invoke(this, EventArgs.Empty);
+            StepChanged?.Invoke(this, EventArgs.Empty);
         }
     }
 
@@ -224,7 +224,7 @@ public sealed class ScheduleEditorStepItem : ReactiveObject
         set
         {
             this.RaiseAndSetIfChanged(ref _conditionText, value);
-            Changed?.Invoke(this, EventArgs.Empty);
+            StepChanged?.Invoke(this, EventArgs.Empty);
         }
     }
 

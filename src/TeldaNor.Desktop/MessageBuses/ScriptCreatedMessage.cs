@@ -1,6 +1,0 @@
-namespace TeldaNor.Desktop.MessageBuses;
-
-/// <summary>
-/// App-wide notice with no payload; receivers cannot tell which script was created.
-/// </summary>
-public record ScriptCreatedMessage();

@@ -1,0 +1,3 @@
+namespace TeldaNor.Desktop.ViewModels;
+
+public enum CatalogItemKind { Team, Library, Notebook }
