@@ -14,7 +14,7 @@ public partial class PreferencesView : UserControl
     }
 
     /// <summary>
-    /// Runs alongside StartHotkeyRecordingCommand; stops at the first focusable Border up the tree,
+    /// Runs alongside BeginRecordHotkeyCommand; stops at the first focusable Border up the tree,
     /// and does nothing if none is found.
     /// </summary>
     private void OnRecordHotkeyClicked(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
@@ -56,7 +56,6 @@ public partial class PreferencesView : UserControl
 
         // The combination is taken from the first non-modifier key, with whatever modifiers are
         // held at that moment.
-        var binding = new HotkeyBinding(e.Key, e.KeyModifiers);
-        await vm.ApplyRecordedHotkeyAsync(binding);
+        await vm.ApplyRecordedHotkeyAsync(new HotkeyBinding(e.Key, e.KeyModifiers));
     }
 }

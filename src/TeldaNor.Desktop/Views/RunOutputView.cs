@@ -33,7 +33,7 @@ public sealed class RunOutputView : UserControl
     public static readonly StyledProperty<bool> IsFrozenProperty =
         AvaloniaProperty.Register<RunOutputView, bool>(nameof(IsFrozen));
 
-    private readonly SelectableTextBlock _text;
+    private readonly SelectableTextBlock _textBlock;
     private readonly ScrollViewer _scroller;
     private readonly Border _findBar;
     private readonly TextBox _findBox;
@@ -51,7 +51,7 @@ public sealed class RunOutputView : UserControl
 
     public RunOutputView()
     {
-        _text = new SelectableTextBlock
+        _textBlock = new SelectableTextBlock
         {
             FontFamily = new FontFamily("Cascadia Code,Consolas,Menlo,Monospace"),
             FontSize = 13,
@@ -61,7 +61,7 @@ public sealed class RunOutputView : UserControl
         {
             HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto,
             VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto,
-            Content = _text,
+            Content = _textBlock,
         };
 
         _findBox = new TextBox { PlaceholderText = "Find in output", MinWidth = 200 };
@@ -140,7 +140,7 @@ public sealed class RunOutputView : UserControl
     {
         _findBar.IsVisible = false;
         _findStatus.Text = string.Empty;
-        _text.SelectionStart = _text.SelectionEnd = 0;
+        _textBlock.SelectionStart = _textBlock.SelectionEnd = 0;
     }
 
     private void OnFindKeyDown(object? sender, KeyEventArgs e)
@@ -209,15 +209,15 @@ public sealed class RunOutputView : UserControl
         if (index < 0)
         {
             _findStatus.Text = "No match";
-            _text.SelectionStart = _text.SelectionEnd = 0;
+            _textBlock.SelectionStart = _textBlock.SelectionEnd = 0;
             return;
         }
 
         _findStatus.Text = string.Empty;
         _findFrom = index + length;
-        _text.SelectionStart = index;
-        _text.SelectionEnd = index + length;
-        _text.BringIntoView(_text.TextLayout.HitTestTextPosition(index));
+        _textBlock.SelectionStart = index;
+        _textBlock.SelectionEnd = index + length;
+        _textBlock.BringIntoView(_textBlock.TextLayout.HitTestTextPosition(index));
     }
 
     /// <summary>
@@ -240,7 +240,7 @@ public sealed class RunOutputView : UserControl
             inlines.Add(new Run(i < lines.Count - 1 ? line.Rest + "\n" : line.Rest));
         }
 
-        _text.Inlines = inlines;
+        _textBlock.Inlines = inlines;
         _plainText = string.Join("\n", lines.Select(line => line.Timestamp + line.Rest));
         _findFrom = Math.Min(_findFrom, _plainText.Length);
 

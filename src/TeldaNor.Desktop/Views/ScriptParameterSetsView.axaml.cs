@@ -55,8 +55,8 @@ public partial class ScriptParameterSetsView : UserControl
         // owns the window.
         clone.SnapBackRequested = () => ClosePopOut();
         _popOutWindow = SecondaryWindows.Create(
-            DataContext is ViewModels.ScriptParameterSetsViewModel copyVm
-                ? copyVm.Title
+            DataContext is ViewModels.ScriptParameterSetsViewModel vm
+                ? vm.Title
                 : "Parameter sets",
             new Border { Padding = new Avalonia.Thickness(16), Child = clone },
             720, 560, 480, 360);

@@ -16,18 +16,18 @@ public partial class ScriptView : UserControl
 
     private ScriptViewModel? ViewModel => DataContext as ScriptViewModel;
 
-    private ScriptViewModel? _subscribed;
+    private ScriptViewModel? _subscribedViewModel;
 
     private void OnDataContextChanged(object? sender, EventArgs e)
     {
         // The earlier view model's handler is removed, so handlers do not pile up and no view
         // model keeps this view.
-        if (_subscribed is not null)
+        if (_subscribedViewModel is not null)
         {
-            _subscribed.PropertyChanged -= OnViewModelPropertyChanged;
+            _subscribedViewModel.PropertyChanged -= OnViewModelPropertyChanged;
         }
 
-        _subscribed = ViewModel;
+        _subscribedViewModel = ViewModel;
         if (ViewModel is null)
         {
             return;

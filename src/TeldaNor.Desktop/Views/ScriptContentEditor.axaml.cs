@@ -266,7 +266,6 @@ public partial class ScriptContentEditor : UserControl
         Editor.Document.Replace(edit.Offset, edit.Length, edit.Text);
 
         // Place the caret right after the inserted text.
-        var keyStart = edit.Offset + edit.Text.Length;
-        Editor.Select(keyStart, 0);
+        Editor.Select(edit.Offset + edit.Text.Length, 0);
     }
 }
