@@ -145,14 +145,14 @@ public static class Program
 
         // Updates
         services.AddSingleton(_ => new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(90) });
-        // The final true is passed straight to the update service constructor along with the
-        // update endpoint, which TELDANOR_UPDATES_URL points elsewhere (a stand-in).
+        // The update service owns its HttpClient; TELDANOR_UPDATES_URL points its endpoint elsewhere
+        // (a stand-in).
         services.AddSingleton<IAppUpdateService>(sp => new AppUpdateService(
             new System.Net.Http.HttpClient { Timeout = TimeSpan.FromMinutes(30) },
             sp.GetRequiredService<TeldaNor.Core.Preferences.IAppSettingsStore>(),
             sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<TeldaNor.Services.Updates.AppUpdateService>>(),
             Environment.GetEnvironmentVariable("TELDANOR_UPDATES_URL") ?? "https://updates.example",
-            true));
+            ownsHttpClient: true));
         services.AddSingleton<AppUpdateHost>();
 
         // Cloud

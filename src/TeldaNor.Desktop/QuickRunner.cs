@@ -45,7 +45,7 @@ public class QuickRunner
 
         // The prepared script replaces the raw content; the parsed parameters are not used further
         // here.
-        var preparedScript = ScriptParameters.Prepare(scriptContent, scriptType, environment?.Parameters, out var parameters);
+        var preparedScript = ScriptParameters.Prepare(scriptContent, scriptType, environment?.Parameters, out _);
 
         var result = await _scriptExecutionService.ExecuteAsync(preparedScript, runtime, cancellationToken, options, outputProgress);
         // Any non-blank stderr wins over stdout, so a script that writes warnings returns only

@@ -27,12 +27,9 @@ public static class MessageBox
         // The title alone sets severity: a title containing "fail", "could not" or "error"
         // (case-insensitive) gives an error toast, any other a success toast.
         var kind = LooksLikeError(title) ? ToastKind.Error : ToastKind.Success;
-#pragma warning disable CS0618
         // Without a DI container or toast service the message is dropped silently. The method
         // never throws and returns an already completed task.
-        var svc = Program.Services?.GetService<IToastService>();
-        svc?.Show(FormatToast(title, message), kind);
-#pragma warning restore CS0618
+        Program.Services?.GetService<IToastService>()?.Show(FormatToast(title, message), kind);
         return Task.CompletedTask;
     }
 
@@ -40,8 +37,7 @@ public static class MessageBox
     // the popup matches our dark chrome.
     public static async Task ShowRunOutputAsync(string title, string message)
     {
-        var timestampColor = ResolveTimestampColor();
-        using var session = new RunOutputSession(timestampColor);
+        using var session = new RunOutputSession(ResolveTimestampColor());
         session.Complete(title, message);
 
         var panel = new RunOutputPanel
@@ -75,10 +71,9 @@ public static class MessageBox
     {
         // The window is shown before execute begins so the user gets
         // immediate feedback while commands are launching.
-        var timestampColor = ResolveTimestampColor();
         // Disposed when the method returns or throws, while the window may still be open and bound
         // to it.
-        using var session = new RunOutputSession(timestampColor);
+        using var session = new RunOutputSession(ResolveTimestampColor());
         session.Begin("Running…");
 
         var panel = new RunOutputPanel
@@ -213,9 +208,7 @@ public static class MessageBox
 
     private static async Task ShowDialogAsync(Window window, string errorMessage)
     {
-        var mainWindow = GetMainWindow(errorMessage);
-
-        await window.ShowDialog(mainWindow);
+        await window.ShowDialog(GetMainWindow(errorMessage));
     }
 
     private static Window GetMainWindow(string errorMessage)
@@ -260,7 +253,7 @@ public static class MessageBox
             errorText
         );
 
-        var result = await ShowInputAsync(
+        return await ShowInputAsync(
             title,
             contentPanel,
             () =>
@@ -275,11 +268,9 @@ public static class MessageBox
                 return textBox.Text!.Trim();
             }
         );
-
-        return result;
     }
 
-    // Used by the graph editor's parameter creation flow. The "Sensitive"
+    // Used by the script editor's Generate parameter action. The "Sensitive"
     // checkbox sets the generated parameter's IsSensitive flag. Returns null
     // on cancel.
     public static async Task<GeneratedParameter?> AskParameterAsync(
@@ -303,7 +294,7 @@ public static class MessageBox
 
         var contentPanel = CreateInputPanel(textBox, sensitiveBox, errorText);
 
-        var result = await ShowInputAsync(
+        return await ShowInputAsync(
             title,
             contentPanel,
             () =>
@@ -321,8 +312,6 @@ public static class MessageBox
             },
             height: 280
         );
-
-        return result;
     }
 
     public static async Task<bool> ConfirmAsync(string title, string message, string confirmLabel = "Delete")
@@ -479,7 +468,7 @@ public static class MessageBox
 
         var contentPanel = CreateInputPanel(comboBox);
 
-        var result = await ShowInputAsync(
+        return await ShowInputAsync(
             title,
             contentPanel,
             () =>
@@ -488,8 +477,6 @@ public static class MessageBox
                     : default,
             height: 200
         );
-
-        return result;
     }
 
     public static async Task<Guid?> PickCatalogLocationAsync(IReadOnlyList<TeldaNor.Core.Catalog.TeamTree> tree, Guid? currentNotebookId = null)
@@ -586,15 +573,13 @@ public static class MessageBox
             notebookBox
         );
 
-        var result = await ShowInputAsync(
+        return await ShowInputAsync(
             "Move script",
             contentPanel,
             () => (notebookBox.SelectedItem as TeldaNor.Core.Catalog.NotebookTree)?.Id,
             width: 440,
             height: 360
         );
-
-        return result;
     }
 
     private static string FormatToast(string title, string message)

@@ -31,7 +31,7 @@ public static class SecondaryWindows
         double minWidth = 480,
         double minHeight = 280)
     {
-        var window = new Window
+        return new Window
         {
             Title = title,
             Width = width,
@@ -45,8 +45,6 @@ public static class SecondaryWindows
             Background = new SolidColorBrush(Color.Parse("#0F0F0F")),
             Content = content
         };
-
-        return window;
     }
 
     public static void Show(Window window)
@@ -147,16 +145,14 @@ public static class SecondaryWindows
             if (application == null) return;
 
             var menu = new NativeMenu();
-            var services = Program.Services;
-            var lifetime = services?.GetService<Lifecycle.AppLifetimeHost>();
+            var lifetime = Program.Services?.GetService<Lifecycle.AppLifetimeHost>();
 
             if (lifetime != null)
             {
-                var openMenuItem = new NativeMenuItem("Open TeldaNor")
+                menu.Items.Add(new NativeMenuItem("Open TeldaNor")
                 {
                     Command = lifetime.ShowMainWindowCommand
-                };
-                menu.Items.Add(openMenuItem);
+                });
                 menu.Items.Add(new NativeMenuItem("Quick Actions")
                 {
                     Command = lifetime.ShowQuickActionsCommand
@@ -179,10 +175,9 @@ public static class SecondaryWindows
                 foreach (var window in windows)
                 {
                     // Each click handler captures its own window.
-                    var target = window;
-                    var title = string.IsNullOrWhiteSpace(target.Title) ? "Window" : target.Title;
+                    var title = string.IsNullOrWhiteSpace(window.Title) ? "Window" : window.Title;
                     var item = new NativeMenuItem(title);
-                    item.Click += (_, _) => Activate(target);
+                    item.Click += (_, _) => Activate(window);
                     menu.Items.Add(item);
                 }
             }

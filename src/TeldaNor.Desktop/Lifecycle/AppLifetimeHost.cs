@@ -16,7 +16,7 @@ using ReactiveUI;
 namespace TeldaNor.Desktop.Lifecycle;
 
 /// <summary>
-/// Owns the classic-desktop lifecycle policy: the head ViewModels talk to this host instead of
+/// Owns the classic-desktop lifecycle policy: the view models talk to this host instead of
 /// reaching into <see cref="Application.ApplicationLifetime"/> directly. Closing the main
 /// window backgrounds the app (unless an update is applying), re-activation reopens it, and
 /// process-level quit requests are cancelled and confirmed through Force Quit.
@@ -124,9 +124,9 @@ public sealed class AppLifetimeHost
     {
         try
         {
-            if (Program.Services?.GetService<MinimizedViewHost>() is { } hotkeyHost)
+            if (Program.Services?.GetService<MinimizedViewHost>() is { } minimizedViewHost)
             {
-                hotkeyHost.Show();
+                minimizedViewHost.Show();
             }
         }
         catch

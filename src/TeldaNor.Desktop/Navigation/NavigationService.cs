@@ -311,12 +311,12 @@ public class NavigationService : ReactiveObject, INavigationService
             NavigationDestination.RunHistory
                 => _serviceProvider
                     .GetRequiredService<ScriptRunHistoryViewModelFactory>()
-                    .Create(frame.ScriptId ?? Guid.Empty, true),
+                    .Create(frame.ScriptId ?? Guid.Empty, isFullView: true),
 
             NavigationDestination.ParameterSets
                 => _serviceProvider
                     .GetRequiredService<ScriptParameterSetsViewModelFactory>()
-                    .Create(frame.ScriptId ?? Guid.Empty, true),
+                    .Create(frame.ScriptId ?? Guid.Empty, isFullView: true),
             
             NavigationDestination.Search
                 => _serviceProvider

@@ -15,8 +15,7 @@ namespace TeldaNor.Desktop
         {
             // Posting at Input priority defers the focus change until after pending input and
             // layout, so the inner TextBox exists and keeps focus.
-            var dispatcher = Dispatcher.UIThread;
-            dispatcher.Post(() =>
+            Dispatcher.UIThread.Post(() =>
             {
                 // The AutoCompleteBox template holds a TextBox; focusing it directly lets
                 // SelectAll replace the whole query. Without a template, the box itself is focused
