@@ -29,7 +29,7 @@ public class ScriptExecutionService : IScriptExecutionService
         IProgress<string>? outputProgress = null)
     {
         _logger.LogInformation("Starting script execution with runtime {RuntimeName}", runtime.Name);
-        var tempFilePath = await WriteScriptToTempFile(content, options?.ScriptType ?? Core.Enums.ScriptType.TextSnippet, cancellationToken);
+        var tempFilePath = await WriteScriptToTempFileAsync(content, options?.ScriptType ?? Core.Enums.ScriptType.TextSnippet, cancellationToken);
         var tempDirectory = Path.GetDirectoryName(tempFilePath);
         Process? process = null;
 
@@ -148,7 +148,7 @@ public class ScriptExecutionService : IScriptExecutionService
         }
     }
 
-    public static async Task<string> WriteScriptToTempFile(
+    public static async Task<string> WriteScriptToTempFileAsync(
         string content,
         Core.Enums.ScriptType scriptType,
         CancellationToken cancellationToken)

@@ -37,7 +37,7 @@ public static class SecretFileMaterializer
 
         var environment = options.Environment.ToList();
         var extraDockerArgs = options.ExtraDockerArgs.ToList();
-        var docker = runtime.Type == RuntimeType.Docker;
+        var isDocker = runtime.Type == RuntimeType.Docker;
 
         foreach (var file in options.SecretFiles)
         {
@@ -47,7 +47,7 @@ public static class SecretFileMaterializer
             var hostPath = Path.Combine(credsDirectory, fileName);
             await File.WriteAllTextAsync(hostPath, file.Content, cancellationToken);
 
-            var pathForScript = docker
+            var pathForScript = isDocker
                 ? $"/teldanor/creds/{fileName}"
                 : hostPath;
 
@@ -56,7 +56,7 @@ public static class SecretFileMaterializer
             environment.Add(new RunEnvironmentVariable(file.EnvironmentName, pathForScript));
         }
 
-        if (docker)
+        if (isDocker)
         {
             // The two inserts at index 0 leave "-v", mount first, ahead of any existing extra
             // arguments.

@@ -13,20 +13,20 @@ namespace TeldaNor.Services.Preferences;
 /// </summary>
 public sealed class AppSettingsStore : IAppSettingsStore
 {
-    private readonly IDbContextFactory<TeldaNorDbContext> _db;
+    private readonly IDbContextFactory<TeldaNorDbContext> _contextFactory;
 
-    public AppSettingsStore(IDbContextFactory<TeldaNorDbContext> db)
+    public AppSettingsStore(IDbContextFactory<TeldaNorDbContext> contextFactory)
     {
-        _db = db;
+        _contextFactory = contextFactory;
     }
 
     public async Task<string?> GetAsync(string key, CancellationToken cancellationToken = default)
     {
-        await using var context = await _db.CreateDbContextAsync(cancellationToken);
+        await using var context = await _contextFactory.CreateDbContextAsync(cancellationToken);
         // Read-only lookup; a missing key and a stored null both return null.
         var row = await context.AppSettings
             .AsNoTracking()
-            .FirstOrDefaultAsync(row => row.Key == key, cancellationToken);
+            .FirstOrDefaultAsync(item => item.Key == key, cancellationToken);
         return row?.Value;
     }
 
@@ -36,9 +36,9 @@ public sealed class AppSettingsStore : IAppSettingsStore
     /// </summary>
     public async Task SetAsync(string key, string? value, CancellationToken cancellationToken = default)
     {
-        await using var context = await _db.CreateDbContextAsync(cancellationToken);
+        await using var context = await _contextFactory.CreateDbContextAsync(cancellationToken);
         var row = await context.AppSettings
-            .FirstOrDefaultAsync(row => row.Key == key, cancellationToken);
+            .FirstOrDefaultAsync(item => item.Key == key, cancellationToken);
         if (row is null)
             context.AppSettings.Add(new AppSetting { Key = key, Value = value });
         else

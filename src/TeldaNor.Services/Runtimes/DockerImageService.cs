@@ -141,10 +141,10 @@ public sealed class DockerImageService : IDockerImageService
         }
 
         var baseImage = await ResolveBaseImageAsync(spec, cancellationToken);
-        var selection = await _decorations.ListAsync(cancellationToken);
+        var decorations = await _decorations.ListAsync(cancellationToken);
         // A missing entry or a stored null both fall back to the empty selection, so an image with
         // no saved decorations still builds from its base alone.
-        var decoration = selection.TryGetValue(spec.Image, out var chosen) && chosen is not null ? chosen : DockerDecorationSelection.Empty;
+        var decoration = decorations.TryGetValue(spec.Image, out var chosen) && chosen is not null ? chosen : DockerDecorationSelection.Empty;
 
         if (!DockerDecorationCatalog.TryGenerateDockerfile(
             baseImage, spec.ScriptType, decoration, out var dockerfile, out var error))
@@ -388,7 +388,7 @@ public sealed class DockerImageService : IDockerImageService
         }
 
         // NotInstalled needs both a missing CLI and no way to start it; if the host can start
-        // Docker, a missing CLI still counts as DaemonUnavailable so the start button stays
+        // Docker, a missing CLI still counts as DaemonStopped so the start button stays
         // offered.
         if (daemon.CliNotFound && !host.CanStart)
         {

@@ -53,13 +53,13 @@ public sealed class DockerRuntimeFileLocator
             {
                 // At each level docker/runtimes is tried before DevOps/runtimes; the first hit,
                 // nearest the start, is returned.
-                foreach (var parent in new[]
+                foreach (var relativePath in new[]
                          {
                              Path.Combine("docker", "runtimes"),
                              Path.Combine("DevOps", "runtimes"),
                          })
                 {
-                    var candidate = Path.Combine(current.FullName, parent);
+                    var candidate = Path.Combine(current.FullName, relativePath);
                     if (LooksLikeRuntimesRoot(candidate))
                         return candidate;
                 }

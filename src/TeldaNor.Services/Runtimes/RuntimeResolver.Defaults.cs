@@ -10,5 +10,5 @@ public partial class RuntimeResolver
     /// </summary>
     private const string PowerShellArguments = "-NoProfile -ExecutionPolicy Bypass -File {scriptFile}";
 
-    private readonly Dictionary<ScriptType, Runtime> scriptTypeRuntimeMap;
+    private readonly Dictionary<ScriptType, Runtime> _scriptTypeRuntimeMap;
 }

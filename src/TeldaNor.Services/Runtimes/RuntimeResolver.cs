@@ -8,7 +8,7 @@ public partial class RuntimeResolver : IRuntimeResolver
     public Runtime ResolveDefaultRuntime(ScriptType scriptType)
     {
         // Unmapped script types get an empty Runtime instead of null.
-        if (!scriptTypeRuntimeMap.TryGetValue(scriptType, out var runtime))
+        if (!_scriptTypeRuntimeMap.TryGetValue(scriptType, out var runtime))
         {
             return new Runtime();
         }
@@ -31,12 +31,10 @@ public partial class RuntimeResolver : IRuntimeResolver
 
     public RuntimeResolver()
     {
-        // A fixed path, so the Bash entry is not looked up on PATH.
-        var shellRuntime = "/bin/bash";
-
-        scriptTypeRuntimeMap = new Dictionary<ScriptType, Runtime>
+        _scriptTypeRuntimeMap = new Dictionary<ScriptType, Runtime>
         {
-            { ScriptType.Bash, new Runtime { Name = "bash", Command = shellRuntime, Type = RuntimeType.LocalProcess } },
+            // A fixed path, so the Bash entry is not looked up on PATH.
+            { ScriptType.Bash, new Runtime { Name = "bash", Command = "/bin/bash", Type = RuntimeType.LocalProcess } },
             { ScriptType.PowerShell, new Runtime { Name = "powershell", Command = "pwsh", Arguments = PowerShellArguments, Type = RuntimeType.LocalProcess } },
 
             { ScriptType.Python, new Runtime { Name = "python", Command = "python3", Type = RuntimeType.LocalProcess } },
